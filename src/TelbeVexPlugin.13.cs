@@ -55,8 +55,8 @@ namespace TelbeVex
             // Ground card records for both tiles are dropped between passes. This way the second
             // pass starts from the same empty state as the first, and leftovers from pass one
             // cannot make the hashes match.
-            DeactivateGroundCardRecordsForTile(keyA, destroyInstances: true);
-            DeactivateGroundCardRecordsForTile(keyB, destroyInstances: true);
+            DeactivateGroundCardRecordsForTile(keyA, deleteRecords: true);
+            DeactivateGroundCardRecordsForTile(keyB, deleteRecords: true);
 
             // The second pass builds B before A, the reverse of the first pass. A hash difference
             // therefore shows that one tile's output depends on which tile was built before it.
@@ -68,8 +68,8 @@ namespace TelbeVex
             int countA2 = a2 != null ? a2.TreeCardCount + a2.CanopyCardCount : 0;
             if (a2 != null) a2.Destroy();
             if (b2 != null) b2.Destroy();
-            DeactivateGroundCardRecordsForTile(keyA, destroyInstances: true);
-            DeactivateGroundCardRecordsForTile(keyB, destroyInstances: true);
+            DeactivateGroundCardRecordsForTile(keyA, deleteRecords: true);
+            DeactivateGroundCardRecordsForTile(keyB, deleteRecords: true);
 
             // The self-test builds must not leave hashes or determinism records behind. Otherwise
             // the first real build of these tiles would be compared against test output built
@@ -394,7 +394,7 @@ namespace TelbeVex
             long groundOwnerKey = TileKey(tileX, tileZ);
             // Old ground card records for this tile are removed before building, so a rebuild
             // never stacks new cards on the previous ones.
-            DeactivateGroundCardRecordsForTile(groundOwnerKey, destroyInstances: true);
+            DeactivateGroundCardRecordsForTile(groundOwnerKey, deleteRecords: true);
             // New ground card records are attributed to this key only while the build runs. The
             // long.MinValue reset in finally ends that attribution even if the build throws.
             _currentGroundCardOwnerTileKey = groundOwnerKey;
@@ -422,7 +422,7 @@ namespace TelbeVex
                 // On an exception, records the partial build had already created are removed so no
                 // orphaned ground cards remain.
                 if (!preparationCompleted)
-                    DeactivateGroundCardRecordsForTile(groundOwnerKey, destroyInstances: true);
+                    DeactivateGroundCardRecordsForTile(groundOwnerKey, deleteRecords: true);
             }
 
             return CreateForestTileFromResult(tileX, tileZ, result, optionalEnabled);
@@ -446,7 +446,7 @@ namespace TelbeVex
             // the build.
             if (result == null || result.Chunks == null || result.Chunks.Count == 0)
             {
-                DeactivateGroundCardRecordsForTile(ownerTileKey, destroyInstances: true);
+                DeactivateGroundCardRecordsForTile(ownerTileKey, deleteRecords: true);
                 assembly.Tile = null;
                 yield break;
             }

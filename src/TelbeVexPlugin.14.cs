@@ -425,10 +425,10 @@ namespace TelbeVex
 
         private bool ShouldUseFarSinglePlaneLod(float distance, ViewFacingForestOverloadState geometryState)
         {
-            // Near or unplaced cards always keep crossed planes; mid-ring cards use a single plane
+            // Handoff and Near cards always keep crossed planes; mid-ring cards use a single plane
             // only under a hard overload at 1200 units or more.
             ForestRing ring = RingForDistance(distance);
-            if (ring == ForestRing.None || ring == ForestRing.Near)
+            if (ring == ForestRing.Handoff || ring == ForestRing.Near)
             {
                 return false;
             }
@@ -439,7 +439,7 @@ namespace TelbeVex
             }
 
             bool farConfigEnabled = _enableFarSinglePlaneLod != null && _enableFarSinglePlaneLod.Value;
-            bool geometryAllows = _viewFacingForestOverloadGuardSafetyValid && _enableViewFacingForestOverloadGuard != null && _enableViewFacingForestOverloadGuard.Value && geometryState != ViewFacingForestOverloadState.Off;
+            bool geometryAllows = _viewFacingForestOverloadGuardSafetyValid && _enableViewFacingForestOverloadGuard != null && _enableViewFacingForestOverloadGuard.Value && geometryState != ViewFacingForestOverloadState.Normal;
 
             if (ring == ForestRing.Far)
             {

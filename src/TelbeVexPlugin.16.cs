@@ -467,7 +467,7 @@ namespace TelbeVex
         {
             // Each atlas is a 2 by 2 grid, so indices are clamped to 0 through 3.
             int index = Mathf.Clamp(atlasIndex, 0, 3);
-            if (kind == ForestPlacementKind.Tree)
+            if (kind == ForestPlacementKind.TreeCard)
             {
                 return _treeAtlasVisibleRootBottomTrim[index];
             }
@@ -523,7 +523,7 @@ namespace TelbeVex
         {
             int index = Mathf.Clamp(atlasIndex, 0, 3);
             AtlasVisibleBounds bounds;
-            if (kind == ForestPlacementKind.Tree)
+            if (kind == ForestPlacementKind.TreeCard)
             {
                 bounds = _treeAtlasVisibleBounds[index];
             }
@@ -581,7 +581,7 @@ namespace TelbeVex
         /// </summary>
         private bool UsesMixedTreeAtlas(ForestPlacementKind kind, Heightmap.Biome biome)
         {
-            if (kind == ForestPlacementKind.Tree)
+            if (kind == ForestPlacementKind.TreeCard)
             {
                 return true;
             }

@@ -9,9 +9,6 @@ using UnityEngine;
 
 namespace TelbeVex
 {
-    [BepInPlugin("modauthor.telbevex", "New Horizons Treelines", "4.6.31")]
-    [BepInDependency("BetterContinents", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("render_limits", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class TelbeVexPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -418,7 +415,7 @@ namespace TelbeVex
 
             try
             {
-                string configPath = Path.Combine(Paths.ConfigPath, "modauthor.telbevex.cfg");
+                string configPath = Path.Combine(Paths.ConfigPath, PluginGuid + ".cfg");
                 if (!File.Exists(configPath))
                 {
                     _legacyConfigStatus = "no existing config to scan";
@@ -491,7 +488,7 @@ namespace TelbeVex
             _weatherClassification = ClassifyWeather(_weatherName);
             _externalFogStatus = GetExternalFogStatus();
             _hazeYieldReason = "none";
-            if (_hazeControlMode.Value == HazeControlMode.Off)
+            if (_hazeControlMode.Value == HazeControlMode.Disabled)
             {
                 RestoreHazeIfNeeded();
                 _hazeStatus = "disabled in config";
@@ -590,7 +587,7 @@ namespace TelbeVex
                     : ClearSkiesOperatingMode.NaturalWeatherAndOccasionalEvent;
                 bool crystalClearActive = UpdateCrystalClearEventState(mode, tier);
                 float requestedTarget;
-                if (mode == ClearSkiesOperatingMode.Off)
+                if (mode == ClearSkiesOperatingMode.Disabled)
                 {
                     requestedTarget = 0f;
                 }

@@ -13,9 +13,6 @@ using Object = UnityEngine.Object;
 
 namespace TelbeVex
 {
-    [BepInPlugin("bradatro.telbevex", "New Horizons Treelines", "4.6.31")]
-    [BepInDependency("BetterContinents", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("render_limits", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class TelbeVexPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -159,7 +156,7 @@ namespace TelbeVex
             // that needs a taller box.
             GUI.Box(new Rect(12f, 12f, 1380f, 1000f), "New Horizons Treelines v4.6.31 Swamp Trees Default Off -- Page 1/10 (Page Up/Down to switch)");
             GUI.Label(new Rect(24f, 34f, 1060f, 20f), "Build ID: NHT-4.6.31-20260717-SWAMP-TREES-DEFAULT-OFF | DLL: " + Assembly.GetExecutingAssembly().Location, _overlayStyle);
-            GUI.Label(new Rect(24f, 54f, 1060f, 20f), "Config: " + Path.Combine(Paths.ConfigPath, "bradatro.telbevex.cfg") + " | " + _duplicateDllStatus, _overlayStyle);
+            GUI.Label(new Rect(24f, 54f, 1060f, 20f), "Config: " + Path.Combine(Paths.ConfigPath, PluginGuid + ".cfg") + " | " + _duplicateDllStatus, _overlayStyle);
             // This row puts the actual extension next to the preset's expected value, so a
             // mismatch can be seen next to the contract flag.
             GUI.Label(new Rect(24f, 74f, 1320f, 20f), "PRESET: " + _qualityPreset.Value + " | H/TreeStart/Canopy " + Mathf.RoundToInt(NativeTreelineHandoff()) + "/" + Mathf.RoundToInt(EffectiveTreeCardStart()) + "/" + Mathf.RoundToInt(CanopyStart()) + "m | E actual/expected " + Mathf.RoundToInt(ExtensionDistance()) + "m/" + presetState + " | DetailedEnd " + Mathf.RoundToInt(TreeCardEnd()) + "m | " + (_presetContractValid ? "PRESET CONTRACT OK" : "PRESET CONTRACT VIOLATION"), _overlayStyle);

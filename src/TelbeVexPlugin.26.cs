@@ -60,7 +60,7 @@ namespace TelbeVex
         /// </summary>
         private static float CoverageSectorSize(ForestRing ring)
         {
-            if (ring == ForestRing.Immediate || ring == ForestRing.Near)
+            if (ring == ForestRing.Handoff || ring == ForestRing.Near)
             {
                 return 48f;
             }
@@ -80,7 +80,7 @@ namespace TelbeVex
             // A sector is scanned while ANY part of it can still be within
             // retained range -- do not let the sector front edge fall
             // outside the fraction/front allowance.
-            if (ring == ForestRing.Immediate) { return 72f; }
+            if (ring == ForestRing.Handoff) { return 72f; }
             if (ring == ForestRing.Near) { return 96f; }
             if (ring == ForestRing.Mid) { return 160f; }
             if (ring == ForestRing.Far) { return 256f; }

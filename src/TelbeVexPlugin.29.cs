@@ -7,9 +7,6 @@ using Object = UnityEngine.Object;
 
 namespace TelbeVex
 {
-    [BepInPlugin("jdoe.telbevex", "New Horizons Treelines", "4.6.31")]
-    [BepInDependency("BetterContinents", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("render_limits", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class TelbeVexPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -516,7 +513,7 @@ namespace TelbeVex
 
         private static bool IsTreeBiomeKind(ForestPlacementKind kind)
         {
-            return kind == ForestPlacementKind.TreeBiomeCard || kind == ForestPlacementKind.BiomeCard;
+            return kind == ForestPlacementKind.TreeCard || kind == ForestPlacementKind.BiomeCard;
         }
 
         /// <summary>

@@ -353,7 +353,7 @@ namespace TelbeVex
 
                     if (_buildingPrimaryCoverageJob)
                     {
-                        if (candidateRing == ForestRing.Inner || candidateRing == ForestRing.Near)
+                        if (candidateRing == ForestRing.Handoff || candidateRing == ForestRing.Near)
                         {
                             if ((sample.Biome & Heightmap.Biome.BlackForest) != 0)
                             {
