@@ -408,7 +408,7 @@ namespace TelbeVex
                     OptionalCoverageWasEnabled = optionalEnabled,
                     GeometryOverloadState = _viewFacingForestOverloadState
                 };
-                buildContinuation.Enumerator = BuildForestContinuityMeshesResumable(
+                buildContinuation.Enumerator = BuildForestTileResumable(
                     tileX, tileZ, buildContinuation);
                 // The resumable builder is run to completion synchronously here. The time budget
                 // does not apply to this path.

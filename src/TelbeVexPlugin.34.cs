@@ -39,6 +39,7 @@ namespace TelbeVex
             Dictionary<ValueTuple<int, int, int, int>, ForestChunkBuffers> chunkBuffers = new Dictionary<ValueTuple<int, int, int, int>, ForestChunkBuffers>();
             float boundaryChunkSize = BoundaryTreelineChunkSize();
             float boundaryBandOuter = NativeTreelineHandoff() + Mathf.Max(128f, HandoffFillBandWidth());
+            continuation.ChunkContext = new ForestChunkBuildContext { chunkBuffers = chunkBuffers, boundaryChunkSize = boundaryChunkSize, boundaryBandOuter = boundaryBandOuter, continuation = continuation };
             float continuityStart = ContinuityStart();
             float fillBandEnd = continuityStart + HandoffFillBandWidth();
             float tileCenterX = tileMinX + continuityTileSize * 0.5f;
