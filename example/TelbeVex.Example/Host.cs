@@ -24,7 +24,8 @@ namespace TelbeVex.Example
         /// <summary>Player start (x and z; y is put on the ground); default the origin.</summary>
         public Vector3? PlayerStart;
         public string Weather = "Clear";
-        public float DeltaTime = 1f / 30f;
+        /// <summary>Seconds per frame; 1/60 is a healthy 60 fps game (the plug-in's performance governor reads it).</summary>
+        public float DeltaTime = 1f / 60f;
         public float CameraFarClip = 1000f;
         /// <summary>Where the host prints its own lines (overlays, exceptions); null = silent.</summary>
         public TextWriter Output;

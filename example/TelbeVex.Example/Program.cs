@@ -8,7 +8,7 @@ namespace TelbeVex.Example
     {
         private const string Usage =
             "Usage: TelbeVex.Example [options]\n" +
-            "  --frames N             frames to run (default 300, 30 per second)\n" +
+            "  --frames N             frames to run (default 300, 60 per second)\n" +
             "  --press KEY@F          press a key during frame F, e.g. F8@10; LeftControl+R@40 holds LeftControl (repeatable)\n" +
             "  --move X,Z@F           move the player onto the ground at (X, Z) before frame F (repeatable)\n" +
             "  --start X,Z            player start (default 0,0)\n" +

@@ -69,11 +69,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; set; }
 
         public string Location { get; set; }
-
-        public override string ToString()
-        {
-            return Metadata != null ? Metadata.Name + " " + Metadata.Version : base.ToString();
-        }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -78,8 +78,6 @@ namespace BepInEx.Configuration
 
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         /// <summary>The "# ..." line written above the setting in the file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -104,11 +102,6 @@ namespace BepInEx.Configuration
             if (MinValue.CompareTo(value) > 0) return MinValue;
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         }
 
         public override string ToDescriptionString()
