@@ -501,7 +501,7 @@ namespace TelbeVex
             {
                 return _applyRootToFillTreeCards.Value;
             }
-            if (kind == ForestPlacementKind.MixedBaseCard)
+            if (kind == ForestPlacementKind.TreeCard)
             {
                 return _applyRootToMixedTreeCards.Value;
             }

@@ -389,7 +389,7 @@ namespace TelbeVex
             float[] sorted = new float[count];
             Array.Copy(grounds, sorted, count);
             Array.Sort(sorted, 0, count);
-            if (mode == CardBaseHeightMode.ConservativeMinimumSupportedGround)
+            if (mode == CardBaseHeightMode.LowestSupportedGround)
             {
                 return sorted[0];
             }

@@ -164,9 +164,10 @@ namespace TelbeVex
         /// <summary>
         /// Reads every card root back from a finished chunk-local atlas mesh and checks it against
         /// the rendered ground. Each card is one quad (bottom-left, top-left, top-right,
-        /// bottom-right), so its root is the midpoint of vertices 0 and 3. A root floating within
-        /// the final float tolerance is lowered onto the ground; a root floating further, over
-        /// water or on unprovable ground is a violation, and the whole mesh is destroyed.
+        /// bottom-right), so its root is the midpoint of vertices 0 and 3. A root floating more than
+        /// the mesh sink but within the final float tolerance is lowered onto the ground; a root
+        /// floating further, over water or on unprovable ground is a violation, and the whole mesh
+        /// is destroyed.
         /// </summary>
         private Mesh RejectAtlasMeshIfPostMeshGroundingFails(Mesh mesh, Vector3 chunkOrigin, string bucketLabel)
         {
@@ -224,7 +225,7 @@ namespace TelbeVex
                     violations++;
                     RecordPostMeshViolation(bucketLabel, root, error, overWater ? "over water" : "floating");
                 }
-                else if (error > Small)
+                else if (error > TreeCardMeshBottomSink)
                 {
                     float lowered = root.y - ResolveFinalVisibleRootY(expectedRootY, true, false);
                     vertices[quad].y -= lowered;

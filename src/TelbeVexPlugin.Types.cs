@@ -25,8 +25,7 @@ namespace TelbeVex
             BiomeCard,
             CanopyCard,
             FillCard,
-            ProxyMass,
-            MixedBaseCard
+            ProxyMass
         }
 
         private enum GroundRejectReason
@@ -149,7 +148,6 @@ namespace TelbeVex
         private enum CardBaseHeightMode
         {
             LowestSupportedGround,
-            ConservativeMinimumSupportedGround,
             LowerMiddleSupportedGround
         }
 
