@@ -412,7 +412,7 @@ namespace TelbeVex
                     tileX, tileZ, buildContinuation);
                 // The resumable builder is run to completion synchronously here. The time budget
                 // does not apply to this path.
-                while (buildContinuation.Enumerator.MoveNext()) { }
+                RunForestBuildToCompletion(buildContinuation);
                 result = buildContinuation.Result;
                 preparationCompleted = true;
             }

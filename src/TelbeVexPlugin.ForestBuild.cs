@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using BepInEx;
 using UnityEngine;
 
@@ -19,6 +20,32 @@ namespace TelbeVex
             ref ForestBuildContinuation continuation)
         {
             return RentOrCreateForestChunkBuffers(worldX, worldZ, distanceFromAnchor, ref continuation.ChunkContext);
+        }
+
+        /// <summary>
+        /// Runs a build to its end within the current frame, for the synchronous BuildForestTile.
+        /// The frame budget and the per-frame upload allowance the builder waits on are lifted
+        /// while it runs; the uploads still count towards this frame afterwards.
+        /// </summary>
+        private void RunForestBuildToCompletion(ForestBuildContinuation continuation)
+        {
+            Stopwatch frameBudget = _forestFrameBudgetStopwatch;
+            int uploads = _forestMeshesUploadedThisFrame;
+            _forestFrameBudgetStopwatch = null;
+            _forestMeshesUploadedThisFrame = 0;
+            try
+            {
+                while (continuation.Enumerator.MoveNext())
+                {
+                    uploads += _forestMeshesUploadedThisFrame;
+                    _forestMeshesUploadedThisFrame = 0;
+                }
+            }
+            finally
+            {
+                _forestFrameBudgetStopwatch = frameBudget;
+                _forestMeshesUploadedThisFrame += uploads;
+            }
         }
 
         /// <summary>
@@ -201,7 +228,9 @@ namespace TelbeVex
             {
                 _lastForestJobWarningRealtime = Time.realtimeSinceStartup;
                 Logger.LogError("[New Horizons Treelines] FOREST TILE BUILD FAILED at tile " + continuation.Job.X + "," +
-                    continuation.Job.Z + " (" + _forestCurrentJobStage + ") -- job dropped: " + failure);
+                    continuation.Job.Z + " (" + _forestCurrentJobStage + ", " +
+                    (Time.realtimeSinceStartup - continuation.StartedRealtime).ToString("F1", CultureInfo.InvariantCulture) +
+                    "s after start) -- job dropped: " + failure);
             }
             DiscardForestBuildOutput(continuation, assembly);
             EndForestBuild(continuation);
@@ -269,14 +298,19 @@ namespace TelbeVex
         }
 
         /// <summary>
-        /// Tree planes a primary-coverage build may place in one tile of the ring: one card per
-        /// cell of the ring's maximum coverage gap, thinned by the ring's grid retention, with two
-        /// planes per card so paired Black Forest cards fit.
+        /// Tree planes a primary-coverage build may place in one tile of the ring: the ring's
+        /// reserved share of the global tree budget spread over the tiles its area holds, so the
+        /// first tiles of a ring cannot use up what its other tiles need for primary coverage.
         /// </summary>
         private int PrimaryTreePlaneTargetForRing(ForestRing ring)
         {
-            float cellsPerSide = ContinuityTileSize() / Mathf.Max(1f, RingMaximumCoverageGap(ring));
-            return Mathf.Max(2, Mathf.CeilToInt(cellsPerSide * cellsPerSide * ContinuousCoverageGridRetention(ring)) * 2);
+            float[] boundaries = RingBoundaries();
+            int index = (int)ring;
+            float inner = index == 0 ? ContinuityStart() : boundaries[Mathf.Min(index, boundaries.Length) - 1];
+            float outer = index < boundaries.Length ? boundaries[index] : Mathf.Max(inner, FinalForestRange());
+            float tileSize = ContinuityTileSize();
+            float tiles = Mathf.Max(1f, Mathf.PI * Mathf.Max(0f, outer * outer - inner * inner) / (tileSize * tileSize));
+            return Mathf.Max(2, Mathf.CeilToInt(GlobalTreeCardPlaneBudget() * RingTreeShare(ring) / tiles));
         }
     }
 }
