@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using StbImageWriteSharp;
 using TelbeVex.Example;
 using UnityEngine;
 using Xunit;
@@ -166,6 +169,139 @@ namespace TelbeVex.Tests
             }
 
             private static long Key(int x, int z) => ((long)x << 32) ^ (uint)z;
+        }
+
+        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>
+        /// Calls a (private) method of the plug-in or of one of its own objects by name, picked by
+        /// argument count and types; out/ref results come back in <paramref name="args"/>.
+        /// </summary>
+        protected static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            MethodInfo method = type.GetMethods(Members).Single(m => m.Name == name && Fits(m.GetParameters(), args));
+            try
+            {
+                return method.Invoke(target is Type ? null : target, args);
+            }
+            catch (TargetInvocationException exception)
+            {
+                ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
+                throw;
+            }
+        }
+
+        private static bool Fits(ParameterInfo[] parameters, object[] args)
+        {
+            if (parameters.Length != args.Length)
+            {
+                return false;
+            }
+            for (int i = 0; i < args.Length; i++)
+            {
+                Type type = parameters[i].ParameterType;
+                type = type.IsByRef ? type.GetElementType() : type;
+                if (args[i] != null && !type.IsInstanceOfType(args[i]))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>A field or property of the plug-in or of one of its own objects, any visibility.</summary>
+        protected static object Get(object target, string name)
+        {
+            for (Type type = target.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, Members | BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+                PropertyInfo property = type.GetProperty(name, Members | BindingFlags.DeclaredOnly);
+                if (property != null)
+                {
+                    return property.GetValue(target);
+                }
+            }
+            throw new MissingMemberException(target.GetType().Name, name);
+        }
+
+        protected static void Set(object target, string name, object value)
+        {
+            FieldInfo field = target.GetType().GetField(name, Members);
+            if (field != null)
+            {
+                field.SetValue(target, value);
+                return;
+            }
+            target.GetType().GetProperty(name, Members).SetValue(target, value);
+        }
+
+        /// <summary>Sets the Value of one of the plug-in's bound config entries (as a settings UI would).</summary>
+        protected static void SetEntry(TelbeVexPlugin plugin, string field, object value)
+        {
+            Set(Get(plugin, field), "Value", value);
+        }
+
+        /// <summary>A private nested type of the plug-in, e.g. "TileRequest".</summary>
+        protected static Type Nested(string name)
+        {
+            return typeof(TelbeVexPlugin).GetNestedType(name, BindingFlags.NonPublic);
+        }
+
+        protected static object EnumValue(string type, string name)
+        {
+            return Enum.Parse(Nested(type), name);
+        }
+
+        /// <summary>Writes "Section/Key=Value" settings into the host's .cfg.</summary>
+        protected static Host Configure(Host host, params string[] settings)
+        {
+            foreach (string setting in settings)
+            {
+                int slash = setting.IndexOf('/');
+                int eq = setting.IndexOf('=', slash);
+                host.SetConfig(setting.Substring(0, slash), setting.Substring(slash + 1, eq - slash - 1), setting.Substring(eq + 1));
+            }
+            return host;
+        }
+
+        /// <summary>The value of "Section/Key" in the host's .cfg.</summary>
+        protected static string Cfg(Host host, string setting)
+        {
+            int slash = setting.IndexOf('/');
+            return host.ReadConfig(setting.Substring(0, slash), setting.Substring(slash + 1));
+        }
+
+        /// <summary>Re-reads the .cfg the way the plug-in's own reload does.</summary>
+        protected static void ReloadConfig(Host host)
+        {
+            Call(host.Plugin, "TryReloadConfigFromDisk");
+        }
+
+        /// <summary>An RGBA PNG of colour(x, y), top row first.</summary>
+        protected static void WriteImage(string path, int size, Func<int, int, Color32> colour)
+        {
+            byte[] pixels = new byte[size * size * 4];
+            for (int y = 0; y < size; y++)
+            {
+                for (int x = 0; x < size; x++)
+                {
+                    Color32 c = colour(x, y);
+                    int i = (y * size + x) * 4;
+                    pixels[i] = c.r;
+                    pixels[i + 1] = c.g;
+                    pixels[i + 2] = c.b;
+                    pixels[i + 3] = c.a;
+                }
+            }
+            using (FileStream stream = File.Create(path))
+            {
+                new ImageWriter().WritePng(pixels, size, size, ColorComponents.RedGreenBlueAlpha, stream);
+            }
         }
 
         public void Dispose()
