@@ -103,9 +103,14 @@ namespace TelbeVex
             float supportWidth = Mathf.Max(0f, width) * FootprintRadiusScale(biome);
             if (IsDetailedCoastalTreeCard(biome, kind))
             {
-                supportWidth = Mathf.Min(supportWidth, _coastalDetailedTreeWaterSafetyWidth != null ? _coastalDetailedTreeWaterSafetyWidth.Value : 3.5f);
+                supportWidth = Mathf.Min(supportWidth, CoastalTrunkSafetyWidth());
             }
             return supportWidth;
+        }
+
+        private float CoastalTrunkSafetyWidth()
+        {
+            return _coastalDetailedTreeWaterSafetyWidth != null ? _coastalDetailedTreeWaterSafetyWidth.Value : 3.5f;
         }
 
         /// <summary>
@@ -132,7 +137,7 @@ namespace TelbeVex
             {
                 return width;
             }
-            return Mathf.Min(width, _coastalDetailedTreeWaterSafetyWidth != null ? _coastalDetailedTreeWaterSafetyWidth.Value : 3.5f);
+            return Mathf.Min(width, CoastalTrunkSafetyWidth());
         }
 
         /// <summary>

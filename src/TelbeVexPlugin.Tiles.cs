@@ -380,6 +380,16 @@ namespace TelbeVex
         }
 
         /// <summary>
+        /// Texels per side of a per-tile terrain colour texture: the config value within 32..128,
+        /// 64 by default.
+        /// </summary>
+        private int FallbackTerrainColourResolution()
+        {
+            return _fallbackTerrainColourTextureResolution != null
+                ? Mathf.Clamp(_fallbackTerrainColourTextureResolution.Value, 32, 128) : 64;
+        }
+
+        /// <summary>
         /// Builds a (resolution + 1)² vertex grid over the tile from the provider's ground height,
         /// which already carries the Vertical Offset. The grid is row-major by Z and every cell is split
         /// along its h10-h01 diagonal, the layout TrySampleFarTerrainMeshHeight reads back. UVs
@@ -415,8 +425,7 @@ namespace TelbeVex
             if (lowest == float.MaxValue) return null;
 
             bool providerUv = UsesFullResolutionProviderTerrainColour();
-            int texels = Mathf.Clamp(_fallbackTerrainColourTextureResolution != null
-                ? Mathf.Clamp(_fallbackTerrainColourTextureResolution.Value, 32, 128) : 64, 16, 128);
+            int texels = FallbackTerrainColourResolution();
             List<Vector3> vertices = new List<Vector3>(grid.Length);
             List<Vector2> uvs = new List<Vector2>(grid.Length);
             for (int gz = 0; gz < stride; gz++)
@@ -468,47 +477,28 @@ namespace TelbeVex
         }
 
         /// <summary>
-        /// FNV-1a over the tile's counts, its stable card records and the layout and vertex counts
-        /// of its chunks. Equal inputs give the same hex string in any process.
+        /// HashCombine over the tile's counts, its stable card records and the layout and vertex
+        /// counts of its chunks. Equal inputs give the same hex string in any process.
         /// </summary>
         private string ComputeForestTileContentHash(ForestTile tile)
         {
-            ulong hash = 14695981039346656037UL;
-            MixContentHash(ref hash, tile.ClusterCount);
-            MixContentHash(ref hash, tile.TreeCardCount);
-            MixContentHash(ref hash, tile.CanopyCardCount);
             int[] records = tile.StableCardRecords;
-            MixContentHash(ref hash, records != null ? records.Length : 0);
+            int hash = HashCombine(tile.ClusterCount, tile.TreeCardCount, tile.CanopyCardCount);
+            hash = HashCombine(hash, records != null ? records.Length : 0, tile.Chunks.Count);
             for (int i = 0; records != null && i < records.Length; i++)
             {
-                MixContentHash(ref hash, records[i]);
+                hash = HashCombine(hash, records[i], i);
             }
             for (int i = 0; i < tile.Chunks.Count; i++)
             {
                 ForestChunk chunk = tile.Chunks[i];
-                MixContentHash(ref hash, chunk.ChunkX);
-                MixContentHash(ref hash, chunk.ChunkZ);
-                MixContentHash(ref hash, Mathf.RoundToInt(chunk.Size));
-                MixContentHash(ref hash, chunk.Shard);
-                MixContentHash(ref hash, chunk.MassMesh != null ? chunk.MassMesh.vertexCount : -1);
-                MixContentHash(ref hash, chunk.TreeCardMesh != null ? chunk.TreeCardMesh.vertexCount : -1);
-                MixContentHash(ref hash, chunk.CanopyMesh != null ? chunk.CanopyMesh.vertexCount : -1);
-                MixContentHash(ref hash, chunk.MountainBiomeMesh != null ? chunk.MountainBiomeMesh.vertexCount : -1);
-                MixContentHash(ref hash, chunk.SwampBiomeMesh != null ? chunk.SwampBiomeMesh.vertexCount : -1);
+                hash = HashCombine(hash, chunk.ChunkX, chunk.ChunkZ);
+                hash = HashCombine(hash, Mathf.RoundToInt(chunk.Size), chunk.Shard);
+                hash = HashCombine(hash, chunk.MassMesh != null ? chunk.MassMesh.vertexCount : -1, chunk.TreeCardMesh != null ? chunk.TreeCardMesh.vertexCount : -1);
+                hash = HashCombine(hash, chunk.CanopyMesh != null ? chunk.CanopyMesh.vertexCount : -1, chunk.MountainBiomeMesh != null ? chunk.MountainBiomeMesh.vertexCount : -1);
+                hash = HashCombine(hash, chunk.SwampBiomeMesh != null ? chunk.SwampBiomeMesh.vertexCount : -1, 0);
             }
-            return hash.ToString("x16", CultureInfo.InvariantCulture);
-        }
-
-        private static void MixContentHash(ref ulong hash, int value)
-        {
-            unchecked
-            {
-                for (int shift = 0; shift < 32; shift += 8)
-                {
-                    hash ^= (byte)(value >> shift);
-                    hash *= 1099511628211UL;
-                }
-            }
+            return hash.ToString("x8", CultureInfo.InvariantCulture);
         }
 
         private static string FirstDifferingStableCardRecord(int[] previous, int[] current)
