@@ -125,6 +125,8 @@ namespace TelbeVex.Example
             ZoneSystem = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             ZoneSystem.m_waterLevel = World.WaterLevel;
             EnvMan = new GameObject("_EnvMan").AddComponent<EnvMan>();
+            _fogAtStart = RenderSettings.fog;
+            _fogDensityAtStart = RenderSettings.fogDensity;
             SetWeather(Options.Weather);
             ZNet = new GameObject("_ZNet").AddComponent<ZNet>();
             LocalPlayer = new GameObject("Player").AddComponent<Player>();
@@ -135,8 +137,6 @@ namespace TelbeVex.Example
             Vector3 start = Options.PlayerStart ?? Vector3.zero;
             MovePlayer(World.GroundPoint(start.x, start.z));
 
-            _fogAtStart = RenderSettings.fog;
-            _fogDensityAtStart = RenderSettings.fogDensity;
             _farClipAtStart = MainCamera.farClipPlane;
             if (!_listening)
             {
@@ -166,9 +166,15 @@ namespace TelbeVex.Example
             }
         }
 
+        /// <summary>Sets the weather; on a change the game writes the new weather's fog density (the one it started with).</summary>
         public void SetWeather(string name)
         {
+            bool changed = EnvMan.m_currentEnv == null || EnvMan.m_currentEnv.m_name != name;
             EnvMan.m_currentEnv = new EnvSetup { m_name = name };
+            if (changed)
+            {
+                RenderSettings.fogDensity = _fogDensityAtStart;
+            }
         }
 
         /// <summary>Moves the player to this point; the camera follows at eye height.</summary>
@@ -215,6 +221,12 @@ namespace TelbeVex.Example
         public void WeatherAt(int frame, string name)
         {
             Schedule(_beforeFrame, frame, () => SetWeather(name));
+        }
+
+        /// <summary>Loads another world before that frame, as the game loading another world would.</summary>
+        public void WorldAt(int frame, HostWorld world)
+        {
+            Schedule(_beforeFrame, frame, () => InstallWorld(world));
         }
 
         /// <summary>Captures the overlay text after that frame into <see cref="Overlays"/>.</summary>

@@ -12,7 +12,8 @@ namespace TelbeVex.Example
             "  --press KEY@F          press a key during frame F, e.g. F8@10; LeftControl+R@40 holds LeftControl (repeatable)\n" +
             "  --move X,Z@F           move the player onto the ground at (X, Z) before frame F (repeatable)\n" +
             "  --start X,Z            player start (default 0,0)\n" +
-            "  --world FOLDER         world from height.png, biome.png, forest.png, world.txt (default: built-in world)\n" +
+            "  --world FOLDER[@F]     world from height.png, biome.png, forest.png, world.txt (default: built-in world),\n" +
+            "                         or loaded before frame F as another world\n" +
             "  --bepinex FOLDER       BepInEx folder with config/ and plugins/ (default: BepInEx beside the program)\n" +
             "  --plugin GUID          another loaded plug-in, e.g. BetterContinents, render_limits (repeatable)\n" +
             "  --overlay-at F         print the overlay text drawn in frame F (repeatable)\n" +
@@ -65,7 +66,16 @@ namespace TelbeVex.Example
                                 break;
                             }
                         case "--world":
-                            options.WorldFolder = value;
+                            if (value.Contains("@"))
+                            {
+                                int frame;
+                                HostWorld world = HostWorld.Load(SplitAt(value, out frame));
+                                schedule += h => h.WorldAt(frame, world);
+                            }
+                            else
+                            {
+                                options.WorldFolder = value;
+                            }
                             break;
                         case "--bepinex":
                             options.BepInExFolder = value;

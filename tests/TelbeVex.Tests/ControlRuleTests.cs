@@ -324,7 +324,6 @@ namespace TelbeVex.Tests
             Assert.Equal(clear * 3f, Settle("Clear"), 5);
             host.SetWeather("Rain");
             Restored(0.03f);
-            RenderSettings.fogDensity = GameFog;
 
             // Another fog plug-in: yield. No Fog Bruh with its fog component off: keep control; on: yield.
             Assert.Equal(clear, Settle("Clear"), 5);
@@ -348,7 +347,6 @@ namespace TelbeVex.Tests
             Chainloader.PluginInfos.Remove("vapok.mods.nofogbruh");
             Mode("Auto");
             Assert.Equal(clear, Settle("Clear"), 5);
-            RenderSettings.fogDensity = GameFog;
             float light = Settle("Cloudy");
             Assert.InRange((GameFog - light) / (GameFog - clear), 0.45f, 0.55f);
             host.SetWeather("Rain");
