@@ -170,6 +170,12 @@ namespace TelbeVex
         // Global native forest budget.
         private int GlobalTreeCardPlaneBudget()
         {
+            PresetRuntimeProfile preset = ActivePresetProfile();
+            if (preset != null)
+            {
+                return preset.GlobalTreeCardPlaneBudget;
+            }
+
             int configured = _globalTreeCardPlaneBudget != null ? _globalTreeCardPlaneBudget.Value : 190000;
             // Zero or negative settings fall back to the default instead of stopping all
             // placement.
@@ -184,6 +190,12 @@ namespace TelbeVex
         // Additional canopy planes have their own global limit.
         private int GlobalCanopyPlaneBudget()
         {
+            PresetRuntimeProfile preset = ActivePresetProfile();
+            if (preset != null)
+            {
+                return preset.GlobalCanopyPlaneBudget;
+            }
+
             int configured = _globalCanopyPlaneBudget != null ? _globalCanopyPlaneBudget.Value : 145000;
             if (configured <= 0)
             {

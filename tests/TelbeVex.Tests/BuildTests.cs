@@ -85,6 +85,9 @@ namespace TelbeVex.Tests
             Host host = Fast(NewHost());
             // No coverage repair: this is the streamed tiles' own work.
             host.SetConfig("Startup Performance Safety", "Minimum Active Chunks Before Coverage Repair", "1000000");
+            // VeryLow's 50000 tree planes, a quarter of them spread over the handoff ring's tiles, fill a tile's rows only
+            // part-way from the south; the whole budget for this ring lets each tile's rows run to its north edge.
+            host.SetConfig("Forest Horizon Coverage", "Handoff Minimum Tree Budget Share", "1");
             host.Start();
             Func<List<MeshFilter>> shown = () => TreeCards().Where(f => Shown(f.GetComponent<MeshRenderer>())).ToList();
             Assert.True(host.RunUntil(() => shown().SelectMany(CardBases).Any(b => Flat(b, LakeCentre) < LakeRadius + 60f), 4000), "no cards by the lake");
@@ -241,6 +244,7 @@ namespace TelbeVex.Tests
             host.Start();
             Assert.True(host.RunUntil(() => TreeCards().Any(f => Shown(f.GetComponent<MeshRenderer>())), 4000), "no tree cards");
             Assert.True(host.LogContains("Quality preset VeryLow enforced exact Extension E/capacity workload values; E = 500m."));
+            Assert.Equal(new object[] { 50000, 35000 }, new[] { "GlobalTreeCardPlaneBudget", "GlobalCanopyPlaneBudget" }.Select(budget => Call(host.Plugin, budget)));
             Assert.All(TreeCards().SelectMany(CardBases), b => Assert.True(Flat(b, Vector3.zero) < 715f + 64f));
 
             host.SetConfig("General", "Quality Preset", "Low");
