@@ -198,7 +198,8 @@ namespace TelbeVex
             bool fullResolutionProviderColour = UsesFullResolutionProviderTerrainColour();
             // The config value is limited to 32..128 texels, with 64 as the default.
             // BuildTerrainTileTexture clamps again to 16..128.
-            int colourResolution = FallbackTerrainColourResolution();
+            int colourResolution = _fallbackTerrainColourTextureResolution != null
+                ? Mathf.Clamp(_fallbackTerrainColourTextureResolution.Value, 32, 128) : 64;
             Texture2D tileTexture = fullResolutionProviderColour
                 ? null : BuildTerrainTileTexture(tileX, tileZ, size, colourResolution);
             TerrainTile tile = new TerrainTile(tileX, tileZ, size, _root.transform);

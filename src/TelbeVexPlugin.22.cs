@@ -13,7 +13,7 @@ namespace TelbeVex
             GUI.Box(new Rect(x, y, 1380f, 520f), "New Horizons Treelines v4.6.31 -- Real Clear Skies Diagnostics (page 5/10)");
             // A missing config entry reads as disabled.
             bool enabled = _enableRealClearSkies != null && _enableRealClearSkies.Value;
-            // A missing config entry falls back to Automatic rather than Disabled, so the panel
+            // A missing config entry falls back to NaturalWeatherAndOccasionalEvent rather than Disabled, so the panel
             // still reports the clear-sky state before config binding.
             ClearSkiesOperatingMode mode = _clearSkiesOperatingMode != null ? (ClearSkiesOperatingMode)_clearSkiesOperatingMode.Value : ClearSkiesOperatingMode.NaturalWeatherAndOccasionalEvent;
             // Progress is 1 minus the remaining gap as a fraction of the target, clamped to 0..1.

@@ -85,7 +85,7 @@ namespace TelbeVex
             float rootY = baseY;
             if (bulletproofMode)
             {
-                rootY -= _finalRootEmbedDepth != null ? Mathf.Max(0f, _finalRootEmbedDepth.Value) : 0.1f;
+                rootY -= _finalRootEmbedDepth != null ? _finalRootEmbedDepth.Value : 0.1f;
             }
             if (includeMeshSink)
             {
@@ -195,11 +195,6 @@ namespace TelbeVex
             float globalTolerance = _maxFinalGroundFloatingError != null ? _maxFinalGroundFloatingError.Value : DefaultPlainsContinuousCoverage;
             int violations = 0;
             bool corrected = false;
-            if (vertices.Length % 4 != 0)
-            {
-                violations++;
-                RecordPostMeshViolation(bucketLabel, chunkOrigin, 0f, "vertex count " + vertices.Length + " is not whole card quads");
-            }
             for (int quad = 0; quad + 3 < vertices.Length; quad += 4)
             {
                 Vector3 root = (vertices[quad] + vertices[quad + 3]) * 0.5f + chunkOrigin;

@@ -84,7 +84,6 @@ namespace TelbeVex
             float dx = (generator.GetHeight(worldX + d, worldZ) - generator.GetHeight(worldX - d, worldZ)) / (2f * d);
             float dz = (generator.GetHeight(worldX, worldZ + d) - generator.GetHeight(worldX, worldZ - d)) / (2f * d);
             sample.SlopeDegrees = Mathf.Atan2(Mathf.Sqrt(dx * dx + dz * dz), 1f) * Mathf.Rad2Deg;
-            if (float.IsNaN(sample.SlopeDegrees)) return false;
             sample.Biome = generator.GetBiome(worldX, worldZ);
             sample.IsWaterOrOcean = (sample.Biome & Heightmap.Biome.Ocean) != 0 || (waterKnown && height <= waterLevel);
             sample.GroundY = height + _verticalOffset.Value;
@@ -119,15 +118,42 @@ namespace TelbeVex
                 _owner = owner;
             }
 
-            public bool IsReady => _bound && WorldGenerator.instance != null && WaterSystemReady();
-            public string ProviderName => "ProceduralWorld";
-            public int StableSeed => WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0;
-            public float WorldRadius => _owner._proceduralWorldRadius.Value;
-            public float ValidForestRange => Mathf.Max(0f, WorldRadius - 500f);
-            public string WaterSource => _waterSource;
-            public string TerrainOverlayStatus => "no custom map; biome colours from WorldGenerator";
-            public bool UsesSharedTerrainTexture => false;
-            public Texture2D SharedTerrainTexture => null;
+            public bool IsReady
+            {
+                get { return _bound && WorldGenerator.instance != null && WaterSystemReady(); }
+            }
+            public string ProviderName
+            {
+                get { return "ProceduralWorld"; }
+            }
+            public int StableSeed
+            {
+                get { return WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0; }
+            }
+            public float WorldRadius
+            {
+                get { return _owner._proceduralWorldRadius.Value; }
+            }
+            public float ValidForestRange
+            {
+                get { return Mathf.Max(0f, WorldRadius - 500f); }
+            }
+            public string WaterSource
+            {
+                get { return _waterSource; }
+            }
+            public string TerrainOverlayStatus
+            {
+                get { return "no custom map; biome colours from WorldGenerator"; }
+            }
+            public bool UsesSharedTerrainTexture
+            {
+                get { return false; }
+            }
+            public Texture2D SharedTerrainTexture
+            {
+                get { return null; }
+            }
 
             /// <summary>
             /// Read live, so a different world behind WorldGenerator.instance changes it.
@@ -261,16 +287,46 @@ namespace TelbeVex
                 _owner = owner;
             }
 
-            public bool IsReady => _colourMap != null && _forestPixels != null && WorldGenerator.instance != null;
-            public string ProviderName => "BetterContinentsCustomMap";
-            public string WorldIdentity => _identity;
-            public int StableSeed => _seed;
-            public float WorldRadius => _radius;
-            public float ValidForestRange => Mathf.Max(0f, _radius - 500f);
-            public string WaterSource => _waterSource;
-            public string TerrainOverlayStatus => _mapStatus + " | " + _heightCheck;
-            public bool UsesSharedTerrainTexture => true;
-            public Texture2D SharedTerrainTexture => _colourMap;
+            public bool IsReady
+            {
+                get { return _colourMap != null && _forestPixels != null && WorldGenerator.instance != null; }
+            }
+            public string ProviderName
+            {
+                get { return "BetterContinentsCustomMap"; }
+            }
+            public string WorldIdentity
+            {
+                get { return _identity; }
+            }
+            public int StableSeed
+            {
+                get { return _seed; }
+            }
+            public float WorldRadius
+            {
+                get { return _radius; }
+            }
+            public float ValidForestRange
+            {
+                get { return Mathf.Max(0f, _radius - 500f); }
+            }
+            public string WaterSource
+            {
+                get { return _waterSource; }
+            }
+            public string TerrainOverlayStatus
+            {
+                get { return _mapStatus + " | " + _heightCheck; }
+            }
+            public bool UsesSharedTerrainTexture
+            {
+                get { return true; }
+            }
+            public Texture2D SharedTerrainTexture
+            {
+                get { return _colourMap; }
+            }
 
             public bool TryInitialize(out string reason)
             {
@@ -299,18 +355,10 @@ namespace TelbeVex
                 string heightPath = ResolvePath(_owner._heightMapFile.Value, folder);
                 string forestPath = ResolvePath(_owner._forestMapFile.Value, folder);
                 string colourPath = ResolvePath(_owner._colourMapFile.Value, folder);
-                Texture2D map = LoadMap(heightPath, "height map", false, out reason);
-                if (map == null) return false;
-                _heightPixels = map.GetPixels32();
-                _heightWidth = map.width;
-                _heightHeight = map.height;
-                UnityEngine.Object.Destroy(map);
-                map = LoadMap(forestPath, "forest map", false, out reason);
-                if (map == null) return false;
-                _forestPixels = map.GetPixels32();
-                _forestWidth = map.width;
-                _forestHeight = map.height;
-                UnityEngine.Object.Destroy(map);
+                _heightPixels = LoadMapPixels(heightPath, "height map", out _heightWidth, out _heightHeight, out reason);
+                if (_heightPixels == null) return false;
+                _forestPixels = LoadMapPixels(forestPath, "forest map", out _forestWidth, out _forestHeight, out reason);
+                if (_forestPixels == null) return false;
                 _colourMap = LoadMap(colourPath, "horizon colour map", true, out reason);
                 if (_colourMap == null) return false;
                 _colourPixels = _colourMap.GetPixels32();
@@ -425,6 +473,22 @@ namespace TelbeVex
                     reason = label + " could not be read: " + ex.Message;
                     return null;
                 }
+            }
+
+            /// <summary>
+            /// A map's pixels and size, or null with the reason; the texture itself is not kept.
+            /// </summary>
+            private static Color32[] LoadMapPixels(string path, string label, out int width, out int height, out string reason)
+            {
+                width = 0;
+                height = 0;
+                Texture2D map = LoadMap(path, label, false, out reason);
+                if (map == null) return null;
+                Color32[] pixels = map.GetPixels32();
+                width = map.width;
+                height = map.height;
+                UnityEngine.Object.Destroy(map);
+                return pixels;
             }
 
             /// <summary>

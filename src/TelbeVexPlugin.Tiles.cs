@@ -380,16 +380,6 @@ namespace TelbeVex
         }
 
         /// <summary>
-        /// Texels per side of a per-tile terrain colour texture: the config value within 32..128,
-        /// 64 by default.
-        /// </summary>
-        private int FallbackTerrainColourResolution()
-        {
-            return _fallbackTerrainColourTextureResolution != null
-                ? Mathf.Clamp(_fallbackTerrainColourTextureResolution.Value, 32, 128) : 64;
-        }
-
-        /// <summary>
         /// Builds a (resolution + 1)² vertex grid over the tile from the provider's ground height,
         /// which already carries the Vertical Offset. The grid is row-major by Z and every cell is split
         /// along its h10-h01 diagonal, the layout TrySampleFarTerrainMeshHeight reads back. UVs
@@ -415,8 +405,7 @@ namespace TelbeVex
                 {
                     WorldSurfaceSample sample;
                     int index = gz * stride + gx;
-                    if (!_provider.TrySample(minX + gx * cell, minZ + gz * cell, out sample) || !sample.Valid ||
-                        float.IsNaN(sample.GroundY) || float.IsInfinity(sample.GroundY)) continue;
+                    if (!_provider.TrySample(minX + gx * cell, minZ + gz * cell, out sample) || !sample.Valid) continue;
                     grid[index] = sample.GroundY;
                     valid[index] = true;
                     lowest = Mathf.Min(lowest, grid[index]);
@@ -425,7 +414,8 @@ namespace TelbeVex
             if (lowest == float.MaxValue) return null;
 
             bool providerUv = UsesFullResolutionProviderTerrainColour();
-            int texels = FallbackTerrainColourResolution();
+            int texels = _fallbackTerrainColourTextureResolution != null
+                ? Mathf.Clamp(_fallbackTerrainColourTextureResolution.Value, 32, 128) : 64;
             List<Vector3> vertices = new List<Vector3>(grid.Length);
             List<Vector2> uvs = new List<Vector2>(grid.Length);
             for (int gz = 0; gz < stride; gz++)

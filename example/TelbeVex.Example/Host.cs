@@ -24,9 +24,6 @@ namespace TelbeVex.Example
         /// <summary>Player start (x and z; y is put on the ground); default the origin.</summary>
         public Vector3? PlayerStart;
         public string Weather = "Clear";
-        /// <summary>Seconds per frame; 1/60 is a healthy 60 fps game (the plug-in's performance governor reads it).</summary>
-        public float DeltaTime = 1f / 60f;
-        public float CameraFarClip = 1000f;
         /// <summary>Where the host prints its own lines (overlays, exceptions); null = silent.</summary>
         public TextWriter Output;
     }
@@ -72,8 +69,6 @@ namespace TelbeVex.Example
         public List<Exception> Exceptions { get; } = new List<Exception>();
         /// <summary>Exceptions the engine caught in the plug-in's messages and coroutines (Unity logs them and carries on).</summary>
         public IReadOnlyList<Exception> EngineExceptions => EngineHost.Exceptions;
-        /// <summary>Overlay text captured after the frames asked for with <see cref="OverlayAt"/>.</summary>
-        public Dictionary<int, List<string>> Overlays { get; } = new Dictionary<int, List<string>>();
 
         public Host(HostOptions options = null)
         {
@@ -114,11 +109,7 @@ namespace TelbeVex.Example
             };
             foreach (string guid in Options.Plugins)
             {
-                Chainloader.PluginInfos[guid] = new PluginInfo
-                {
-                    Metadata = new BepInPlugin(guid, guid, "1.0.0"),
-                    Location = Path.Combine(PluginsFolder, guid + ".dll")
-                };
+                RegisterPlugin(guid);
             }
 
             InstallWorld(World);
@@ -133,7 +124,7 @@ namespace TelbeVex.Example
             GameObject cameraObject = new GameObject("Main Camera");
             cameraObject.tag = "MainCamera";
             MainCamera = cameraObject.AddComponent<Camera>();
-            MainCamera.farClipPlane = Options.CameraFarClip;
+            MainCamera.farClipPlane = 1000f;
             Vector3 start = Options.PlayerStart ?? Vector3.zero;
             MovePlayer(World.GroundPoint(start.x, start.z));
 
@@ -153,6 +144,16 @@ namespace TelbeVex.Example
             {
                 Record(exception, "AddComponent<TelbeVexPlugin>");
             }
+        }
+
+        /// <summary>Another plug-in BepInEx has loaded.</summary>
+        public void RegisterPlugin(string guid)
+        {
+            Chainloader.PluginInfos[guid] = new PluginInfo
+            {
+                Metadata = new BepInPlugin(guid, guid, "1.0.0"),
+                Location = Path.Combine(PluginsFolder, guid + ".dll")
+            };
         }
 
         /// <summary>Gives the game this world (also later: a new world identity).</summary>
@@ -207,11 +208,6 @@ namespace TelbeVex.Example
             PressAt(Frame + 1, keys);
         }
 
-        public void MoveAt(int frame, Vector3 position)
-        {
-            Schedule(_beforeFrame, frame, () => MovePlayer(position));
-        }
-
         /// <summary>Moves the player onto the ground at (x, z) before that frame.</summary>
         public void MoveAt(int frame, float x, float z)
         {
@@ -229,7 +225,7 @@ namespace TelbeVex.Example
             Schedule(_beforeFrame, frame, () => InstallWorld(world));
         }
 
-        /// <summary>Captures the overlay text after that frame into <see cref="Overlays"/>.</summary>
+        /// <summary>Prints the overlay text drawn in that frame.</summary>
         public void OverlayAt(int frame)
         {
             _overlayFrames.Add(frame);
@@ -243,7 +239,8 @@ namespace TelbeVex.Example
                 RunActions(_beforeFrame, Frame);
                 try
                 {
-                    EngineHost.Frame(Options.DeltaTime);
+                    // 1/60 s a frame: a healthy 60 fps game (the plug-in's performance governor reads it).
+                    EngineHost.Frame(1f / 60f);
                 }
                 catch (Exception exception)
                 {
@@ -253,7 +250,6 @@ namespace TelbeVex.Example
                 if (_overlayFrames.Contains(Frame))
                 {
                     List<string> overlay = Overlay;
-                    Overlays[Frame] = overlay;
                     if (Options.Output != null)
                     {
                         Options.Output.WriteLine("--- overlay at frame " + Frame + " (" + overlay.Count + " lines) ---");
@@ -467,7 +463,7 @@ namespace TelbeVex.Example
 
         private void OnMessageLogged(LogLevel level, string source, string text)
         {
-            Log.Add(new LogLine { Frame = Frame, Level = level, Source = source, Text = text });
+            Log.Add(new LogLine { Level = level, Source = source, Text = text });
         }
 
         private void Record(Exception exception, string where)
@@ -547,8 +543,8 @@ namespace TelbeVex.Example
             }
         }
 
-        /// <summary>A field or property of the plug-in's own objects, any visibility.</summary>
-        private static object Member(object owner, string name)
+        /// <summary>A field or property of the plug-in or of one of its own objects, any visibility; null if it has none.</summary>
+        public static object Member(object owner, string name)
         {
             for (Type type = owner != null ? owner.GetType() : null; type != null; type = type.BaseType)
             {

@@ -8,7 +8,6 @@ namespace TelbeVex.Example
     /// <summary>One line the plug-in (or another source) logged.</summary>
     public sealed class LogLine
     {
-        public int Frame;
         public LogLevel Level;
         public string Source;
         public string Text;

@@ -29,16 +29,12 @@ namespace BepInEx
 
         public string Name { get; protected set; }
 
-        /// <summary>Null when the version text is not a version (BepInEx does the same).</summary>
+        /// <summary>Null when the version text is not a version.</summary>
         public Version Version { get; protected set; }
 
         private static Version ParseVersion(string text)
         {
-            if (string.IsNullOrEmpty(text)) return null;
-            if (Version.TryParse(text, out Version parsed)) return parsed;
-            // Semantic versions such as "1.2.3-beta+7" keep their numeric core.
-            int cut = text.IndexOfAny(new[] { '-', '+' });
-            return cut > 0 && Version.TryParse(text.Substring(0, cut), out parsed) ? parsed : null;
+            return Version.TryParse(text, out Version parsed) ? parsed : null;
         }
     }
 
@@ -54,13 +50,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; protected set; }
-
-        public DependencyFlags Flags { get; protected set; }
     }
 
     /// <summary>What BepInEx knows of a loaded plug-in.</summary>

@@ -53,18 +53,15 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -206,10 +203,7 @@ namespace BepInEx.Configuration
             _typedValue = ClampValue(defaultValue);
         }
 
-        /// <summary>Raised after Value changed (also when Reload changed it).</summary>
-        public event EventHandler SettingChanged;
-
-        /// <summary>Setting clamps to the acceptable range; a change is announced and, with SaveOnConfigSet, saved.</summary>
+        /// <summary>Setting clamps to the acceptable range; a change is saved.</summary>
         public T Value
         {
             get => _typedValue;
@@ -218,7 +212,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(_typedValue, value)) return;
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -235,7 +228,7 @@ namespace BepInEx.Configuration
     {
         public static bool CanConvert(Type type)
         {
-            return type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(double) || type.IsEnum;
+            return type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(float) || type.IsEnum;
         }
 
         public static string ToText(object value, Type type)
@@ -243,7 +236,6 @@ namespace BepInEx.Configuration
             if (type == typeof(string)) return Escape((string)value);
             if (type == typeof(bool)) return ((bool)value) ? "true" : "false";
             if (type == typeof(float)) return ((float)value).ToString(CultureInfo.InvariantCulture);
-            if (type == typeof(double)) return ((double)value).ToString(CultureInfo.InvariantCulture);
             if (type == typeof(int)) return ((int)value).ToString(CultureInfo.InvariantCulture);
             if (type.IsEnum) return value.ToString();
             throw new InvalidOperationException("Cannot convert from type " + type);
@@ -255,7 +247,6 @@ namespace BepInEx.Configuration
             if (type == typeof(string)) return Unescape(text);
             if (type == typeof(bool)) return bool.Parse(text);
             if (type == typeof(float)) return float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (type == typeof(double)) return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
             if (type == typeof(int)) return int.Parse(text, NumberStyles.Integer, CultureInfo.InvariantCulture);
             if (type.IsEnum) return Enum.Parse(type, text, true);
             throw new InvalidOperationException("Cannot convert to type " + type);

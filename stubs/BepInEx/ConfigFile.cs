@@ -38,9 +38,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>When true, a changed value and a newly bound setting are written to disk at once.</summary>
-        public bool SaveOnConfigSet { get; set; } = true;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -89,7 +86,7 @@ namespace BepInEx.Configuration
 
             // A setting already in the file leaves the file as it is, so text the plug-in reads back
             // right after binding (a legacy value, say) is still there.
-            if (addedToFile && SaveOnConfigSet)
+            if (addedToFile)
             {
                 Save();
             }
@@ -196,7 +193,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            if (!_reloading && SaveOnConfigSet)
+            if (!_reloading)
             {
                 Save();
             }

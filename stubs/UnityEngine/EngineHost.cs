@@ -137,22 +137,6 @@ namespace UnityEngine
             s_behaviours.Remove(behaviour);
         }
 
-        internal static void OnHierarchyActiveChanged(GameObject root, bool nowActive)
-        {
-            foreach (Behaviour b in root.GetComponentsInChildren<Behaviour>(true))
-            {
-                if (nowActive)
-                {
-                    if (b.gameObject.activeInHierarchy) Activate(b);
-                }
-                else
-                {
-                    Deactivate(b);
-                    if (b is MonoBehaviour mb) StopCoroutines(mb);
-                }
-            }
-        }
-
         internal static void StartCoroutine(Coroutine coroutine)
         {
             s_coroutines.Add(coroutine);

@@ -46,7 +46,6 @@ namespace UnityEngine
             set => s_skin = value;
         }
 
-        public static void Label(Rect position, string text) => EngineHost.RecordGui(text);
         public static void Label(Rect position, string text, GUIStyle style) => EngineHost.RecordGui(text);
         public static void Box(Rect position, string text) => EngineHost.RecordGui(text);
         public static void Box(Rect position, string text, GUIStyle style) => EngineHost.RecordGui(text);

@@ -50,12 +50,6 @@ namespace UnityEngine
             set { if (CheckChannel("tangents", value)) m_Tangents = (Vector4[])value.Clone(); }
         }
 
-        public Vector2[] uv
-        {
-            get => m_UVs[0] != null ? (Vector2[])m_UVs[0].Clone() : new Vector2[0];
-            set { if (CheckChannel("uv", value)) m_UVs[0] = (Vector2[])value.Clone(); }
-        }
-
         public int[] triangles
         {
             get => m_SubMeshes.SelectMany(s => s).ToArray();
@@ -173,30 +167,22 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, Vector4> m_Vectors = new Dictionary<string, Vector4>();
-        internal readonly Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-
-        public bool isEmpty => m_Vectors.Count == 0 && m_Floats.Count == 0;
 
         public void Clear()
         {
             m_Vectors.Clear();
-            m_Floats.Clear();
         }
 
         public void SetColor(string name, Color value) => m_Vectors[name] = new Vector4(value.r, value.g, value.b, value.a);
-        public void SetFloat(string name, float value) => m_Floats[name] = value;
 
         public Color GetColor(string name) =>
             m_Vectors.TryGetValue(name, out Vector4 v) ? new Color(v.x, v.y, v.z, v.w) : new Color(0f, 0f, 0f, 0f);
-
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out float v) ? v : 0f;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             Clear();
             if (other == null) return;
             foreach (var p in other.m_Vectors) m_Vectors[p.Key] = p.Value;
-            foreach (var p in other.m_Floats) m_Floats[p.Key] = p.Value;
         }
     }
 

@@ -112,9 +112,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
-        private bool m_ActiveSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -136,30 +133,10 @@ namespace UnityEngine
                 return m_Transform;
             }
         }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => m_ActiveSelf;
 
-        public bool activeInHierarchy
-        {
-            get
-            {
-                for (Transform t = m_Transform; (object)t != null; t = t.m_Parent)
-                {
-                    if (!t.m_GameObject.m_ActiveSelf) return false;
-                }
-                return !m_Destroyed;
-            }
-        }
-
-        public void SetActive(bool value)
-        {
-            if (m_ActiveSelf == value) return;
-            bool wasActive = activeInHierarchy;
-            m_ActiveSelf = value;
-            if (wasActive != activeInHierarchy) EngineHost.OnHierarchyActiveChanged(this, !wasActive);
-        }
+        public bool activeInHierarchy => !m_Destroyed;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -253,7 +230,6 @@ namespace UnityEngine
         }
 
         public Transform transform => gameObject.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
@@ -267,7 +243,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -275,9 +251,6 @@ namespace UnityEngine
         private Quaternion m_LocalRotation = Quaternion.identity;
 
         internal Transform() { }
-
-        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
-        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
 
         public Vector3 position
         {
@@ -292,12 +265,8 @@ namespace UnityEngine
         }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public int childCount => m_Children.Count;
-        public Transform GetChild(int index) => m_Children[index];
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -325,8 +294,6 @@ namespace UnityEngine
             if ((object)m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = null;
         }
-
-        public IEnumerator GetEnumerator() => m_Children.ToList().GetEnumerator();
     }
 
     public class Behaviour : Component
@@ -381,13 +348,6 @@ namespace UnityEngine
             EngineHost.StartCoroutine(coroutine);
             return coroutine;
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.m_Owner == this) routine.m_Done = true;
-        }
-
-        public void StopAllCoroutines() => EngineHost.StopCoroutines(this);
     }
 
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
@@ -399,8 +359,6 @@ namespace UnityEngine
         private Camera() => s_cameras.Add(this);
 
         public float farClipPlane { get; set; } = 1000f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float fieldOfView { get; set; } = 60f;
         public CameraType cameraType { get; set; } = CameraType.Game;
 
         public static Camera main
@@ -424,7 +382,5 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
     }
 }

@@ -53,13 +53,11 @@ namespace UnityEngine
 
         private static readonly Dictionary<string, Shader> s_loaded = new Dictionary<string, Shader>();
         private readonly List<Property> m_Properties = new List<Property>();
-        private readonly string m_RenderType;
 
-        private Shader(string name, int queue, string renderType)
+        private Shader(string name, int queue)
         {
             this.name = name;
             renderQueue = queue;
-            m_RenderType = renderType;
         }
 
         public int renderQueue { get; }
@@ -92,8 +90,6 @@ namespace UnityEngine
             return index >= 0;
         }
 
-        internal string GetTag(string tag) => tag == "RenderType" ? m_RenderType : null;
-
         private Property At(int index)
         {
             if (index < 0 || index >= m_Properties.Count) throw new ArgumentOutOfRangeException(nameof(index), "Property index is out of bounds.");
@@ -105,7 +101,6 @@ namespace UnityEngine
         private Shader F(string n, float v) => Add(n, ShaderPropertyType.Float, new Vector4(v, 0f, 0f, 0f));
         private Shader R(string n, float v) => Add(n, ShaderPropertyType.Range, new Vector4(v, 0f, 0f, 0f));
         private Shader V(string n, float x, float y, float z, float w) => Add(n, ShaderPropertyType.Vector, new Vector4(x, y, z, w));
-        private Shader I(string n, float v) => Add(n, ShaderPropertyType.Int, new Vector4(v, 0f, 0f, 0f));
 
         private Shader Add(string n, ShaderPropertyType type, Vector4 defaultValue)
         {
@@ -120,7 +115,7 @@ namespace UnityEngine
             switch (name)
             {
                 case "Standard":
-                    return new Shader(name, Geometry, "Opaque")
+                    return new Shader(name, Geometry)
                         .C("_Color").T("_MainTex").R("_Cutoff", 0.5f).R("_Glossiness", 0.5f).R("_GlossMapScale", 1f)
                         .F("_SmoothnessTextureChannel", 0f).R("_Metallic", 0f).T("_MetallicGlossMap").F("_SpecularHighlights", 1f)
                         .F("_GlossyReflections", 1f).F("_BumpScale", 1f).T("_BumpMap").R("_Parallax", 0.02f).T("_ParallaxMap")
@@ -128,30 +123,23 @@ namespace UnityEngine
                         .T("_DetailMask").T("_DetailAlbedoMap").F("_DetailNormalMapScale", 1f).T("_DetailNormalMap").F("_UVSec", 0f)
                         .F("_Mode", 0f).F("_SrcBlend", 1f).F("_DstBlend", 0f).F("_ZWrite", 1f);
                 case "Unlit/Texture":
-                    return new Shader(name, Geometry, "Opaque").T("_MainTex");
+                    return new Shader(name, Geometry).T("_MainTex");
                 case "Unlit/Color":
-                    return new Shader(name, Geometry, "Opaque").C("_Color");
-                case "Unlit/Transparent":
-                    return new Shader(name, Transparent, "Transparent").T("_MainTex");
+                    return new Shader(name, Geometry).C("_Color");
                 case "Unlit/Transparent Cutout":
-                    return new Shader(name, AlphaTest, "TransparentCutout").T("_MainTex").R("_Cutoff", 0.5f);
+                    return new Shader(name, AlphaTest).T("_MainTex").R("_Cutoff", 0.5f);
                 case "Legacy Shaders/Diffuse":
-                    return new Shader(name, Geometry, "Opaque").C("_Color").T("_MainTex");
-                case "Legacy Shaders/Transparent/Diffuse":
-                    return new Shader(name, Transparent, "Transparent").C("_Color").T("_MainTex");
+                    return new Shader(name, Geometry).C("_Color").T("_MainTex");
                 case "Legacy Shaders/Transparent/Cutout/Diffuse":
-                    return new Shader(name, AlphaTest, "TransparentCutout").C("_Color").T("_MainTex").R("_Cutoff", 0.5f);
+                    return new Shader(name, AlphaTest).C("_Color").T("_MainTex").R("_Cutoff", 0.5f);
                 case "Legacy Shaders/Particles/Alpha Blended":
-                    return new Shader(name, Transparent, "Transparent").C("_TintColor", 0.5f, 0.5f, 0.5f, 0.5f).T("_MainTex").R("_InvFade", 1f);
+                    return new Shader(name, Transparent).C("_TintColor", 0.5f, 0.5f, 0.5f, 0.5f).T("_MainTex").R("_InvFade", 1f);
                 case "Sprites/Default":
-                    return new Shader(name, Transparent, "Transparent").T("_MainTex").C("_Color").F("PixelSnap", 0f)
+                    return new Shader(name, Transparent).T("_MainTex").C("_Color").F("PixelSnap", 0f)
                         .C("_RendererColor").V("_Flip", 1f, 1f, 1f, 1f).T("_AlphaTex").F("_EnableExternalAlpha", 0f);
                 case "UI/Default":
-                    return new Shader(name, Transparent, "Transparent").T("_MainTex").C("_Color").F("_StencilComp", 8f).F("_Stencil", 0f)
+                    return new Shader(name, Transparent).T("_MainTex").C("_Color").F("_StencilComp", 8f).F("_Stencil", 0f)
                         .F("_StencilOp", 0f).F("_StencilWriteMask", 255f).F("_StencilReadMask", 255f).F("_ColorMask", 15f).F("_UseUIAlphaClip", 0f);
-                case "Hidden/Internal-Colored":
-                    return new Shader(name, Geometry, "Opaque").C("_Color").I("_SrcBlend", 5f).I("_DstBlend", 10f).I("_Cull", 2f)
-                        .I("_ZWrite", 1f).I("_ZTest", 4f).F("_ZBias", 0f);
                 default:
                     return null;
             }
@@ -232,16 +220,11 @@ namespace UnityEngine
             return new Color(v.x, v.y, v.z, v.w);
         }
 
-        public Vector4 GetVector(string name) => m_Vectors.TryGetValue(name, out Vector4 v) ? v : Default(name, Vector4.zero);
-
         public Texture GetTexture(string name)
         {
             Texture t = m_Textures.TryGetValue(name, out Texture v) ? v : null;
             return t != null ? t : null;
         }
-
-        public Vector2 GetTextureOffset(string name) => m_TextureOffsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
-        public Vector2 GetTextureScale(string name) => m_TextureScales.TryGetValue(name, out Vector2 v) ? v : Vector2.one;
 
         private Vector4 Default(string name, Vector4 fallback) =>
             m_Shader != null && m_Shader.TryGetDefault(name, out Vector4 v) ? v : fallback;
@@ -269,12 +252,6 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(val)) m_Tags.Remove(tag);
             else m_Tags[tag] = val;
-        }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            if (m_Tags.TryGetValue(tag, out string v)) return v;
-            return (m_Shader != null ? m_Shader.GetTag(tag) : null) ?? defaultValue;
         }
     }
 

@@ -45,8 +45,6 @@ namespace UnityEngine
         private Color32[] m_Pixels;
         private bool m_Readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
@@ -56,7 +54,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public bool isReadable => m_Readable;
 
         internal void Reinitialize(int width, int height)
         {
@@ -120,8 +117,6 @@ namespace UnityEngine
             if (makeNoLongerReadable) m_Readable = false;
         }
 
-        public void Apply() => Apply(true, false);
-
         internal void LoadDecoded(int width, int height, byte[] rgbaTopDown, TextureFormat decodedFormat)
         {
             format = decodedFormat;
@@ -160,7 +155,5 @@ namespace UnityEngine
             if (markNonReadable) tex.MarkNonReadable();
             return true;
         }
-
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
     }
 }

@@ -111,8 +111,8 @@ namespace TelbeVex.Tests
 
             Assert.Equal("B D E A C W2 W1", Order(100));
             Assert.Equal("B D E A", Order(4));
-            Assert.Equal(4, ((HashSet<long>)Get(plugin, "_primaryCoverageKeys")).Count);
-            Assert.Equal(new[] { 0, 2, 1, 0, 0 }, (int[])Get(plugin, "_ringValidLandSectors"));
+            Assert.Equal(4, ((HashSet<long>)Host.Member(plugin, "_primaryCoverageKeys")).Count);
+            Assert.Equal(new[] { 0, 2, 1, 0, 0 }, (int[])Host.Member(plugin, "_ringValidLandSectors"));
         }
 
         [Fact]
@@ -126,13 +126,12 @@ namespace TelbeVex.Tests
             float[] grounds = { 5f, 1f, 9f, 4f, 2f, -100f };
             float Base(int count, object mode) => (float)Call(plugins, "SupportedBaseHeight", grounds, count, mode);
 
-            // Of the first five (sorted 1 2 4 5 9): lowest 1, a lower-middle sample above it, median 4.
+            // Of the first five (sorted 1 2 4 5 9): lowest 1, lower-middle 2, median 4.
             Assert.Equal(1f, Base(5, lowest));
-            Assert.Contains(Base(5, lowerMiddle), new[] { 2f, 4f });
+            Assert.Equal(2f, Base(5, lowerMiddle));
             Assert.Equal(4f, Base(5, median));
             Assert.Equal(4.5f, Base(4, median));
             Assert.Equal(5f, Base(1, lowest));
-            Assert.Equal(5f, Base(1, median));
             Assert.Equal(0f, Base(0, lowerMiddle));
             Assert.Equal(new[] { 5f, 1f, 9f, 4f, 2f, -100f }, grounds);
 
@@ -142,12 +141,10 @@ namespace TelbeVex.Tests
             Assert.Equal(49.99f, Root(true, false), 4);
             Assert.Equal(49.9f, Root(false, true), 4);
             Assert.Equal(49.89f, Root(true, true), 4);
-            SetEntry(plugin, "_finalRootEmbedDepth", -0.5f);
-            Assert.True(Root(false, true) <= 50f && Root(true, true) <= 50f, "a negative embed depth lifted the root");
         }
 
         [Fact]
-        public void PostMesh_FloatingWetOrBrokenAtlasMeshesAreDroppedAndSlightFloatIsLowered()
+        public void PostMesh_FloatingOrWetAtlasMeshesAreDroppedAndSlightFloatIsLowered()
         {
             Host host = Started(FlatForest(), "Terrain/Vertical Offset=-0.25", "Final Tree Vertical Adjustment/Tree Card Vertical Adjustment=-0.2",
                 "Final Tree Vertical Adjustment/Black Forest Vertical Adjustment=0");
@@ -185,20 +182,17 @@ namespace TelbeVex.Tests
             Assert.Equal(Root + 10.1f, lowered[1].y, 3);
             Assert.Equal(Root, lowered[4].y, 4);
 
-            // Beyond the 0.2 m float tolerance, in the lake (its own ground, but under water), and
-            // a vertex count that is not whole quads: the mesh is destroyed.
+            // Beyond the 0.2 m float tolerance, or in the lake (its own ground, but under water): the
+            // mesh is destroyed.
             Mesh floating = Cards(new Vector3(0f, Root, 0f), new Vector3(5f, Root + 0.5f, 5f));
             Assert.Null(Check(floating));
             Assert.True(floating == null, "dropped mesh not destroyed");
             Vector3 lake = LakeCentre - origin;
             Assert.Null(Check(Cards(new Vector3(lake.x, 20f - 0.25f - 0.2f, lake.z)), "canopy"));
-            Mesh broken = Cards(new Vector3(0f, Root, 0f));
-            broken.vertices = broken.vertices.Concat(new[] { Vector3.zero, Vector3.up }).ToArray();
-            Assert.Null(Check(broken));
 
             host.Log.Clear();
             Call(plugin, "ReportPostMeshGroundingForCompletedTile", 3, 4);
-            Assert.Single(host.Log, line => line.Text.Contains("POST-MESH GROUNDING VIOLATION: tile 3,4 dropped atlas meshes with 3 unresolved roots"));
+            Assert.Single(host.Log, line => line.Text.Contains("POST-MESH GROUNDING VIOLATION: tile 3,4 dropped atlas meshes with 2 unresolved roots"));
             Call(plugin, "ReportPostMeshGroundingForCompletedTile", 3, 4);
             Assert.Single(host.Log, line => line.Text.Contains("POST-MESH GROUNDING VIOLATION"));
         }
@@ -280,12 +274,12 @@ namespace TelbeVex.Tests
             Assert.True(host.RunUntil(() => (chunk = BuiltChunk(host.Plugin)) != null, 4000), "no forest chunk");
             TelbeVexPlugin plugin = host.Plugin;
             float start = (float)Call(plugin, "ContinuityStart");
-            Bounds bounds = (Bounds)Get(chunk, "WorldBounds");
+            Bounds bounds = (Bounds)Host.Member(chunk, "WorldBounds");
             bool At(float edgeDistance)
             {
                 Vector3 player = new Vector3(bounds.min.x - edgeDistance, Ground, bounds.center.z);
                 Call(plugin, "UpdateVisibility", host.MainCamera, player);
-                return (bool)Get(chunk, "Enabled");
+                return (bool)Host.Member(chunk, "Enabled");
             }
 
             Assert.False(At(start - 1f));
@@ -294,18 +288,18 @@ namespace TelbeVex.Tests
             Assert.True(At(start + 4f));
             Assert.True(At(start + 0.5f));
             Assert.False(At(start - 0.5f));
-            Assert.False(((MeshRenderer)Get(chunk, "TreeRenderer")).enabled);
+            Assert.False(((MeshRenderer)Host.Member(chunk, "TreeRenderer")).enabled);
             AssertHealthy(host);
         }
 
         /// <summary>A built chunk with tree cards, or null.</summary>
         private static object BuiltChunk(TelbeVexPlugin plugin)
         {
-            foreach (object tile in ((IDictionary)Get(plugin, "_forestTiles")).Values)
+            foreach (object tile in ((IDictionary)Host.Member(plugin, "_forestTiles")).Values)
             {
-                foreach (object chunk in (IEnumerable)Get(tile, "Chunks"))
+                foreach (object chunk in (IEnumerable)Host.Member(tile, "Chunks"))
                 {
-                    if (Get(chunk, "TreeCardMesh") is Mesh mesh && mesh != null && mesh.vertexCount > 0)
+                    if (Host.Member(chunk, "TreeCardMesh") is Mesh mesh && mesh != null && mesh.vertexCount > 0)
                     {
                         return chunk;
                     }

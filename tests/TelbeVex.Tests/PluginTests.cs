@@ -210,25 +210,6 @@ namespace TelbeVex.Tests
             return true;
         }
 
-        /// <summary>A field or property of the plug-in or of one of its own objects, any visibility.</summary>
-        protected static object Get(object target, string name)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, Members | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    return field.GetValue(target);
-                }
-                PropertyInfo property = type.GetProperty(name, Members | BindingFlags.DeclaredOnly);
-                if (property != null)
-                {
-                    return property.GetValue(target);
-                }
-            }
-            throw new MissingMemberException(target.GetType().Name, name);
-        }
-
         protected static void Set(object target, string name, object value)
         {
             FieldInfo field = target.GetType().GetField(name, Members);
@@ -243,7 +224,7 @@ namespace TelbeVex.Tests
         /// <summary>Sets the Value of one of the plug-in's bound config entries (as a settings UI would).</summary>
         protected static void SetEntry(TelbeVexPlugin plugin, string field, object value)
         {
-            Set(Get(plugin, field), "Value", value);
+            Set(Host.Member(plugin, field), "Value", value);
         }
 
         /// <summary>A private nested type of the plug-in, e.g. "TileRequest".</summary>

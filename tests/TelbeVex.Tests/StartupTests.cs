@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Logging;
-using StbImageWriteSharp;
 using TelbeVex.Example;
 using UnityEngine;
 using Xunit;
@@ -137,9 +136,9 @@ namespace TelbeVex.Tests
                 Assert.True(host.LogContains("BetterContinents failure: height map missing"));
 
                 // With the maps: Auto takes the custom maps, and the far terrain wears their colours.
-                WritePng(Path.Combine(maps, "heightmap.png"), 40, (x, y) => 120);
-                WritePng(Path.Combine(maps, "forestmap.png"), 40, (x, y) => 230);
-                WritePng(Path.Combine(maps, "horizoncolormap.png"), 37, (x, y) => 90);
+                WriteImage(Path.Combine(maps, "heightmap.png"), 40, (x, y) => new Color32(120, 120, 120, 255));
+                WriteImage(Path.Combine(maps, "forestmap.png"), 40, (x, y) => new Color32(230, 230, 230, 255));
+                WriteImage(Path.Combine(maps, "horizoncolormap.png"), 37, (x, y) => new Color32(90, 90, 90, 255));
                 host = NewHost(null, "BetterContinents");
                 Fast(host).SetConfig("Files", "Map Folder", maps);
                 host.Start();
@@ -190,25 +189,6 @@ namespace TelbeVex.Tests
             Assert.Empty(TreeCards());
             Assert.NotEmpty(TerrainTiles());
             AssertHealthy(host);
-        }
-
-        /// <summary>A grey PNG whose red channel is <paramref name="value"/>(x, y), top row first.</summary>
-        private static void WritePng(string path, int size, Func<int, int, int> value)
-        {
-            byte[] pixels = new byte[size * size * 4];
-            for (int y = 0; y < size; y++)
-            {
-                for (int x = 0; x < size; x++)
-                {
-                    int i = (y * size + x) * 4;
-                    pixels[i] = pixels[i + 1] = pixels[i + 2] = (byte)value(x, y);
-                    pixels[i + 3] = 255;
-                }
-            }
-            using (FileStream stream = File.Create(path))
-            {
-                new ImageWriter().WritePng(pixels, size, size, ColorComponents.RedGreenBlueAlpha, stream);
-            }
         }
     }
 }
