@@ -85,11 +85,11 @@ namespace TelbeVex
             float heading = Mathf.Atan2(worldZ - _buildAnchor.z, worldX - _buildAnchor.x);
             float normalized = (heading + Mathf.PI) / (Mathf.PI * 2f);
             // Atan2 gives -PI..PI, so heading + PI over 2*PI maps the direction to 0..1. The
-            // bucket count here comes from PrimaryCoverageCellSize while the clamp is fixed at 15
-            // and the callers index arrays by ForestCoverageSectorCount; any change to one of
-            // these must keep sector indexes inside those arrays. The clamp also catches the 1.0
-            // edge, where heading equals PI and the floor would land one past the last bucket.
-            return Mathf.Clamp(Mathf.FloorToInt(normalized * PrimaryCoverageCellSize), 0, 15);
+            // bucket count and the clamp both come from ForestCoverageSectorCount, which the
+            // callers also use to index their arrays, so sector indexes stay inside them. The
+            // clamp also catches the 1.0 edge, where heading equals PI and the floor would land
+            // one past the last bucket.
+            return Mathf.Clamp(Mathf.FloorToInt(normalized * ForestCoverageSectorCount), 0, ForestCoverageSectorCount - 1);
         }
 
         private bool IsValidForestLandSample(float worldX, float worldZ)
