@@ -149,9 +149,9 @@ namespace TelbeVex
             else if (trueTierKey != _lastTrueColourTierKey)
             {
                 _lastTrueColourTierKey = trueTierKey;
-                // With full-resolution provider colour the rebuild happens on the next frame.
+                // With full-resolution provider colour the rebuild starts on this frame.
                 // Otherwise it waits 2 s so that quick tier flips collapse into one rebuild.
-                _pendingTerrainColourRebuildDebounce = UsesFullResolutionProviderTerrainColour() ? 0f : 2f;
+                _pendingTerrainColourRebuildDebounce = UsesFullResolutionProviderTerrainColour() ? Mathf.Epsilon : 2f;
             }
 
             if (_pendingTerrainColourRebuildDebounce > 0f)

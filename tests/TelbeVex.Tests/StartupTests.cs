@@ -145,6 +145,11 @@ namespace TelbeVex.Tests
                 Assert.True(host.RunUntil(() => TerrainTiles().Count > 0, 300), "no terrain tiles");
                 Assert.True(host.LogContains("World provider ready: BetterContinentsCustomMap. Auto selected BetterContinentsCustomMap"));
                 Assert.All(TerrainTiles(), tile => Assert.Equal(37, tile.GetComponent<MeshRenderer>().sharedMaterial.mainTexture.width));
+                // A True Colour tier change rebuilds the map-coloured terrain at once.
+                host.SetConfig("True Colour Distant Land", "True Colour Diagnostic Target", "NewHorizonsFarTerrain");
+                ReloadConfig(host);
+                host.RunFrames(1);
+                Assert.True(host.LogContains("True Colour tier changed: "));
                 AssertHealthy(host);
 
                 // Forced custom maps without their folder: no provider, a reason, no geometry.
