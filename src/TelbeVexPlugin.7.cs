@@ -829,12 +829,14 @@ namespace TelbeVex
 
             TreeCardDensityPreset preset = _treeCardDensityPreset.Value;
             // With auto-match on, the density preset follows the quality preset, and a null
-            // quality preset falls back to High.
+            // quality preset falls back to High. Manual values kept at startup stay until the
+            // quality preset moves from the one it had then.
+            QualityPreset quality = _qualityPreset != null ? _qualityPreset.Value : QualityPreset.High;
             if (_autoMatchTreeDensityToQualityPreset != null
-                && _autoMatchTreeDensityToQualityPreset.Value)
+                && _autoMatchTreeDensityToQualityPreset.Value
+                && (!_manualTreeCardValuesPreserved || quality != _qualityPresetAtStartup))
             {
-                preset = TreeDensityPresetForQuality(
-                    _qualityPreset != null ? _qualityPreset.Value : QualityPreset.High);
+                preset = TreeDensityPresetForQuality(quality);
                 if (_treeCardDensityPreset.Value != preset)
                 {
                     _treeCardDensityPreset.Value = preset;
@@ -847,6 +849,7 @@ namespace TelbeVex
             if (!_treeDensityPresetInitialized)
             {
                 _treeDensityPresetInitialized = true;
+                _qualityPresetAtStartup = quality;
                 bool preserveManualValues = _preserveExistingManualTreeCardValues == null
                     || _preserveExistingManualTreeCardValues.Value;
                 if (preserveManualValues

@@ -1167,6 +1167,7 @@ namespace TelbeVex
         private bool _treeDensityPresetInitialized = false;
         private TreeCardDensityPreset? _lastAppliedTreeCardDensityPreset = null;
         private bool _manualTreeCardValuesPreserved = false;
+        private QualityPreset _qualityPresetAtStartup;
 
         /// <summary>
         /// The forest tile build in progress. It lets a tile's work resume across frames instead of

@@ -476,6 +476,13 @@ namespace TelbeVex.Tests
             Assert.True(host.LogContains("Tree Card Density Preset Balanced explicitly applied."));
             Assert.Equal("Balanced", Cfg(host, "Tree Card Density/Tree Card Density Preset"));
             AssertHealthy(host);
+
+            // With auto-match on from the start, hand-edited densities stay on the frames after.
+            host = Quiet(null, "Tree Card Density/Auto Match Tree Density To Quality Preset=true", "Forest/Forest Density Multiplier=3.3");
+            host.Start();
+            host.RunFrames(3);
+            Assert.Equal("Custom", Cfg(host, "Tree Card Density/Tree Card Density Preset"));
+            Assert.Equal("3.3", Cfg(host, "Forest/Forest Density Multiplier"));
         }
     }
 }
