@@ -35,7 +35,7 @@ namespace TelbeVex
             for (int i = 0; i < ForestCoverageSectorCount; i++)
             {
                 float angle =
-                    (i / PrimaryCoverageCellSize) *
+                    (i / (float)ForestCoverageSectorCount) *
                     Mathf.PI * 2f;
 
                 float x =
@@ -147,6 +147,9 @@ namespace TelbeVex
                     Destroy(_calibrationTestGuideObject);
                     _calibrationTestGuideObject = null;
                     _calibrationTestGuideRenderer = null;
+                    _lastCalibrationTestGuideRadius = -1f;
+                    _lastCalibrationTestGuideOrigin =
+                        new Vector3(float.NaN, float.NaN, float.NaN);
                 }
 
                 return;

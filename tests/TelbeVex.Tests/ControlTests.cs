@@ -45,6 +45,14 @@ namespace TelbeVex.Tests
             Assert.Equal("ManualCalibrated", host.ReadConfig("Native Treeline", "Native Treeline Mode"));
             Assert.True(host.LogContains("Saved Native Treeline Calibrated Radius = 269m"));
 
+            // The close-range test guide turned off and on again is drawn again in full.
+            foreach (bool show in new[] { true, false, true })
+            {
+                SetEntry(host.Plugin, "_showCalibrationTestGuide", show);
+                host.RunFrames(1);
+            }
+            Assert.Equal(50f, Enumerable.Range(0, 97).Average(i => Flat(Resources.FindObjectsOfTypeAll<LineRenderer>().Single(l => l.gameObject.name == "NewHorizonsTreeline_CalibrationTestGuide").GetPosition(i), Vector3.zero)), 0);
+
             host.Press(KeyCode.F9);
             host.RunFrames(1);
             Assert.True(host.LogContains("Calibration INACTIVE."));
