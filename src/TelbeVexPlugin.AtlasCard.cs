@@ -58,7 +58,7 @@ public sealed partial class TelbeVexPlugin
             atlasIndex);
         bool isBlackForest = (biome & Heightmap.Biome.BlackForest) != 0;
         bool isMountain = IsMountainBiomeB(biome);
-        bool isNarrowMountain = isBlackForest || isMountain;
+        bool isBlackForestOrMountain = isBlackForest || isMountain;
         float requestedWidth = width;
         // The fraction of the cell above the visible bottom is floored at 5%. This keeps the
         // division below from blowing up when MinV is near 1.
@@ -69,10 +69,10 @@ public sealed partial class TelbeVexPlugin
         // MinV 0.2 and HeightFraction 0.6 give 0.6 / 0.8 = 0.75.
         float visibleHeightFractionUsed = Mathf.Clamp01(
             atlasBounds.HeightFraction / visibleHeightFraction);
-        float requestedVisibleWidth = isNarrowMountain
+        float requestedVisibleWidth = isBlackForestOrMountain
             ? requestedWidth
             : requestedWidth * atlasBounds.WidthFraction;
-        float requestedVisibleHeight = isNarrowMountain
+        float requestedVisibleHeight = isBlackForestOrMountain
             ? height
             : height * visibleHeightFractionUsed;
         // Saved before any slope narrowing, so the debug records below can tell whether the card
@@ -81,7 +81,7 @@ public sealed partial class TelbeVexPlugin
         // Narrow mountain and Black Forest cards take the requested size as their visible size.
         // Other kinds keep the full size and scale by the atlas fractions only when output is
         // built.
-        if (isNarrowMountain)
+        if (isBlackForestOrMountain)
         {
             width = requestedVisibleWidth;
             height = requestedVisibleHeight;
@@ -659,17 +659,17 @@ public sealed partial class TelbeVexPlugin
         AtlasUvs(atlasIndex, atlasBounds, out Vector2 uvBottomLeft, out Vector2 uvTopLeft, out Vector2 uvTopRight, out Vector2 uvBottomRight);
         float outputVisibleWidth = Mathf.Max(
             0.05f,
-            isNarrowMountain ? width : width * atlasBounds.WidthFraction);
-        float outputVisibleHeightFraction = isNarrowMountain
+            isBlackForestOrMountain ? width : width * atlasBounds.WidthFraction);
+        float outputVisibleHeightFraction = isBlackForestOrMountain
             ? 1f
             : visibleHeightFractionUsed;
         // For narrow cards, width and height are divided back up by the visible fractions, floored
         // at 0.1, to estimate the full canvas they came from. This gives the requested area for
         // the tightening record.
-        float worldWidthPerVisibleAlpha = isNarrowMountain
+        float worldWidthPerVisibleAlpha = isBlackForestOrMountain
             ? width / Mathf.Max(0.1f, atlasBounds.WidthFraction)
             : width;
-        float worldHeightPerVisibleAlpha = isNarrowMountain
+        float worldHeightPerVisibleAlpha = isBlackForestOrMountain
             ? height / Mathf.Max(0.1f, visibleHeightFractionUsed)
             : height;
         float requestedVisibleArea = Mathf.Max(
@@ -753,23 +753,23 @@ public sealed partial class TelbeVexPlugin
                 outputVisibleHeightFraction;
             Vector3 leftLowerLeft = new Vector3(x, leftBottomY, z) - halfSpan;
             Vector3 leftUpperLeft = new Vector3(x, leftBottomY + splitHeight, z) - halfSpan;
-            Vector3 leftUpperRight = new Vector3(x, leftBottomY, z);
-            Vector3 leftLowerRight = new Vector3(x, leftBottomY + splitHeight, z);
+            Vector3 leftLowerRight = new Vector3(x, leftBottomY, z);
+            Vector3 leftUpperRight = new Vector3(x, leftBottomY + splitHeight, z);
             Vector3 rightLowerLeft = new Vector3(x, rightBottomY, z);
             Vector3 rightUpperLeft = new Vector3(x, rightBottomY + splitHeight, z);
-            Vector3 rightUpperRight = new Vector3(x, rightBottomY, z) + halfSpan;
-            Vector3 rightLowerRight = new Vector3(x, rightBottomY + splitHeight, z) + halfSpan;
+            Vector3 rightLowerRight = new Vector3(x, rightBottomY, z) + halfSpan;
+            Vector3 rightUpperRight = new Vector3(x, rightBottomY + splitHeight, z) + halfSpan;
             // Both halves take the midpoint of the atlas cell's bottom and top edges as their
             // shared seam. Each panel therefore shows half of the texture instead of a squeezed
             // copy of the whole of it.
-            Vector2 splitLeft = Vector2.Lerp(uvBottomLeft, uvBottomRight, 0.5f);
-            Vector2 splitRight = Vector2.Lerp(uvTopLeft, uvTopRight, 0.5f);
+            Vector2 uvBottomSeam = Vector2.Lerp(uvBottomLeft, uvBottomRight, 0.5f);
+            Vector2 uvTopSeam = Vector2.Lerp(uvTopLeft, uvTopRight, 0.5f);
             AddAtlasCutoutQuad(vertices, uvs, triangles,
-                leftLowerLeft, leftUpperLeft, leftLowerRight, leftUpperRight,
-                uvBottomLeft, uvTopLeft, splitRight, splitLeft);
+                leftLowerLeft, leftUpperLeft, leftUpperRight, leftLowerRight,
+                uvBottomLeft, uvTopLeft, uvTopSeam, uvBottomSeam);
             AddAtlasCutoutQuad(vertices, uvs, triangles,
-                rightLowerLeft, rightUpperLeft, rightLowerRight, rightUpperRight,
-                splitLeft, splitRight, uvTopRight, uvBottomRight);
+                rightLowerLeft, rightUpperLeft, rightUpperRight, rightLowerRight,
+                uvBottomSeam, uvTopSeam, uvTopRight, uvBottomRight);
             // Returns 2 so the caller counts two output planes. A split is only attempted when
             // maximumOutputPlanes is at least 2.
             return 2;

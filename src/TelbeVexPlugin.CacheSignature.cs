@@ -245,8 +245,8 @@ namespace TelbeVex
                 float currentOverlap = NativeTreelineSeamOverlap();
                 // A tolerance of 0.5 lets the handoff and overlap move by up to half a unit
                 // without discarding boundary tiles.
-                if (Mathf.Abs(tile.BuiltHBucket - currentHandoff) > 0.5f
-                    || Mathf.Abs(tile.BuiltOBucket - currentOverlap) > 0.5f)
+                if (Mathf.Abs(tile.BuiltHandoff - currentHandoff) > 0.5f
+                    || Mathf.Abs(tile.BuiltSeamOverlap - currentOverlap) > 0.5f)
                 {
                     return false;
                 }

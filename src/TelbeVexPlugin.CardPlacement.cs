@@ -551,11 +551,11 @@ namespace TelbeVex
 
             int renderedPlanes = 0;
             bool renderedAny = false;
-            int crossedPlaneStep = 2;
+            int crossedPlaneCount = 2;
             // Crossed cards get at least two planes' budget even when the caller allows one, and
             // the two planes sit a quarter turn apart.
             int crossedPlaneBudget = Mathf.Max(2, maximumPlanes);
-            for (int plane = 0; plane < crossedPlaneStep && renderedPlanes < crossedPlaneBudget; plane++)
+            for (int plane = 0; plane < crossedPlaneCount && renderedPlanes < crossedPlaneBudget; plane++)
             {
                 float planeAngle = angle + plane * Mathf.PI * 0.5f;
                 PlacementValidationResult planeValidation = validation;

@@ -144,7 +144,7 @@ namespace TelbeVex
             int index,
             ForestRing ring)
         {
-            bool nearFalloff = ring == ForestRing.Handoff
+            bool nearRing = ring == ForestRing.Handoff
                 || ring == ForestRing.Near;
             float fraction = Mathf.Clamp01(_treeAtlasVisibleWidthFraction[index]);
 
@@ -153,7 +153,7 @@ namespace TelbeVex
             // are 3, 2 and the standard threshold value.
             if (fraction >= BlackForestBroadCellFractionThreshold)
             {
-                if (nearFalloff)
+                if (nearRing)
                 {
                     return 6f;
                 }
@@ -161,13 +161,13 @@ namespace TelbeVex
             }
             if (fraction >= BlackForestStandardCellFractionThreshold)
             {
-                if (nearFalloff)
+                if (nearRing)
                 {
                     return 1f;
                 }
                 return 2f;
             }
-            if (nearFalloff)
+            if (nearRing)
             {
                 return 0.15f;
             }
@@ -271,20 +271,20 @@ namespace TelbeVex
             // Requested width uses the unclamped baseHeight, not the clamped height, so the ratio
             // clamp on the next line does the real limiting.
             float requestedVisibleWidth = baseHeight * ratio * widthMultiplier;
-            float widthVariation = Mathf.Clamp(
+            float ratioClampedWidth = Mathf.Clamp(
                 requestedVisibleWidth,
                 height * minimumRatio,
                 height * maximumRatio);
             // The model limit of 26 applies before the configured maximum of 42, so with default
             // settings width never exceeds 26.
-            float modelWidthLimit = Mathf.Clamp(
-                widthVariation,
+            float modelLimitedWidth = Mathf.Clamp(
+                ratioClampedWidth,
                 PrimaryCoverageCellSize,
                 26f);
             float confirmedMaximumWidth = _maximumMountainGroundCardWidth != null
                 ? _maximumMountainGroundCardWidth.Value
                 : 42f;
-            width = Mathf.Min(modelWidthLimit, confirmedMaximumWidth);
+            width = Mathf.Min(modelLimitedWidth, confirmedMaximumWidth);
             atlasIndex = ChooseMountainAtlasIndex(seed);
             // These pending values are read later when the card's dimensions are recorded; the
             // generic cap flag starts false for each new card.
@@ -371,23 +371,23 @@ namespace TelbeVex
             // This width is based on the final height, unlike the mountain path. The clamp that
             // follows keeps W/H inside the configured ratio range no matter what the multipliers
             // are.
-            float widthVariation = height * ratio * widthMultiplier;
+            float requestedVisibleWidth = height * ratio * widthMultiplier;
             if (pineAssigned && _blackForestPineWidthMultiplier != null)
             {
-                widthVariation *= _blackForestPineWidthMultiplier.Value;
+                requestedVisibleWidth *= _blackForestPineWidthMultiplier.Value;
             }
-            widthVariation = Mathf.Clamp(
-                widthVariation,
+            requestedVisibleWidth = Mathf.Clamp(
+                requestedVisibleWidth,
                 height * minimumRatio,
                 height * maximumRatio);
             float modelWidthLimit = _maximumBlackForestGroundCardWidth != null
                 ? _maximumBlackForestGroundCardWidth.Value
                 : 48f;
-            bool widthCapApplied = widthVariation > modelWidthLimit;
-            width = Mathf.Min(widthVariation, modelWidthLimit);
+            bool widthCapApplied = requestedVisibleWidth > modelWidthLimit;
+            width = Mathf.Min(requestedVisibleWidth, modelWidthLimit);
             // The recorded requested width is the value after the ratio clamp and before the model
             // cap.
-            _pendingBlackForestRequestedVisibleWidth = widthVariation;
+            _pendingBlackForestRequestedVisibleWidth = requestedVisibleWidth;
             _pendingBlackForestWidthCapApplied = widthCapApplied;
             _pendingBlackForestGenericCapApplied = false;
         }

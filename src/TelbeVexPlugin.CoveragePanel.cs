@@ -337,7 +337,7 @@ namespace TelbeVex
                 : "n/a";
         }
 
-        private void CollectTreeRendererPerformanceDiagnostics(int[] renderers, long[] cards, long[] vertices,
+        private void CollectTreeRendererPerformanceDiagnostics(int[] renderers, long[] planes, long[] vertices,
             long[] triangles, out int shadowCasters, out int shadowReceivers, out int motionVectors,
             out int lightProbes, out int reflectionProbes)
         {
@@ -352,20 +352,20 @@ namespace TelbeVex
                     // not from the ring the tile was built for. The clamp keeps the index inside
                     // the five-slot arrays.
                     int ring = Mathf.Clamp((int)RingForDistance(FlatDistance(_buildAnchor.x, _buildAnchor.z, chunk.Center.x, chunk.Center.z)), 0, ForestRingCount - 1);
-                    AccumulateTreeRendererDiagnostics(chunk.TreeRenderer, chunk.TreeCardMesh, ring, renderers, cards, vertices, triangles,
+                    AccumulateTreeRendererDiagnostics(chunk.TreeRenderer, chunk.TreeCardMesh, ring, renderers, planes, vertices, triangles,
                         ref shadowCasters, ref shadowReceivers, ref motionVectors, ref lightProbes, ref reflectionProbes);
-                    AccumulateTreeRendererDiagnostics(chunk.CanopyRenderer, chunk.CanopyMesh, ring, renderers, cards, vertices, triangles,
+                    AccumulateTreeRendererDiagnostics(chunk.CanopyRenderer, chunk.CanopyMesh, ring, renderers, planes, vertices, triangles,
                         ref shadowCasters, ref shadowReceivers, ref motionVectors, ref lightProbes, ref reflectionProbes);
-                    AccumulateTreeRendererDiagnostics(chunk.MountainBiomeRenderer, chunk.MountainBiomeMesh, ring, renderers, cards, vertices, triangles,
+                    AccumulateTreeRendererDiagnostics(chunk.MountainBiomeRenderer, chunk.MountainBiomeMesh, ring, renderers, planes, vertices, triangles,
                         ref shadowCasters, ref shadowReceivers, ref motionVectors, ref lightProbes, ref reflectionProbes);
-                    AccumulateTreeRendererDiagnostics(chunk.SwampBiomeRenderer, chunk.SwampBiomeMesh, ring, renderers, cards, vertices, triangles,
+                    AccumulateTreeRendererDiagnostics(chunk.SwampBiomeRenderer, chunk.SwampBiomeMesh, ring, renderers, planes, vertices, triangles,
                         ref shadowCasters, ref shadowReceivers, ref motionVectors, ref lightProbes, ref reflectionProbes);
                 }
             }
         }
 
         private static void AccumulateTreeRendererDiagnostics(MeshRenderer renderer, Mesh mesh, int ring, int[] renderers,
-            long[] cards, long[] vertices, long[] triangles, ref int shadowCasters, ref int shadowReceivers, ref int motionVectors,
+            long[] planes, long[] vertices, long[] triangles, ref int shadowCasters, ref int shadowReceivers, ref int motionVectors,
             ref int lightProbes, ref int reflectionProbes)
         {
             if (renderer == null) return;
@@ -383,7 +383,7 @@ namespace TelbeVex
             renderers[ring]++;
             // Each card plane is a quad of two triangles, so planes are triangles / 2. Example:
             // 400 triangles count as 200 card planes.
-            cards[ring] += meshTriangles / 2L;
+            planes[ring] += meshTriangles / 2L;
             vertices[ring] += mesh.vertexCount;
             triangles[ring] += meshTriangles;
         }

@@ -731,8 +731,8 @@ namespace TelbeVex
             float hysteresis = Mathf.Max(0f, _nearCullHysteresis != null ? _nearCullHysteresis.Value : 8f);
             int chunks = 0;
             int nearCulled = 0;
-            float nearestInside = float.MaxValue;
-            bool singleChunkOutsideExclusion = true;
+            float nearestEnabledEdge = float.MaxValue;
+            bool allChunksOutsideExclusion = true;
             int swampRenderers = 0;
             int swampInnerCulled = 0;
             int swampOuterCulled = 0;
@@ -798,17 +798,17 @@ namespace TelbeVex
                     // by the hysteresis amount before it enables, so chunks on the edge don't
                     // flicker. For example, with a start of 200 and hysteresis of 8, an enabled
                     // chunk stays on down to 200 but a disabled one waits until 208.
-                    bool beforeCloseGap = chunk.Enabled
+                    bool outsideCloseGap = chunk.Enabled
                         ? edgeDistance >= continuityStart
                         : edgeDistance >= continuityStart + hysteresis;
-                    bool detail = inside && beforeCloseGap;
+                    bool detail = inside && outsideCloseGap;
                     chunk.SetEnabled(detail);
                     // Ring index feeds five-slot arrays, so RingForDistance must return values
                     // from 0 through 4.
                     int ring = (int)RingForDistance(distance);
                     chunksBuilt[ring]++;
 
-                    if (inside && !beforeCloseGap)
+                    if (inside && !outsideCloseGap)
                     {
                         nearCulled++;
                     }
@@ -866,16 +866,16 @@ namespace TelbeVex
                             maxVisibleDistance[ring] = distance;
                         }
 
-                        if (edgeDistance < nearestInside)
+                        if (edgeDistance < nearestEnabledEdge)
                         {
-                            nearestInside = edgeDistance;
+                            nearestEnabledEdge = edgeDistance;
                         }
 
                         // The handoff counts as failed when any enabled chunk edge lies inside the
                         // start by more than the bottom sink.
                         if (edgeDistance < continuityStart - TreeCardMeshBottomSink)
                         {
-                            singleChunkOutsideExclusion = false;
+                            allChunksOutsideExclusion = false;
                         }
 
                         if (distance < _nearestForestTileDistance)
@@ -892,7 +892,7 @@ namespace TelbeVex
                         {
                             swampRenderers++;
                         }
-                        else if (inside && !beforeCloseGap)
+                        else if (inside && !outsideCloseGap)
                         {
                             swampInnerCulled++;
                         }
@@ -906,12 +906,12 @@ namespace TelbeVex
 
             _forestChunkCount = chunks;
             _forestNearCulledChunkCount = nearCulled;
-            _nearestEnabledForestChunkEdge = nearestInside;
+            _nearestEnabledForestChunkEdge = nearestEnabledEdge;
             _swampRenderersEnabled = swampRenderers;
             _swampInnerCulled = swampInnerCulled;
             _swampOuterCulled = swampOuterCulled;
             _staticPlacementOk = allRootsStatic;
-            _forestHandoffOk = singleChunkOutsideExclusion;
+            _forestHandoffOk = allChunksOutsideExclusion;
             _visibleCardQuadsHandoffTo100 = cardsTo100;
             _visibleCardQuadsHandoff100To350 = cards100To350;
             _ringBuiltChunkCounts = chunksBuilt;

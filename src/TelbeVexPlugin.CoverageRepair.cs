@@ -320,13 +320,13 @@ namespace TelbeVex
                         job.Key.X, job.Key.Z, cellIndex ^ (int)job.Key.Ring * 7919);
                     // The jitter is centered on zero, a fraction of one cell in each direction,
                     // scaled by the threshold constant.
-                    float jitter = (Hash01(stableSeed ^ 1013) - 0.5f) *
+                    float jitterX = (Hash01(stableSeed ^ 1013) - 0.5f) *
                         BlackForestStandardCellFractionThreshold;
                     float jitterZ = (Hash01(stableSeed ^ 2017) - 0.5f) *
                         BlackForestStandardCellFractionThreshold;
                     // For example, sector X 2, GridSide 2, cell 0, zero jitter and 48 m sectors
                     // give (2 + 0.5/2) * 48 = 108.
-                    float sampleX = (job.Key.X + (gridCellX + 0.5f + jitter) /
+                    float sampleX = (job.Key.X + (gridCellX + 0.5f + jitterX) /
                         job.GridSide) * sectorSize;
                     float sampleZ = (job.Key.Z + (gridCellZ + 0.5f + jitterZ) /
                         job.GridSide) * sectorSize;
@@ -504,7 +504,7 @@ namespace TelbeVex
                 _cardsBlockedByOptionalDefer++;
                 return;
             }
-            int maxCardsPerStep = _maximumCoverageRepairJobsAdmittedPerFrame != null
+            int maxRepairJobsPerStep = _maximumCoverageRepairJobsAdmittedPerFrame != null
                 ? Mathf.Clamp(
                     _maximumCoverageRepairJobsAdmittedPerFrame.Value, 1, 8)
                 : 1;
@@ -512,7 +512,7 @@ namespace TelbeVex
                 ? Mathf.Clamp(_coverageRepairHardJobsPerFrame.Value, 1, 4)
                 : 1;
             // Hard attempts are bounded by the smaller of the two settings.
-            int maximumHardJobsFinal = Mathf.Min(maxCardsPerStep, maximumHardJobs);
+            int maximumHardJobsFinal = Mathf.Min(maxRepairJobsPerStep, maximumHardJobs);
             int maximumCardsAccepted = _maximumCoverageRepairCardsCommittedPerFrame != null
                 ? Mathf.Clamp(_maximumCoverageRepairCardsCommittedPerFrame.Value, 1, 4)
                 : 1;
@@ -571,12 +571,12 @@ namespace TelbeVex
                 // Counted before the coverage check, so a job found already satisfied still uses a
                 // hard-attempt slot.
                 hardAttemptsThisStep++;
-                float satisfiedWidth;
+                float nearestCardDistance;
                 // Coverage that appeared after queueing settles the job without building anything.
                 if (HasPrimaryCoverageCardWithin(
                     job.X, job.Z, job.Biome,
                     CoverageTriggerGap(job.Biome, job.Ring),
-                    out satisfiedWidth))
+                    out nearestCardDistance))
                 {
                     ReleaseCoverageRepairQueueKey(job);
                     _coverageRepairQueue.RemoveAt(jobIndex);
@@ -608,11 +608,11 @@ namespace TelbeVex
                 float stableDensity = job.Density;
                 float candidateDistance = FlatDistance(
                     job.X, job.Z, _buildAnchor.x, _buildAnchor.z);
-                float candidateW; float candidateH; int candidateCount;
+                float candidateHeight; float candidateWidth; int candidateAtlasIndex;
                 ComputeCandidateCardSize(
                     stableDensity, job.Biome, stableRepairSeed,
-                    candidateDistance, out candidateW, out candidateH,
-                    out candidateCount);
+                    candidateDistance, out candidateHeight, out candidateWidth,
+                    out candidateAtlasIndex);
                 // The defaults below keep the original job coordinates unless a coastal recovery
                 // moves the target.
                 bool foundSide = false;
@@ -634,7 +634,7 @@ namespace TelbeVex
                     // bands, halting the instant a valid target is found.
                     WorldSurfaceSample coastalWorkspaceSample;
                     foundSide = TryStepCoverageCoastalRecovery(
-                        job, candidateW, candidateH, kind,
+                        job, candidateHeight, candidateWidth, kind,
                         out finalX, out finalZ,
                         out finalDistance, out coastalWorkspaceSample,
                         out repairValidation);
@@ -647,7 +647,7 @@ namespace TelbeVex
                 {
                     _forestFootprintChecksThisFrame++;
                     foundSide = ValidateAndLockCardToVisibleGround(
-                        job.Biome, job.X, job.Z, candidateH, candidateW,
+                        job.Biome, job.X, job.Z, candidateWidth, candidateHeight,
                         finalDistance, kind, out repairValidation);
                     // A non-coastal job gets exactly one placement attempt.
                     job.AttemptsRemaining = 0;
@@ -658,7 +658,7 @@ namespace TelbeVex
                 if (foundSide && TryBuildCoverageRepairTile(
                     finalX, finalZ, repairValidation,
                     finalBiome, kind, finalDistance, stableDensity,
-                    candidateW, candidateH, candidateCount,
+                    candidateHeight, candidateWidth, candidateAtlasIndex,
                     out repairTile,
                     out repairTileKey, out repairTreeCount))
                 {
@@ -725,7 +725,7 @@ namespace TelbeVex
         // grounded target is found. Retained state belongs to the queued
         // repair job record; no candidate/path buffer lives across frames.
         private bool TryStepCoverageCoastalRecovery(
-            CoverageRepairJob job, float width, float height,
+            CoverageRepairJob job, float height, float width,
             ForestPlacementKind kind,
             out float finalX, out float finalZ, out float finalDistance,
             out WorldSurfaceSample finalSample,
@@ -811,7 +811,7 @@ namespace TelbeVex
                 _forestFootprintChecksThisFrame++;
                 PlacementValidationResult bandValidation;
                 if (ValidateAndLockCardToVisibleGround(
-                    sample.Biome, sampleX, sampleZ, height, width,
+                    sample.Biome, sampleX, sampleZ, width, height,
                     sampleDistance, kind, out bandValidation))
                 {
                     finalX = sampleX;

@@ -171,9 +171,9 @@ namespace TelbeVex
             // applied maximum as the return value. Requested and max can differ when a policy
             // clamps the count.
             int terrainMax = TerrainTileLimitInfo(out terrainRequested, out terrainPolicy);
-            int forestRequested, forestOuter;
+            int forestRequested, forestRoomAfterTerrain;
             string forestPolicy;
-            int forestMax = ForestTileLimitInfo(out forestRequested, out forestOuter, out forestPolicy);
+            int forestMax = ForestTileLimitInfo(out forestRequested, out forestRoomAfterTerrain, out forestPolicy);
             // "panic used" here is the sum of the terrain and forest maximums, not the number of
             // tiles actually built. It shows how much of the panic ceiling the limits could take
             // up.

@@ -50,7 +50,7 @@ namespace TelbeVex
             // complete; the primary build consults the coverage ledger.
             bool primaryRingCoverageAlreadyComplete =
                 _buildingReinforcementJob || RingPrimaryCoverageComplete(tileRing);
-            int additivePlaneTree = _buildingPrimaryCoverageJob
+            int primaryTreePlaneLimit = _buildingPrimaryCoverageJob
                 ? Mathf.Min(
                     treeCardCap,
                     PrimaryTreePlaneTargetForRing(tileRing))
@@ -61,7 +61,7 @@ namespace TelbeVex
             int effectiveEvaluationBudget =
                 CandidateEvaluationsPerResumableStep();
             int cpuIterations = 0;
-            int appendedSinceRejection = 0;
+            int cardsAtLastYield = 0;
             int terrainRead = _forestTerrainSamplesThisFrame;
             int footprintRead = _forestFootprintChecksThisFrame;
             int slopeRead = _forestSlopeChecksThisFrame;
@@ -116,9 +116,9 @@ namespace TelbeVex
                         ? 16
                         : Mathf.Clamp(_slopeValidationsPerResumableStep.Value, 2, 64);
                     // The card limit counts only the cards appended since the last yield.
-                    // appendedSinceRejection holds the total at that yield.
+                    // cardsAtLastYield holds the total at that yield.
                     bool cardLimitReached =
-                        treeCardCount + canopyCardCount - appendedSinceRejection >= appendedLimit;
+                        treeCardCount + canopyCardCount - cardsAtLastYield >= appendedLimit;
                     bool terrainLimitReached =
                         _forestTerrainSamplesThisFrame - terrainRead >= terrainLimit;
                     bool footprintLimitReached =
@@ -145,9 +145,9 @@ namespace TelbeVex
                         // count.
                         _forestGroundingSamplesThisFrame += cpuIterations;
                         _forestMeshCardsAppendedThisFrame +=
-                            Mathf.Max(0, treeCardCount + canopyCardCount - appendedSinceRejection);
+                            Mathf.Max(0, treeCardCount + canopyCardCount - cardsAtLastYield);
                         cpuIterations = 0;
-                        appendedSinceRejection = treeCardCount + canopyCardCount;
+                        cardsAtLastYield = treeCardCount + canopyCardCount;
                         if (terrainLimitReached || footprintLimitReached || slopeLimitReached)
                         {
                             _forestLongestGroundingSliceMs = Mathf.Max(
@@ -272,7 +272,7 @@ namespace TelbeVex
                         BiomeCandidateDensityFloor(sample.Biome)));
                     // Ramp density down towards the outer boundary instead of
                     // a fixed cut-off.
-                    float blackForestForestness = 1f - Smooth01(Mathf.InverseLerp(
+                    float outerBoundaryFalloff = 1f - Smooth01(Mathf.InverseLerp(
                         ContinuityEnd() - 250f,
                         ContinuityEnd(),
                         dist));
@@ -281,7 +281,7 @@ namespace TelbeVex
                     float boundaryRoot = Mathf.Clamp01(
                         (forestDensity - ForestDensityThreshold()) /
                         Mathf.Max(TreeCardMeshBottomSink, 1f - ForestDensityThreshold()) *
-                        1.65f * Mathf.Max(0.15f, blackForestForestness));
+                        1.65f * Mathf.Max(0.15f, outerBoundaryFalloff));
                     bool boundaryBandCandidate = handoffFillBandCandidate;
                     bool handoffFillForced = false;
                     if (boundaryBandCandidate)
@@ -309,24 +309,24 @@ namespace TelbeVex
                             _handoffFillBandCandidatesForced++;
                         }
                     }
-                    bool boundaryBandCoverageCandidate = false;
-                    bool boundaryBandClimateForce = (sample.Biome & Heightmap.Biome.BlackForest) != 0;
+                    bool continuousCoverageCandidate = false;
+                    bool blackForestCandidate = (sample.Biome & Heightmap.Biome.BlackForest) != 0;
                     if (_buildingPrimaryCoverageJob && ContinuousForestCoverageEnabled())
                     {
-                        float volumetricTarget =
+                        float coverageTarget =
                             ContinuousCoverageTargetForBiome(sample.Biome);
 
-                        if (volumetricTarget > 0f)
+                        if (coverageTarget > 0f)
                         {
-                            boundaryBandCoverageCandidate =
-                                Hash01(cellHash ^ 92861) < volumetricTarget;
+                            continuousCoverageCandidate =
+                                Hash01(cellHash ^ 92861) < coverageTarget;
                         }
                     }
 
                     // Forced fill and coverage candidates skip the density roll. Other candidates
                     // pass only if the hash is at most boundaryRoot.
                     if (!handoffFillForced &&
-                        !boundaryBandCoverageCandidate &&
+                        !continuousCoverageCandidate &&
                         Hash01(cellHash ^ 8111) > boundaryRoot)
                     {
                         if (boundaryBandCandidate)
@@ -397,12 +397,12 @@ namespace TelbeVex
                         // The first subcluster sits on the candidate. The others are spread
                         // uniformly over a disc of radius 0.32 cells, which is why the square root
                         // is taken.
-                        float b0 = subcluster == 0
+                        float offsetRadius = subcluster == 0
                             ? 0f
                             : Mathf.Sqrt(Hash01(subclusterHash ^ 4931)) * cellSize * 0.32f;
-                        float angle0 = Hash01(subclusterHash ^ 7723) * Mathf.PI * 2f;
-                        float clusterX = candidateX + Mathf.Cos(angle0) * b0;
-                        float clusterZ = candidateZ + Mathf.Sin(angle0) * b0;
+                        float offsetAngle = Hash01(subclusterHash ^ 7723) * Mathf.PI * 2f;
+                        float clusterX = candidateX + Mathf.Cos(offsetAngle) * offsetRadius;
+                        float clusterZ = candidateZ + Mathf.Sin(offsetAngle) * offsetRadius;
 
                         WorldSurfaceSample clusterSample = default(WorldSurfaceSample);
                         bool sampledCore = false;
@@ -463,13 +463,13 @@ namespace TelbeVex
                             continue;
                         }
 
-                        float w, h;
-                        int cardsPerFace;
-                        ComputeCandidateCardSize(forestDensity, clusterSample.Biome, subclusterHash, finalDistance, out w, out h, out cardsPerFace);
+                        float cardHeight, cardWidth;
+                        int cardAtlasIndex;
+                        ComputeCandidateCardSize(forestDensity, clusterSample.Biome, subclusterHash, finalDistance, out cardHeight, out cardWidth, out cardAtlasIndex);
 
                         // A handoff-band card that leaves a gap at the inner
                         // edge is pulled outward onto the continuity start.
-                        float innerEdgeGap = finalDistance - h * 0.5f - ContinuityStart();
+                        float innerEdgeGap = finalDistance - cardWidth * 0.5f - ContinuityStart();
                         // The snap is only applied if the snapped ground passes the same surface,
                         // slope and swamp rules as the core. Otherwise the card stays where it is.
                         if (boundaryBandCandidate &&
@@ -482,7 +482,7 @@ namespace TelbeVex
                             if (outward.sqrMagnitude > Small)
                             {
                                 outward.Normalize();
-                                float snappedDistance = ContinuityStart() + h * 0.5f + 0.02f;
+                                float snappedDistance = ContinuityStart() + cardWidth * 0.5f + 0.02f;
                                 float snappedX = _buildAnchor.x + outward.x * snappedDistance;
                                 float snappedZ = _buildAnchor.z + outward.y * snappedDistance;
                                 WorldSurfaceSample snappedSample;
@@ -501,8 +501,8 @@ namespace TelbeVex
                                     clusterZ = snappedZ;
                                     clusterSample = snappedSample;
                                     finalDistance = snappedDistance;
-                                    h = ClampGroundCardWidth(
-                                        h,
+                                    cardWidth = ClampGroundCardWidth(
+                                        cardWidth,
                                         clusterSample.Biome,
                                         CardPlacementKindForBiome(clusterSample.Biome));
                                     _finalBiomeResamples++;
@@ -513,14 +513,14 @@ namespace TelbeVex
                         if (!OutsideForestExclusion(
                                 clusterX,
                                 clusterZ,
-                                Mathf.Max(h * 0.5f, cellSize * DefaultPlainsContinuousCoverage)))
+                                Mathf.Max(cardWidth * 0.5f, cellSize * DefaultPlainsContinuousCoverage)))
                         {
                             if (finalDistance < _traceNearestExclusionRejectedDistance)
                                 _traceNearestExclusionRejectedDistance = finalDistance;
                             continue;
                         }
 
-                        float localBlackForestWindow = 1f - Smooth01(Mathf.InverseLerp(
+                        float localTreeCardWindow = 1f - Smooth01(Mathf.InverseLerp(
                             TreeCardEnd() - 450f,
                             TreeCardEnd(),
                             finalDistance));
@@ -534,12 +534,12 @@ namespace TelbeVex
                             finalDistance));
                         localCanopyWindow *= BiomeCanopyDensityMultiplier(clusterSample.Biome);
                         float canopyScale = Mathf.Lerp(
-                                                w * GoldenBlackForestSupportMinimumRatio,
-                                                w * GoldenMountainSupportMaximumRatio,
+                                                cardHeight * GoldenBlackForestSupportMinimumRatio,
+                                                cardHeight * GoldenMountainSupportMaximumRatio,
                                                 forestDensity) *
                                             Mathf.Lerp(0.85f, 1.12f, localCanopyWindow);
                         if (_canopyCardMaterial == null && _treeCardMaterial == null)
-                            canopyScale = w;
+                            canopyScale = cardHeight;
 
                         bool addedForForestMass = false;
                         float usableSwampTreeCardEnd =
@@ -554,7 +554,7 @@ namespace TelbeVex
                         bool reservedForPrimaryCoverage =
                             treeCardCount >= treeCardCap ||
                             (_buildingPrimaryCoverageJob &&
-                             treeCardCount >= additivePlaneTree);
+                             treeCardCount >= primaryTreePlaneLimit);
                         bool treeCardDenied =
                             reservedForPrimaryCoverage ||
                             blackForestNeedsPairedPlaneBudget;
@@ -575,15 +575,15 @@ namespace TelbeVex
                         if (HasTreeCardMaterialForBiome(clusterSample.Biome) &&
                             finalDistance <= usableSwampTreeCardEnd &&
                             treeCardCount < treeCardCap &&
-                            (!_buildingPrimaryCoverageJob || treeCardCount < additivePlaneTree) &&
-                            CardEdgeOutsideForestExclusion(clusterX, clusterZ, h) &&
+                            (!_buildingPrimaryCoverageJob || treeCardCount < primaryTreePlaneLimit) &&
+                            CardEdgeOutsideForestExclusion(clusterX, clusterZ, cardWidth) &&
                             !treeCardDenied)
                         {
                             float tangentYaw = Hash01(subclusterHash ^ 7723) * Mathf.PI * 2f;
                             int planeCount;
                             if (primaryRingCoverageAlreadyComplete &&
                                 forestDensity > BlackForestBroadCellFractionThreshold &&
-                                localBlackForestWindow > BlackForestBroadCellFractionThreshold)
+                                localTreeCardWindow > BlackForestBroadCellFractionThreshold)
                             {
                                 planeCount = 3;
                             }
@@ -605,8 +605,8 @@ namespace TelbeVex
                                 clusterSample.Biome,
                                 clusterX,
                                 clusterZ,
-                                h,
-                                w,
+                                cardWidth,
+                                cardHeight,
                                 finalDistance,
                                 cardKind,
                                 out placement);
@@ -653,15 +653,15 @@ namespace TelbeVex
                                         !CardEdgeOutsideForestExclusion(
                                             retryX,
                                             retryZ,
-                                            h))
+                                            cardWidth))
                                         continue;
                                     PlacementValidationResult retryPlacement;
                                     if (!ValidateAndLockCardToVisibleGround(
                                             retrySample.Biome,
                                             retryX,
                                             retryZ,
-                                            h,
-                                            w,
+                                            cardWidth,
+                                            cardHeight,
                                             retryDistance,
                                             cardKind,
                                             out retryPlacement))
@@ -689,7 +689,7 @@ namespace TelbeVex
                                 if (TryRecoverTreeCardOnNearbySameBiomeLand(
                                         clusterSample.Biome,
                                         originalClusterX, originalClusterZ,
-                                        h, w,
+                                        cardWidth, cardHeight,
                                         subclusterHash, cardKind,
                                         out foundX, out foundZ,
                                         out foundDistance,
@@ -708,7 +708,7 @@ namespace TelbeVex
                                     cardGrounded = true;
                                     _finalBiomeResamples++;
                                 }
-                                else if (boundaryBandCoverageCandidate && boundaryBandClimateForce)
+                                else if (continuousCoverageCandidate && blackForestCandidate)
                                 {
                                     float recoveryRadius = (_coastalLandRecoveryRadius == null
                                         ? 36f
@@ -719,7 +719,7 @@ namespace TelbeVex
                                     if (TryRecoverTreeCardOnNearbySameBiomeLand(
                                             clusterSample.Biome,
                                             originalClusterX, originalClusterZ,
-                                            h, w,
+                                            cardWidth, cardHeight,
                                             subclusterHash ^ 70969, cardKind,
                                             out foundX, out foundZ,
                                             out foundDistance,
@@ -744,9 +744,9 @@ namespace TelbeVex
 
                             if (cardGrounded)
                             {
-                                float w0 = w;
-                                float h0 = h;
-                                int cardsPerFaceForeground = cardsPerFace;
+                                float acceptedHeight = cardHeight;
+                                float acceptedWidth = cardWidth;
+                                int acceptedAtlasIndex = cardAtlasIndex;
                                 PlacementValidationResult acceptedPlacement = placement;
                                 bool blackForestCoreForeground =
                                     (clusterSample.Biome & Heightmap.Biome.BlackForest) != 0;
@@ -759,28 +759,28 @@ namespace TelbeVex
                                         forestDensity,
                                         subclusterHash,
                                         finalDistance,
-                                        out w0,
-                                        out h0,
-                                        out cardsPerFaceForeground);
+                                        out acceptedHeight,
+                                        out acceptedWidth,
+                                        out acceptedAtlasIndex);
                                     acceptedPlacement =
                                         RetargetAcceptedVisualValidation(
                                             placement,
-                                            h0,
-                                            w0);
+                                            acceptedWidth,
+                                            acceptedHeight);
                                 }
                                 else if (mountainSupportForeground)
                                 {
                                     ComposeAcceptedMountainCard(
                                         forestDensity,
                                         subclusterHash,
-                                        out w0,
-                                        out h0,
-                                        out cardsPerFaceForeground);
+                                        out acceptedHeight,
+                                        out acceptedWidth,
+                                        out acceptedAtlasIndex);
                                     acceptedPlacement =
                                         RetargetAcceptedVisualValidation(
                                             placement,
-                                            h0,
-                                            w0);
+                                            acceptedWidth,
+                                            acceptedHeight);
                                 }
                                 ForestChunkBuffers treeBucket = GetForestChunkBuffers(
                                     clusterX,
@@ -805,7 +805,7 @@ namespace TelbeVex
                                     out treeUvCoords,
                                     out treeTris);
                                 int addedTreePlanes;
-                                bool geometryOverload;
+                                bool singlePlaneLodUsed;
                                 int foregroundCardsAdded =
                                     AddValidatedCrossedAtlasCards(
                                     treeVerts, treeUvCoords, treeTris,
@@ -813,9 +813,9 @@ namespace TelbeVex
                                     acceptedPlacement,
                                     acceptedPlacement.FinalBaseY,
                                     clusterZ,
-                                    h0, w0,
+                                    acceptedWidth, acceptedHeight,
                                     tangentYaw,
-                                    cardsPerFaceForeground,
+                                    acceptedAtlasIndex,
                                     planeCount,
                                     cardKind,
                                     clusterSample.Biome,
@@ -823,25 +823,25 @@ namespace TelbeVex
                                     treeCardCap - treeCardCount,
                                     continuation.GeometryOverloadState,
                                     out addedTreePlanes,
-                                    out geometryOverload);
+                                    out singlePlaneLodUsed);
 
                                 // If the composed card added nothing, it is retried once at a
                                 // constrained size. The support fallback below is the last
                                 // attempt, made on the same placement.
                                 if (blackForestCoreForeground && foregroundCardsAdded == 0 &&
-                                    (Mathf.Abs(h0 - h) > 0.001f ||
-                                     Mathf.Abs(w0 - w) > 0.001f))
+                                    (Mathf.Abs(acceptedWidth - cardWidth) > 0.001f ||
+                                     Mathf.Abs(acceptedHeight - cardHeight) > 0.001f))
                                 {
                                     ConstrainAcceptedBlackForestFallback(
-                                        h0,
-                                        w0,
-                                        out h0,
-                                        out w0);
+                                        acceptedWidth,
+                                        acceptedHeight,
+                                        out acceptedWidth,
+                                        out acceptedHeight);
                                     PlacementValidationResult cappedVisual =
                                         RetargetAcceptedVisualValidation(
                                             placement,
-                                            h0,
-                                            w0);
+                                            acceptedWidth,
+                                            acceptedHeight);
                                     foregroundCardsAdded =
                                         AddValidatedCrossedAtlasCards(
                                         treeVerts, treeUvCoords, treeTris,
@@ -849,9 +849,9 @@ namespace TelbeVex
                                         cappedVisual,
                                         cappedVisual.FinalBaseY,
                                         clusterZ,
-                                        h0, w0,
+                                        acceptedWidth, acceptedHeight,
                                         tangentYaw,
-                                        cardsPerFaceForeground,
+                                        acceptedAtlasIndex,
                                         planeCount,
                                         cardKind,
                                         clusterSample.Biome,
@@ -859,20 +859,20 @@ namespace TelbeVex
                                         treeCardCap - treeCardCount,
                                         continuation.GeometryOverloadState,
                                         out addedTreePlanes,
-                                        out geometryOverload);
+                                        out singlePlaneLodUsed);
                                 }
                                 else if (mountainSupportForeground && foregroundCardsAdded == 0)
                                 {
                                     ConstrainAcceptedMountainFallback(
-                                        h0,
-                                        w0,
-                                        out h0,
-                                        out w0);
+                                        acceptedWidth,
+                                        acceptedHeight,
+                                        out acceptedWidth,
+                                        out acceptedHeight);
                                     PlacementValidationResult cappedMountainVisual =
                                         RetargetAcceptedVisualValidation(
                                             placement,
-                                            h0,
-                                            w0);
+                                            acceptedWidth,
+                                            acceptedHeight);
                                     foregroundCardsAdded =
                                         AddValidatedCrossedAtlasCards(
                                             treeVerts,
@@ -882,10 +882,10 @@ namespace TelbeVex
                                             cappedMountainVisual,
                                             cappedMountainVisual.FinalBaseY,
                                             clusterZ,
-                                            h0,
-                                            w0,
+                                            acceptedWidth,
+                                            acceptedHeight,
                                             tangentYaw,
-                                            cardsPerFaceForeground,
+                                            acceptedAtlasIndex,
                                             planeCount,
                                             cardKind,
                                             clusterSample.Biome,
@@ -893,7 +893,7 @@ namespace TelbeVex
                                             treeCardCap - treeCardCount,
                                             continuation.GeometryOverloadState,
                                             out addedTreePlanes,
-                                            out geometryOverload);
+                                            out singlePlaneLodUsed);
                                 }
                                 if (blackForestCoreForeground ||
                                     mountainSupportForeground)
@@ -903,17 +903,17 @@ namespace TelbeVex
                                     if (foregroundCardsAdded == 0)
                                     {
                                         BuildAcceptedSupportFallback(
-                                            h,
-                                            w,
-                                            cardsPerFace,
+                                            cardWidth,
+                                            cardHeight,
+                                            cardAtlasIndex,
                                             clusterSample.Biome,
-                                            out h0,
-                                            out w0);
+                                            out acceptedWidth,
+                                            out acceptedHeight);
                                         PlacementValidationResult supportVisual =
                                             RetargetAcceptedVisualValidation(
                                                 placement,
-                                                h0,
-                                                w0);
+                                                acceptedWidth,
+                                                acceptedHeight);
                                         foregroundCardsAdded =
                                             AddValidatedCrossedAtlasCards(
                                                 treeVerts,
@@ -923,10 +923,10 @@ namespace TelbeVex
                                                 supportVisual,
                                                 supportVisual.FinalBaseY,
                                                 clusterZ,
-                                                h0,
-                                                w0,
+                                                acceptedWidth,
+                                                acceptedHeight,
                                                 tangentYaw,
-                                                cardsPerFaceForeground,
+                                                acceptedAtlasIndex,
                                                 planeCount,
                                                 cardKind,
                                                 clusterSample.Biome,
@@ -934,7 +934,7 @@ namespace TelbeVex
                                                 treeCardCap - treeCardCount,
                                                 continuation.GeometryOverloadState,
                                                 out addedTreePlanes,
-                                                out geometryOverload);
+                                                out singlePlaneLodUsed);
                                     }
                                 }
                                 // Planes are recorded even when zero cards were added. The logical
@@ -947,7 +947,7 @@ namespace TelbeVex
                                 if (blackForestCoreForeground &&
                                     foregroundCardsAdded > 0)
                                 {
-                                    if (geometryOverload)
+                                    if (singlePlaneLodUsed)
                                     {
                                         _blackForestSinglePlaneCardsDetected++;
                                     }
@@ -958,17 +958,17 @@ namespace TelbeVex
                                 }
                                 if (foregroundCardsAdded > 0)
                                 {
-                                    treeBucket.RecordLogicalTreeCard(geometryOverload);
+                                    treeBucket.RecordLogicalTreeCard(singlePlaneLodUsed);
                                     stableCardRecords.Add(StableForestCardRecord(
                                         subclusterHash,
                                         clusterX,
                                         clusterZ,
-                                        cardsPerFaceForeground,
+                                        acceptedAtlasIndex,
                                         clusterSample.Biome));
                                     if (blackForestCoreForeground)
                                     {
                                         RecordAcceptedBlackForestAtlasSelection(
-                                            cardsPerFaceForeground,
+                                            acceptedAtlasIndex,
                                             RingForDistance(finalDistance));
                                     }
                                     _densityAcceptedCards++;
@@ -998,10 +998,10 @@ namespace TelbeVex
                                     }
                                     if (_buildingPrimaryCoverageJob &&
                                         ContinuousForestCoverageEnabled() &&
-                                        boundaryBandCoverageCandidate)
+                                        continuousCoverageCandidate)
                                     {
                                         _ringCoverageFallbackAccepted[(int)candidateRing]++;
-                                        if (boundaryBandClimateForce)
+                                        if (blackForestCandidate)
                                             _blackForestCoverageFallbackAccepted++;
                                     }
                                 }
@@ -1035,7 +1035,7 @@ namespace TelbeVex
                                 }
                                 if (_buildingPrimaryCoverageJob &&
                                     ContinuousForestCoverageEnabled() &&
-                                    boundaryBandCoverageCandidate)
+                                    continuousCoverageCandidate)
                                 {
                                     int failedRing = (int)candidateRing;
                                     _ringCoverageFallbackFailed[failedRing]++;
@@ -1076,7 +1076,7 @@ namespace TelbeVex
                                 // capped so that 0.8 times it fits the width.
                                 float proxySupportWidth = Mathf.Max(
                                     canopyScale * 0.8f,
-                                    h) / Mathf.Max(
+                                    cardWidth) / Mathf.Max(
                                     DefaultPlainsContinuousCoverage,
                                     FootprintRadiusScale(clusterSample.Biome));
                                 proxySupportWidth = ClampGroundCardWidth(
@@ -1500,7 +1500,7 @@ namespace TelbeVex
             _forestCandidatesProcessedThisFrame += cpuIterations;
             _forestGroundingSamplesThisFrame += cpuIterations;
             _forestMeshCardsAppendedThisFrame +=
-                Mathf.Max(0, treeCardCount + canopyCardCount - appendedSinceRejection);
+                Mathf.Max(0, treeCardCount + canopyCardCount - cardsAtLastYield);
             _forestCurrentJobCandidateIndex = candidateIndex;
             _forestCurrentJobCandidateTotal = tileCandidateTotal;
             // The cap-hit counter rises once per tile whenever the candidate cap thinned the grid.

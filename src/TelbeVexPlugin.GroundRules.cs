@@ -209,13 +209,13 @@ namespace TelbeVex
             {
                 return false;
             }
-            // side is forward rotated a quarter turn counter-clockwise in the XZ plane. The 2D y
+            // forward is side rotated a quarter turn counter-clockwise in the XZ plane. The 2D y
             // component stands for world Z.
-            Vector2 forward = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-            Vector2 side = new Vector2(-forward.y, forward.x);
+            Vector2 side = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
+            Vector2 forward = new Vector2(-side.y, side.x);
             Vector2 expectedAnchor = new Vector2(x, z)
-                + (side * _rootAnchorForwardOffset.Value)
-                + (forward * _rootAnchorSideOffset.Value);
+                + (forward * _rootAnchorForwardOffset.Value)
+                + (side * _rootAnchorSideOffset.Value);
             // The expected anchor is compared in X and Z only. Vector2.y holds the world Z
             // coordinate here.
             return Mathf.Abs(validation.RootAnchorWorldPosition.x - expectedAnchor.x) <= 0.001f

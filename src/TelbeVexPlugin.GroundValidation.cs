@@ -548,31 +548,31 @@ namespace TelbeVex
 
             // The anchor point is shifted from the card centre along the card's facing axes, so
             // the probe ring turns with the card.
-            var forward = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-            var right = new Vector2(-forward.y, forward.x);
-            Vector2 root = new Vector2(x, z) + right * _rootAnchorForwardOffset.Value + forward * _rootAnchorSideOffset.Value;
+            var side = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
+            var forward = new Vector2(-side.y, side.x);
+            Vector2 root = new Vector2(x, z) + forward * _rootAnchorForwardOffset.Value + side * _rootAnchorSideOffset.Value;
             float radius = Mathf.Max(0.1f, _rootAnchorSampleRadius.Value);
             float diagonal = radius * 0.70710677f;
             Vector2[] offsets = _rootAnchorExtraSamples.Value
                 ? new[]
                 {
                     Vector2.zero,
-                    right * radius,
-                    right * -radius,
-                    forward * -radius,
                     forward * radius,
-                    (right + forward) * diagonal,
-                    (right - forward) * diagonal,
-                    (-right + forward) * diagonal,
-                    (-right - forward) * diagonal
+                    forward * -radius,
+                    side * -radius,
+                    side * radius,
+                    (forward + side) * diagonal,
+                    (forward - side) * diagonal,
+                    (-forward + side) * diagonal,
+                    (-forward - side) * diagonal
                 }
                 : new[]
                 {
                     Vector2.zero,
-                    right * radius,
-                    right * -radius,
+                    forward * radius,
                     forward * -radius,
-                    forward * radius
+                    side * -radius,
+                    side * radius
                 };
 
             bool exactSupport = RequiresExactVisibleLandSupport(distance);
@@ -639,7 +639,7 @@ namespace TelbeVex
 
             bool rejectWaterChannel = _rejectIfRootAnchorOverWaterChannel.Value || (IsSwampBiome(biome) && _swampRejectRootNearOpenWater.Value);
             RootAnchorRejectReason channelReason;
-            if (rejectWaterChannel && HasUnsafeRootWaterChannel(biome, root, forward, right, distance, waterLevel, rootMinimumAboveWater, out channelReason))
+            if (rejectWaterChannel && HasUnsafeRootWaterChannel(biome, root, side, forward, distance, waterLevel, rootMinimumAboveWater, out channelReason))
             {
                 return RejectRootAnchor(ref validation, biome, channelReason, ratio);
             }

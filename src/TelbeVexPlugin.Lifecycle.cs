@@ -575,11 +575,11 @@ namespace TelbeVex
         {
             try
             {
-                string weatherName;
+                string tierReason;
                 string biomeName;
-                ClearSkyWeatherTier tier = ClassifyClearSkyTier(out weatherName, out biomeName);
+                ClearSkyWeatherTier tier = ClassifyClearSkyTier(out tierReason, out biomeName);
                 _clearSkyTier = tier;
-                _clearSkyPreservationReason = weatherName;
+                _clearSkyPreservationReason = tierReason;
                 _clearSkyBiomeName = biomeName;
                 float masterStrength = _clearSkiesStrength != null ? Mathf.Clamp01(_clearSkiesStrength.Value) : 0.85f;
                 ClearSkiesOperatingMode mode = _clearSkiesOperatingMode != null
@@ -638,7 +638,7 @@ namespace TelbeVex
                 _hazeStatus = "Real Clear Skies: " + mode.ToString() + " | " + tier.ToString() +
                     (crystalClearActive ? " | CRYSTAL CLEAR EVENT ACTIVE" : "") +
                     " blend " + _clearSkyCurrentBlend.ToString("F2", CultureInfo.InvariantCulture) + "/" + _clearSkyTargetBlend.ToString("F2", CultureInfo.InvariantCulture) +
-                    " (" + weatherName + ")";
+                    " (" + tierReason + ")";
                 _lastClearSkyException = "none";
             }
             catch (Exception ex)
@@ -685,9 +685,9 @@ namespace TelbeVex
             {
                 _crystalClearScheduledForDay = day;
                 int seed = _provider != null ? _provider.StableSeed : 0;
-                float daySeed = Hash01(HashCombine(seed, day, 90210));
+                float dayRoll = Hash01(HashCombine(seed, day, 90210));
                 float chance = _crystalClearChancePerClearDay != null ? Mathf.Clamp01(_crystalClearChancePerClearDay.Value) : DefaultPlainsContinuousCoverage;
-                if (daySeed < chance)
+                if (dayRoll < chance)
                 {
                     float min = _crystalClearMinimumDurationMinutes != null ? _crystalClearMinimumDurationMinutes.Value : 4f;
                     float max = _crystalClearMaximumDurationMinutes != null ? _crystalClearMaximumDurationMinutes.Value : 12f;

@@ -305,7 +305,7 @@ namespace TelbeVex
             // These three values do not depend on the preset. They are read once, and each
             // preset's ranges are derived from the same H, start and cap.
             float nativeH = NativeTreelineHandoff();
-            float expectedStart = EffectiveTreeCardStart();
+            float treeCardStart = EffectiveTreeCardStart();
             float cap = ValidForestRange();
             for (int i = 0; i < presets.Length; i++)
             {
@@ -329,28 +329,28 @@ namespace TelbeVex
                 // The expected extension repeats the runtime formula for world-maximum presets.
                 // Those presets are therefore checked only for self-consistency, not against a
                 // fixed number.
-                float expectedDefault = profile.UseWorldMaximum ? Mathf.Max(0f, cap - nativeH) : expectedDistances[i];
+                float expectedExtension = profile.UseWorldMaximum ? Mathf.Max(0f, cap - nativeH) : expectedDistances[i];
                 // The outer range never passes the valid forest range. Example: H 300 with E 4000
                 // and cap 5000 gives min(4300, 5000) = 4300. With E 7000 it clamps to 5000.
-                float ordinaryOuter = Mathf.Min(nativeH + extension, cap);
-                float expectedOuter = Mathf.Min(nativeH + expectedDefault, cap);
+                float finalOuter = Mathf.Min(nativeH + extension, cap);
+                float expectedOuter = Mathf.Min(nativeH + expectedExtension, cap);
                 // Detailed trees stop at 85% of the extension past H, but never beyond the outer
                 // range. Example: H 300 and E 4000 give 300 + 3400 = 3700, which is below the 4300
                 // outer range, so 3700 is used.
-                float expectedDetail = Mathf.Min(ordinaryOuter, nativeH + extension * 0.85f);
+                float detailedTreeEnd = Mathf.Min(finalOuter, nativeH + extension * 0.85f);
 
                 // Tree cards must start before H by the seam overlap so the cards and the native
                 // treeline overlap instead of leaving a gap. The start is clamped at 0 when the
                 // overlap exceeds H.
-                PresetContractCheck(presets[i], "TreeStart", Mathf.Max(0f, nativeH - NativeTreelineSeamOverlap()), expectedStart, "EffectiveTreeCardStart");
+                PresetContractCheck(presets[i], "TreeStart", Mathf.Max(0f, nativeH - NativeTreelineSeamOverlap()), treeCardStart, "EffectiveTreeCardStart");
                 // The canopy starts a fixed offset beyond the tree-card start. Both terms are read
                 // at check time, so this confirms the formula, not a specific distance.
-                PresetContractCheck(presets[i], "CanopyStart", expectedStart + CanopyHandoffOffset(), CanopyStart(), "CanopyStart");
-                PresetContractCheck(presets[i], "Extension E", expectedDefault, extension, "PresetRuntimeProfile.ExtensionDistance/UseWorldMaximum");
-                PresetContractCheck(presets[i], "FinalOuterRange", expectedOuter, ordinaryOuter, "min(H + E, ValidForestRange)");
+                PresetContractCheck(presets[i], "CanopyStart", treeCardStart + CanopyHandoffOffset(), CanopyStart(), "CanopyStart");
+                PresetContractCheck(presets[i], "Extension E", expectedExtension, extension, "PresetRuntimeProfile.ExtensionDistance/UseWorldMaximum");
+                PresetContractCheck(presets[i], "FinalOuterRange", expectedOuter, finalOuter, "min(H + E, ValidForestRange)");
                 // The expected and actual detailed-tree ends use the same formula. They can differ
                 // only when the profile's extension differs from the expected default.
-                PresetContractCheck(presets[i], "DetailedTreeEnd", Mathf.Min(expectedOuter, nativeH + expectedDefault * 0.85f), expectedDetail, "H + E * 0.85");
+                PresetContractCheck(presets[i], "DetailedTreeEnd", Mathf.Min(expectedOuter, nativeH + expectedExtension * 0.85f), detailedTreeEnd, "H + E * 0.85");
                 // The budget and workload fields are compared exactly against the per-index tables
                 // above. Any retuning of a preset needs the matching table entry changed in the
                 // same edit.
@@ -364,9 +364,9 @@ namespace TelbeVex
                 // This guards against a fixed start floor near 500 m. A tree start at or above
                 // 499.5 while H is below 499.5 means something pushed the start past where H alone
                 // would put it. The half-metre margin absorbs float rounding of a 500 m value.
-                if (nativeH < 499.5f && expectedStart >= 499.5f)
+                if (nativeH < 499.5f && treeCardStart >= 499.5f)
                 {
-                    PresetContractViolation(presets[i].ToString(), "no 500m/550m TREE start floor", expectedStart.ToString("F1", System.Globalization.CultureInfo.InvariantCulture), "EffectiveTreeCardStart");
+                    PresetContractViolation(presets[i].ToString(), "no 500m/550m TREE start floor", treeCardStart.ToString("F1", System.Globalization.CultureInfo.InvariantCulture), "EffectiveTreeCardStart");
                 }
 
                 // A preset whose checks recorded anything does not get the "valid" log line. Its

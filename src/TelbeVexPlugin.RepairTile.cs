@@ -89,7 +89,7 @@ namespace TelbeVex
 
             int added;
             int crossedPlanes = 0;
-            bool crossedEmitted = false;
+            bool singlePlaneLodUsed = false;
             bool onePlane;
             CoverageRepairMeshBuffer meshBuffer;
             int shard;
@@ -100,14 +100,14 @@ namespace TelbeVex
             int triangleStart;
             Vector3 offset;
             Stopwatch uploadWatch;
-            Mesh mountMesh;
+            Mesh repairMesh;
             ForestTile newRepairTile;
             ForestChunk newRepairChunk;
             bool repairEnabled;
             try
             {
                 added = blackForest
-                    ? AddValidatedCrossedAtlasCards(repairVertices, repairUvs, repairTriangles, x, acceptedValidation, acceptedValidation.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, 2, kind, biome, distance, 4, _viewFacingForestOverloadState, out crossedPlanes, out crossedEmitted)
+                    ? AddValidatedCrossedAtlasCards(repairVertices, repairUvs, repairTriangles, x, acceptedValidation, acceptedValidation.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, 2, kind, biome, distance, 4, _viewFacingForestOverloadState, out crossedPlanes, out singlePlaneLodUsed)
                     : AddValidatedAtlasCard(repairVertices, repairUvs, repairTriangles, x, acceptedValidation, acceptedValidation.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, kind, biome, distance, 3);
 
                 // The first fallback runs only when the recomposed size differs from the requested
@@ -117,7 +117,7 @@ namespace TelbeVex
                 {
                     ConstrainAcceptedBlackForestFallback(acceptedWidth, acceptedHeight, out acceptedWidth, out acceptedHeight);
                     PlacementValidationResult conservative = RetargetAcceptedVisualValidation(validation, acceptedWidth, acceptedHeight);
-                    added = AddValidatedCrossedAtlasCards(repairVertices, repairUvs, repairTriangles, x, conservative, conservative.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, 2, kind, biome, distance, 4, _viewFacingForestOverloadState, out crossedPlanes, out crossedEmitted);
+                    added = AddValidatedCrossedAtlasCards(repairVertices, repairUvs, repairTriangles, x, conservative, conservative.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, 2, kind, biome, distance, 4, _viewFacingForestOverloadState, out crossedPlanes, out singlePlaneLodUsed);
                 }
                 else if (mountain && added == 0)
                 {
@@ -134,7 +134,7 @@ namespace TelbeVex
                     BuildAcceptedSupportFallback(width, height, atlas, biome, out acceptedWidth, out acceptedHeight);
                     PlacementValidationResult supported = RetargetAcceptedVisualValidation(validation, acceptedWidth, acceptedHeight);
                     added = blackForest
-                        ? AddValidatedCrossedAtlasCards(repairVertices, repairUvs, repairTriangles, x, supported, supported.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, 2, kind, biome, distance, 4, _viewFacingForestOverloadState, out crossedPlanes, out crossedEmitted)
+                        ? AddValidatedCrossedAtlasCards(repairVertices, repairUvs, repairTriangles, x, supported, supported.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, 2, kind, biome, distance, 4, _viewFacingForestOverloadState, out crossedPlanes, out singlePlaneLodUsed)
                         : AddValidatedAtlasCard(repairVertices, repairUvs, repairTriangles, x, supported, supported.FinalBaseY, z, acceptedWidth, acceptedHeight, rotation, acceptedAtlas, kind, biome, distance, 3);
                 }
             }
@@ -165,9 +165,9 @@ namespace TelbeVex
             }
 
             // Non-Black-Forest cards always count as one-plane. Black Forest counts as one-plane
-            // only when crossedEmitted is true, so it is tracked against the single-plane chunk
+            // only when singlePlaneLodUsed is true, so it is tracked against the single-plane chunk
             // limit.
-            onePlane = !blackForest || crossedEmitted;
+            onePlane = !blackForest || singlePlaneLodUsed;
             shard = 0;
             // Reuse the family-reserved shard and fill its remaining capacity.
             // Sixteen-bit indices and the explicit vertex cap still bound each
@@ -234,17 +234,17 @@ namespace TelbeVex
             // The whole shared mesh is rebuilt and uploaded on every append. Its time is added to
             // this frame's upload statistics.
             uploadWatch = Stopwatch.StartNew();
-            mountMesh = CreateMesh("QuaranoHorizonCoverageRepairChunk_" + coordX + "_" + coordZ + "_" + lane + "_s" + shard, meshBuffer.Vertices, meshBuffer.Uvs, meshBuffer.Triangles);
+            repairMesh = CreateMesh("QuaranoHorizonCoverageRepairChunk_" + coordX + "_" + coordZ + "_" + lane + "_s" + shard, meshBuffer.Vertices, meshBuffer.Uvs, meshBuffer.Triangles);
             uploadWatch.Stop();
             _forestMeshUploadTimeThisFrameMs += (float)uploadWatch.Elapsed.TotalMilliseconds;
-            if (mountMesh != null)
+            if (repairMesh != null)
             {
                 _forestMeshesUploadedThisFrame++;
                 _forestLongestMeshUploadMs = Mathf.Max(_forestLongestMeshUploadMs, (float)uploadWatch.Elapsed.TotalMilliseconds);
             }
             // On a failed upload, the appended ranges are removed so the buffer holds only the
             // cards already in its last good mesh.
-            if (mountMesh == null)
+            if (repairMesh == null)
             {
                 meshBuffer.Vertices.RemoveRange(vertexStart, meshBuffer.Vertices.Count - vertexStart);
                 meshBuffer.Uvs.RemoveRange(uvStart, meshBuffer.Uvs.Count - uvStart);
@@ -284,20 +284,20 @@ namespace TelbeVex
 
             if (mountain)
             {
-                newRepairChunk.MountainBiomeFilter.sharedMesh = mountMesh;
-                newRepairChunk.MountainBiomeMesh = mountMesh;
+                newRepairChunk.MountainBiomeFilter.sharedMesh = repairMesh;
+                newRepairChunk.MountainBiomeMesh = repairMesh;
                 newRepairChunk.MountainBiomeRenderer.sharedMaterial = material;
                 ConfigureTreeCardRenderer(newRepairChunk.MountainBiomeRenderer);
             }
             else
             {
-                newRepairChunk.TreeFilter.sharedMesh = mountMesh;
-                newRepairChunk.TreeCardMesh = mountMesh;
+                newRepairChunk.TreeFilter.sharedMesh = repairMesh;
+                newRepairChunk.TreeCardMesh = repairMesh;
                 newRepairChunk.TreeRenderer.sharedMaterial = material;
                 ConfigureTreeCardRenderer(newRepairChunk.TreeRenderer);
             }
 
-            meshBuffer.Mesh = mountMesh;
+            meshBuffer.Mesh = repairMesh;
             newRepairChunk.LogicalTreeCardCount++;
             if (onePlane)
             {
@@ -314,7 +314,7 @@ namespace TelbeVex
             // mountain cards, otherwise the number returned by the emitter.
             addedRepairPlanes = blackForest ? crossedPlanes : (mountain ? 1 : added);
             newRepairTile.TreeCardCount += addedRepairPlanes;
-            newRepairTile.EstimatedVertexCount = mountMesh.vertexCount;
+            newRepairTile.EstimatedVertexCount = repairMesh.vertexCount;
             // Ground-card records move from the temporary key to the shared owner key, so later
             // deactivation by owner covers them.
             MoveGroundCardRecordsToTile(tileKey, ownerKey);
@@ -613,17 +613,17 @@ namespace TelbeVex
         private int TerrainTileLimitInfo(out int requested, out string limitReason)
         {
             requested = _maxTerrainTiles != null && _maxTerrainTiles.Value > 0 ? _maxTerrainTiles.Value : 450;
-            int configurableAndBudget = PresetMaximumTerrainTileCeiling;
+            int terrainCeiling = PresetMaximumTerrainTileCeiling;
             // Limit = min(requested, panic ceiling, preset terrain ceiling), floored at 0. A
             // non-positive request defaults to 450.
-            int limit = Mathf.Max(0, Mathf.Min(requested, Mathf.Min(PanicTileCeiling(), configurableAndBudget)));
+            int limit = Mathf.Max(0, Mathf.Min(requested, Mathf.Min(PanicTileCeiling(), terrainCeiling)));
             if (limit >= requested)
             {
                 limitReason = "no clamp";
             }
-            else if (requested > configurableAndBudget && configurableAndBudget <= PanicTileCeiling())
+            else if (requested > terrainCeiling && terrainCeiling <= PanicTileCeiling())
             {
-                limitReason = "terrain slider ceiling " + configurableAndBudget.ToString(CultureInfo.InvariantCulture);
+                limitReason = "terrain slider ceiling " + terrainCeiling.ToString(CultureInfo.InvariantCulture);
             }
             else
             {

@@ -412,7 +412,7 @@ private bool _rebuildRequested = true;
                 /// into. It creates the buffer on first use, and opens a new split revision of the
                 /// same chunk cell once the current one is full.
                 /// </summary>
-                private ForestChunkBuffers RentOrCreateForestChunkBuffers(float worldX, float worldZ, float distanceFromAnchor, ref ForestChunkBuildContext result)
+                private ForestChunkBuffers RentOrCreateForestChunkBuffers(float worldX, float worldZ, float distanceFromAnchor, ref ForestChunkBuildContext context)
         {
             // Cards inside the boundary band use the build's boundary chunk size. Cards farther
             // out use a size that grows with the ring, so distant rings are batched into fewer,
@@ -420,9 +420,9 @@ private bool _rebuildRequested = true;
             float chunkSize;
             // The comparison is inclusive, so a card exactly on boundaryBandOuter still gets the
             // boundary size.
-            if (distanceFromAnchor <= result.boundaryBandOuter)
+            if (distanceFromAnchor <= context.boundaryBandOuter)
             {
-                chunkSize = result.boundaryChunkSize;
+                chunkSize = context.boundaryChunkSize;
             }
             else
             {
@@ -430,23 +430,23 @@ private bool _rebuildRequested = true;
                 // below can only raise it, because each one goes through Mathf.Max, never lower
                 // it.
                 chunkSize = NormalForestChunkSize();
-                ForestRing resultRing = RingForDistance(distanceFromAnchor);
+                ForestRing ring = RingForDistance(distanceFromAnchor);
                 // Horizon merging applies only when the option exists and is switched on. A null
                 // config entry counts as off, so the base size is kept.
-                if (resultRing == ForestRing.Horizon && _forestVeryFarChunkMergeEnabled != null && _forestVeryFarChunkMergeEnabled.Value)
+                if (ring == ForestRing.Horizon && _forestVeryFarChunkMergeEnabled != null && _forestVeryFarChunkMergeEnabled.Value)
                 {
                     // The horizon size is clamped to the range [base, 192]. With the default 160
                     // and a base of 64, the chunk is 160 units wide. A configured 300 still gives
                     // 192, unless the base size is larger than 192, in which case the base wins.
                     chunkSize = Mathf.Min(192f, Mathf.Max(chunkSize, _forestVeryFarChunkSize != null ? _forestVeryFarChunkSize.Value : 160f));
                 }
-                else if (resultRing == ForestRing.Far && _forestFarChunkMergeEnabled != null && _forestFarChunkMergeEnabled.Value)
+                else if (ring == ForestRing.Far && _forestFarChunkMergeEnabled != null && _forestFarChunkMergeEnabled.Value)
                 {
                     // Far chunks have no upper clamp, unlike horizon chunks. A large configured
                     // value widens them directly. If the entry is missing, the default is 128.
                     chunkSize = Mathf.Max(chunkSize, _forestFarChunkSize != null ? _forestFarChunkSize.Value : 128f);
                 }
-                else if (resultRing == ForestRing.Mid)
+                else if (ring == ForestRing.Mid)
                 {
                     // Mid chunks are always merged; no enable flag is checked. The default of 96
                     // applies only when the config entry is null.
@@ -471,19 +471,19 @@ private bool _rebuildRequested = true;
                 // indices but use different sizes therefore never share a buffer. The rounding
                 // also means sizes that differ by less than half a unit map to the same key.
                 var key = (Mathf.RoundToInt(chunkSize), chunkX, chunkZ, cardSplitRevision);
-                if (!result.chunkBuffers.TryGetValue(key, out buffers))
+                if (!context.chunkBuffers.TryGetValue(key, out buffers))
                 {
-                    buffers = RentForestChunkBuffers(chunkX, chunkZ, chunkSize, cardSplitRevision, result.continuation);
+                    buffers = RentForestChunkBuffers(chunkX, chunkZ, chunkSize, cardSplitRevision, context.continuation);
                     // The buffer is stored before anything else is looked up. Later cards in this
                     // cell then find it through TryGetValue instead of renting another one.
-                    result.chunkBuffers[key] = buffers;
+                    context.chunkBuffers[key] = buffers;
                     // Only a new revision above 0 counts as a split. Opening the very first buffer
                     // of a cell adds nothing to either counter.
                     if (cardSplitRevision > 0)
                     {
                         // The indexer can be used directly here because the loop only reaches
                         // revision N after revision N-1 was found in the dictionary.
-                        var previousBuffer = result.chunkBuffers[(Mathf.RoundToInt(chunkSize), chunkX, chunkZ, cardSplitRevision - 1)];
+                        var previousBuffer = context.chunkBuffers[(Mathf.RoundToInt(chunkSize), chunkX, chunkZ, cardSplitRevision - 1)];
                         // This records why the previous buffer was closed. Reaching any card or
                         // vertex limit counts once as a card-limit split.
                         if (previousBuffer.DetailedCrossedLogicalCards >= MaximumDetailedCardsPerRendererChunk ||

@@ -160,21 +160,21 @@ namespace TelbeVex
 
             // The card record hash must be deterministic and match its
             // recorded value.
-            int firstDeclared = HashCombine(37199, 17, 29);
-            int secondDeclared = HashCombine(37199, 17, 29);
+            int firstTreeSeed = HashCombine(37199, 17, 29);
+            int secondTreeSeed = HashCombine(37199, 17, 29);
             // Two records built from identical inputs must hash alike and match the recorded
             // literal, so any change to HashCombine or StableForestCardRecord fails here.
-            int firewalledFirst = StableForestCardRecord(firstDeclared, 123.25f,
+            int firstCardRecord = StableForestCardRecord(firstTreeSeed, 123.25f,
                 -67.75f, 0, Heightmap.Biome.BlackForest);
-            int firewalledSecond = StableForestCardRecord(secondDeclared, 123.25f,
+            int secondCardRecord = StableForestCardRecord(secondTreeSeed, 123.25f,
                 -67.75f, 0, Heightmap.Biome.BlackForest);
-            bool firewalledMurmurPure = firstDeclared == secondDeclared
-                && firewalledFirst == firewalledSecond
-                && firewalledFirst == 1391525808;
+            bool cardRecordHashStable = firstTreeSeed == secondTreeSeed
+                && firstCardRecord == secondCardRecord
+                && firstCardRecord == 1391525808;
 
             // The release profile and the support constants must keep their
             // accepted values.
-            bool releaseSchemaPresent = GoldenHighDensityProfile.CandidateTotal == MaximumSinglePlaneCardsPerRendererChunk
+            bool goldenProfileMatches = GoldenHighDensityProfile.CandidateTotal == MaximumSinglePlaneCardsPerRendererChunk
                 && NearlyEqual(GoldenHighDensityProfile.DensityMultiplier, 13.036f)
                 && GoldenHighDensityProfile.MaximumClusters == 6799
                 && GoldenHighDensityProfile.MaximumTreePlanes == 10945
@@ -183,7 +183,7 @@ namespace TelbeVex
                 && NearlyEqual(GoldenHighDensityProfile.MeadowsDistributedDensity, 1.3f)
                 && NearlyEqual(GoldenHighDensityProfile.MountainDistributedDensity, 1.15f)
                 && NearlyEqual(GoldenHighDensityProfile.PlainsDistributedDensity, 0.25f);
-            bool releaseBudgetsCorrect = releaseSchemaPresent
+            bool releaseBudgetsCorrect = goldenProfileMatches
                 && NearlyEqual(GoldenBlackForestSupportHeightMultiplier, 1.55f)
                 && NearlyEqual(2.0f, 2.0f)
                 && NearlyEqual(GoldenBlackForestSupportMinimumRatio, 0.42f)
@@ -204,7 +204,7 @@ namespace TelbeVex
                 && NearlyEqual(BlackForestTallPineTarget(ForestRing.Horizon), 0.85f);
 
             bool correct = faceGeometryCorrect
-                && firewalledMurmurPure
+                && cardRecordHashStable
                 && releaseBudgetsCorrect;
             if (correct)
                 Logger.LogInfo("GOLDEN RENDERING INVARIANT SELF-TEST PASSED");

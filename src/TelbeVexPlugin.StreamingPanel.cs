@@ -41,18 +41,18 @@ namespace TelbeVex
             // A missing config entry counts as incremental streaming being on. Only an explicit
             // false reports the legacy full-teardown fallback.
             bool incrementalOk = (_enableIncrementalForestStreaming == null) || _enableIncrementalForestStreaming.Value;
-                long v4543CoverageAuditedCells = 0L;
-                long v4543CoverageRemainingCells = 0L;
-                long v4543CoverageUncoveredCells = 0L;
-                int v4543CoastalSearchesActive = 0;
+                long coverageAuditedCells = 0L;
+                long coverageRemainingCells = 0L;
+                long coverageUncoveredCells = 0L;
+                int coastalSearchesActive = 0;
                 // The five rings are indexed 0 to 4, in the same H/N/M/F/Hor order that the
                 // per-ring arrays are printed in below. The totals are summed into long so large
                 // cell counts cannot overflow int.
                 for (int ringIndex = 0; ringIndex < 5; ringIndex++)
                 {
-                    v4543CoverageAuditedCells += _coverageAuditedCellsByRing[ringIndex];
-                    v4543CoverageRemainingCells += _coverageRemainingCellsByRing[ringIndex];
-                    v4543CoverageUncoveredCells += _coverageUncoveredCellsByRing[ringIndex];
+                    coverageAuditedCells += _coverageAuditedCellsByRing[ringIndex];
+                    coverageRemainingCells += _coverageRemainingCellsByRing[ringIndex];
+                    coverageUncoveredCells += _coverageUncoveredCellsByRing[ringIndex];
                 }
                 // Coastal searches are counted live from the repair queue on every draw, rather
                 // than read from a stored counter.
@@ -60,18 +60,18 @@ namespace TelbeVex
                 {
                     if (_coverageRepairQueue[repairIndex].CoastalSearchActive)
                     {
-                        v4543CoastalSearchesActive++;
+                        coastalSearchesActive++;
                     }
                 }
-                float v4543NearestForestEdge = _nearestEnabledForestChunkEdge;
+                float nearestForestEdge = _nearestEnabledForestChunkEdge;
                 // float.MaxValue is the sentinel for no enabled forest chunk. It maps to NaN so
                 // that no subtraction produces a huge gap that would look like coverage.
-                float v4543NearestForestGap = v4543NearestForestEdge < float.MaxValue ? v4543NearestForestEdge - NativeTreelineHandoff() : float.NaN;
+                float nearestForestGap = nearestForestEdge < float.MaxValue ? nearestForestEdge - NativeTreelineHandoff() : float.NaN;
                 // Coverage counts as OK only when an enabled forest chunk edge exists and reaches
                 // back to within the seam overlap of the native treeline handoff, plus half a
                 // metre of slack. For example, with an overlap of 4 the gap may be as low as -4.5
                 // before the check fails. A NaN gap, meaning no enabled chunk edge, always fails.
-                bool v4543ForestCoverageOk = !float.IsNaN(v4543NearestForestGap) && v4543NearestForestGap >= -NativeTreelineSeamOverlap() - 0.5f;
+                bool forestCoverageOk = !float.IsNaN(nearestForestGap) && nearestForestGap >= -NativeTreelineSeamOverlap() - 0.5f;
             string[] lines = new string[]
             {
                 "Incremental streaming enabled: " + (incrementalOk ? "YES" : "NO (legacy full teardown fallback active)") + " | Adaptive governor: " + (AdaptiveHighPresetGovernorActive() ? "ON" : "off") + " (" + _adaptiveGovernorState + ") | Atlas barrier active/was active: " + (_forestAtlasBarrierActive ? "YES" : "no") + "/" + (_forestAtlasBarrierEverActive ? "yes" : "no"),
@@ -89,7 +89,7 @@ namespace TelbeVex
                 "Last rebuild reason: " + _lastRebuildReason,
                 "Last incremental update reason: " + _lastIncrementalUpdateReason,
                 (_forestDeterministicRestoreOk ? "DETERMINISTIC RESTORE OK" : "DETERMINISTIC RESTORE VIOLATION") + " (" + _forestDeterministicRestoreDetail + ")",
-                (_staticPlacementOk ? "STATIC PLACEMENT OK" : "STATIC PLACEMENT: TRANSFORM MOVED") + "  ||  " + (_forestHandoffOk && v4543ForestCoverageOk && HandoffFillCoverageStatus().StartsWith("HANDOFF COVERAGE OK", StringComparison.Ordinal) ? "HANDOFF COVERAGE OK" : "HANDOFF COVERAGE INSUFFICIENT"),
+                (_staticPlacementOk ? "STATIC PLACEMENT OK" : "STATIC PLACEMENT: TRANSFORM MOVED") + "  ||  " + (_forestHandoffOk && forestCoverageOk && HandoffFillCoverageStatus().StartsWith("HANDOFF COVERAGE OK", StringComparison.Ordinal) ? "HANDOFF COVERAGE OK" : "HANDOFF COVERAGE INSUFFICIENT"),
                 "-- Bounded tile generation (v4.6.15 Task 2) --",
                 "Active job: " + _forestActiveResumableJobs + " (" + _forestCurrentJobStage + ") | Candidates processed this frame: " + _forestCandidatesProcessedThisFrame + " | Grounding samples this frame: " + _forestGroundingSamplesThisFrame,
                 "Mesh vertices this frame: " + _forestMeshVerticesThisFrame + " | Longest single step: " + _forestLongestResumableStepMs.ToString("F1", CultureInfo.InvariantCulture) + "ms | Completed tiles: " + _forestCompletedTilesTotal + " | Cancelled jobs: " + _forestCancelledJobsTotal + " | Deferred uploads: " + _forestDeferredUploadsTotal,
@@ -119,8 +119,8 @@ namespace TelbeVex
                     "Pooled-buffer allocations forest/coverage: " + _forestPooledBufferAllocations + "/" + _coveragePooledBufferAllocations + " | estimated managed allocation growth this second: " + _forestGcAllocationsThisSecond + " bytes",
                     "-- FOREST COVERAGE --",
                     "Active sectors H/N/M/F/Hor: " + _activeCoverageSectorsByRing[0] + "/" + _activeCoverageSectorsByRing[1] + "/" + _activeCoverageSectorsByRing[2] + "/" + _activeCoverageSectorsByRing[3] + "/" + _activeCoverageSectorsByRing[4] + " | queued lightweight sectors: " + _coverageSectorLightweightQueue.Count,
-                    "Audited/remaining/uncovered valid-land cells: " + v4543CoverageAuditedCells + "/" + v4543CoverageRemainingCells + "/" + v4543CoverageUncoveredCells + " | unresolved gaps observed: " + _coverageUnresolvedGapCells,
-                    "Repair jobs queued: " + _coverageRepairQueue.Count + " | repair cards accepted: " + _coverageRepairCardsAccepted + " | coastal searches active: " + v4543CoastalSearchesActive + " | coastal recoveries accepted: " + _coverageCoastalRecoveriesAccepted,
+                    "Audited/remaining/uncovered valid-land cells: " + coverageAuditedCells + "/" + coverageRemainingCells + "/" + coverageUncoveredCells + " | unresolved gaps observed: " + _coverageUnresolvedGapCells,
+                    "Repair jobs queued: " + _coverageRepairQueue.Count + " | repair cards accepted: " + _coverageRepairCardsAccepted + " | coastal searches active: " + coastalSearchesActive + " | coastal recoveries accepted: " + _coverageCoastalRecoveriesAccepted,
                     "Maximum accepted-card gap H/N/M/F/Hor: " + _ringLargestObservedCoverageGap[0].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[1].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[2].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[3].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[4].ToString("F0", CultureInfo.InvariantCulture) + "m | limits 18/22/30/42/60m",
                     "Scheduler/coverage/mesh/diagnostic versions: " + BudgetSchedulingVersion + "/" + 2 + "/" + 1 + "/" + 4
             };

@@ -298,10 +298,10 @@ namespace TelbeVex
                 _startupForestBuildFrameCounter = 0;
             }
 
-            int activeCardsAtFrameStart = 0;
+            int visibleChunksAtFrameStart = 0;
             for (int i = 0; i < 5; i++)
             {
-                activeCardsAtFrameStart += _ringVisibleChunkCounts[i];
+                visibleChunksAtFrameStart += _ringVisibleChunkCounts[i];
             }
 
             float primaryIdle = Time.realtimeSinceStartup - _lastPrimaryProgressRealtime;
@@ -309,7 +309,7 @@ namespace TelbeVex
             // Bootstrap applies when no cards are visible at all or primary coverage has stalled
             // longer than the starvation limit. It overrides stress pausing so the view is never
             // left permanently empty.
-            bool bootstrap = activeCardsAtFrameStart == 0 || primaryIdle > starvationLimit;
+            bool bootstrap = visibleChunksAtFrameStart == 0 || primaryIdle > starvationLimit;
             _forestBootstrapActiveLastFrame = bootstrap;
 
             float frameMs = Time.unscaledDeltaTime * 1000f;
@@ -573,8 +573,8 @@ namespace TelbeVex
                 return;
             }
 
-            int built = AdaptiveHighPresetGovernorActive() ? 1 : TilesBuiltPerFrame();
-            while (built > 0 && _terrainQueue.Count > 0)
+            int buildsRemaining = AdaptiveHighPresetGovernorActive() ? 1 : TilesBuiltPerFrame();
+            while (buildsRemaining > 0 && _terrainQueue.Count > 0)
             {
                 TileRequest request = _terrainQueue.Dequeue();
                 // The key leaves the queued set even when the tile is already built or the build
@@ -589,7 +589,7 @@ namespace TelbeVex
                     }
                 }
 
-                built--;
+                buildsRemaining--;
             }
         }
 
@@ -751,9 +751,9 @@ namespace TelbeVex
             _lastTerrainTileQueued = _terrainQueue.Count;
             // This is the kept count minus new additions, so it equals the kept tiles already
             // built or still queued.
-            int keptBuilt = keep.Count - added;
+            int keptExisting = keep.Count - added;
             _lastQueueBudgetStatus = "terrain requests " + required.Count + " capped to " + toKeep + "/" + maxTiles +
-                " (keep " + keptBuilt + ", add " + added + ", remove " + removed + ")";
+                " (keep " + keptExisting + ", add " + added + ", remove " + removed + ")";
         }
 
         private void RunMovementRetentionSelfTestIfNeeded()

@@ -37,17 +37,17 @@ namespace TelbeVex
 
             // The test uses the tile under the build anchor and its +X neighbour, so the pair
             // shares an edge.
-            int ax = Mathf.FloorToInt(_buildAnchor.x / ContinuityTileSize());
-            int bz = Mathf.FloorToInt(_buildAnchor.z / ContinuityTileSize());
-            int ax2 = ax + 1;
-            int bz2 = bz;
-            long keyA = TileKey(ax, bz);
-            long keyB = TileKey(ax2, bz2);
+            int tileAX = Mathf.FloorToInt(_buildAnchor.x / ContinuityTileSize());
+            int tileAZ = Mathf.FloorToInt(_buildAnchor.z / ContinuityTileSize());
+            int tileBX = tileAX + 1;
+            int tileBZ = tileAZ;
+            long keyA = TileKey(tileAX, tileAZ);
+            long keyB = TileKey(tileBX, tileBZ);
 
-            ForestTile a1 = BuildForestTile(ax, bz);
+            ForestTile a1 = BuildForestTile(tileAX, tileAZ);
             string hashA1 = a1 != null ? a1.ContentHash : "empty";
             int countA1 = a1 != null ? a1.TreeCardCount + a1.CanopyCardCount : 0;
-            ForestTile b1 = BuildForestTile(ax2, bz2);
+            ForestTile b1 = BuildForestTile(tileBX, tileBZ);
             string hashB1 = b1 != null ? b1.ContentHash : "empty";
             int countB1 = b1 != null ? b1.TreeCardCount + b1.CanopyCardCount : 0;
             if (a1 != null) a1.Destroy();
@@ -60,10 +60,10 @@ namespace TelbeVex
 
             // The second pass builds B before A, the reverse of the first pass. A hash difference
             // therefore shows that one tile's output depends on which tile was built before it.
-            ForestTile b2 = BuildForestTile(ax2, bz2);
+            ForestTile b2 = BuildForestTile(tileBX, tileBZ);
             string hashB2 = b2 != null ? b2.ContentHash : "empty";
             int countB2 = b2 != null ? b2.TreeCardCount + b2.CanopyCardCount : 0;
-            ForestTile a2 = BuildForestTile(ax, bz);
+            ForestTile a2 = BuildForestTile(tileAX, tileAZ);
             string hashA2 = a2 != null ? a2.ContentHash : "empty";
             int countA2 = a2 != null ? a2.TreeCardCount + a2.CanopyCardCount : 0;
             if (a2 != null) a2.Destroy();
@@ -85,20 +85,20 @@ namespace TelbeVex
             if (pass)
             {
                 Logger.LogInfo("[New Horizons Treelines] " +
-                    "DETERMINISTIC TILE SELF-TEST PASSED -- tiles " + ax + "," + bz + " (" +
-                    countA1 + " cards) and " + ax2 + "," + bz2 + " (" + countB1 +
+                    "DETERMINISTIC TILE SELF-TEST PASSED -- tiles " + tileAX + "," + tileAZ + " (" +
+                    countA1 + " cards) and " + tileBX + "," + tileBZ + " (" + countB1 +
                     " cards) produced identical content hashes across reversed build orders.");
             }
             else
             {
                 _forestDeterministicRestoreOk = false;
                 _forestDeterministicRestoreDetail =
-                    "SELF-TEST FAILURE: order dependence between tiles " + ax + "," + bz +
-                    " and " + ax2 + "," + bz2;
+                    "SELF-TEST FAILURE: order dependence between tiles " + tileAX + "," + tileAZ +
+                    " and " + tileBX + "," + tileBZ;
                 Logger.LogError("[New Horizons Treelines] " +
                     "DETERMINISTIC RESTORE VIOLATION -- release-blocking self-test failure: tile " +
-                    ax + "," + bz + " hash " + hashA1 + "/" + countA1 + " (built first) vs " +
-                    hashA2 + "/" + countA2 + " (built second); tile " + ax2 + "," + bz2 +
+                    tileAX + "," + tileAZ + " hash " + hashA1 + "/" + countA1 + " (built first) vs " +
+                    hashA2 + "/" + countA2 + " (built second); tile " + tileBX + "," + tileBZ +
                     " hash " + hashB1 + "/" + countB1 + " vs " + hashB2 + "/" + countB2 + ".");
             }
         }
@@ -479,8 +479,8 @@ namespace TelbeVex
             // handoff of 500 and a tile size of 256 give 884 m.
             tile.WasBoundaryBandTile = distanceNow <= NativeTreelineHandoff() + 128f +
                                                  ContinuityTileSize();
-            tile.BuiltHBucket = NativeTreelineHandoff();
-            tile.BuiltOBucket = NativeTreelineSeamOverlap();
+            tile.BuiltHandoff = NativeTreelineHandoff();
+            tile.BuiltSeamOverlap = NativeTreelineSeamOverlap();
             tile.EstimatedVertexCount = EstimateForestTileVertexCount(tile);
             tile.ContentHash = ComputeForestTileContentHash(tile);
             {
@@ -558,7 +558,7 @@ namespace TelbeVex
             }
 
             bool newlyBuiltSwamp = false;
-            bool swampCoordinatesOk = true;
+            bool chunkCoordinatesOk = true;
             Vector3 forestRootPosition = _root != null ? _root.transform.position : Vector3.zero;
             for (int i = 0; i < tile.Chunks.Count; i++)
             {
@@ -582,7 +582,7 @@ namespace TelbeVex
                     // TreeCardMeshBottomSink counts as a violation.
                     if (coordError > TreeCardMeshBottomSink)
                     {
-                        swampCoordinatesOk = false;
+                        chunkCoordinatesOk = false;
                         _groundTransformOk = false;
                         _groundTransformDetail = "VIOLATION at " + chunkRef.Root.name +
                             ": position error " +
@@ -605,7 +605,7 @@ namespace TelbeVex
             }
             // The detail is reset to OK only while _groundTransformOk is still true. Here nothing
             // sets it back to true, so an earlier violation stays reported.
-            if (swampCoordinatesOk && _groundTransformOk)
+            if (chunkCoordinatesOk && _groundTransformOk)
             {
                 _groundTransformDetail = "OK (chunk-local vertices reconstructed and height-checked; last tile " +
                     tileX + "," + tileZ + ")";

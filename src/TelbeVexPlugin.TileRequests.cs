@@ -151,7 +151,7 @@ namespace TelbeVex
             // RingForDistance, because the ring enum is cast straight to an index.
             List<TileRequest>[,] primary = new List<TileRequest>[5, ForestCoverageSectorCount];
             int[,] primaryCursor = new int[5, ForestCoverageSectorCount];
-            bool[,] primarySectorWasEmpty = new bool[5, ForestCoverageSectorCount];
+            bool[,] primarySectorCounted = new bool[5, ForestCoverageSectorCount];
             List<TileRequest> reinforcement = new List<TileRequest>(requests.Count);
 
             for (int i = 0; i < requests.Count; i++)
@@ -174,11 +174,11 @@ namespace TelbeVex
                         primary[(int)ring, sector] = new List<TileRequest>();
                     }
                     primary[(int)ring, sector].Add(request);
-                    // Despite its name, this flag marks that the slot has already been counted, so
-                    // each (ring, sector) adds one to _ringValidLandSectors at most once.
-                    if (!primarySectorWasEmpty[(int)ring, sector])
+                    // The flag marks that the slot has already been counted, so each (ring, sector)
+                    // adds one to _ringValidLandSectors at most once.
+                    if (!primarySectorCounted[(int)ring, sector])
                     {
-                        primarySectorWasEmpty[(int)ring, sector] = true;
+                        primarySectorCounted[(int)ring, sector] = true;
                         _ringSectorHasValidLand[(int)ring, sector] = true;
                         _ringValidLandSectors[(int)ring]++;
                     }

@@ -663,11 +663,11 @@ namespace TelbeVex
         private void EvictForestCacheOutsideRetention()
         {
             float retention = _cacheRetentionDistance != null ? _cacheRetentionDistance.Value : 512f;
-            float continuityDistance = ContinuityTileSize();
+            float tileSize = ContinuityTileSize();
             float preload = _forestPreloadDistance != null ? _forestPreloadDistance.Value : 192f;
             // A cached tile is kept while it lies within the continuity end, plus one continuity
             // tile, preload and retention. For example 2000 + 256 + 192 + 512 = 2960.
-            float limit = ContinuityEnd() + continuityDistance + preload + retention;
+            float limit = ContinuityEnd() + tileSize + preload + retention;
             // Keys are copied first because matching tiles are removed from the cache inside the
             // loop.
             List<long> keys = new List<long>(_forestTileCache.Keys);

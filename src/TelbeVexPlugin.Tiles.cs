@@ -81,8 +81,8 @@ namespace TelbeVex
             public string GenerationSignatureBase;
             public string ContentHash;
             public bool WasBoundaryBandTile;
-            public float BuiltHBucket;
-            public float BuiltOBucket;
+            public float BuiltHandoff;
+            public float BuiltSeamOverlap;
             public int EstimatedVertexCount;
             public float LastUsedRealtime;
 

@@ -132,16 +132,16 @@ namespace TelbeVex
                         : (Color32)baseColor;
                 }
 
-                // Steepness ramps from 7° to 42° slope. "near" is a distance ramp from the
-                // exclusion radius to the view distance, not closeness. The +1 keeps the range
-                // from collapsing when the view distance does not exceed the radius.
+                // Steepness ramps from 7° to 42° slope, distanceRamp from the exclusion radius to
+                // the view distance. The +1 keeps the range from collapsing when the view distance
+                // does not exceed the radius.
                 float steepness = Smooth01(Mathf.InverseLerp(7f, 42f, sample.SlopeDegrees));
-                float near = Smooth01(Mathf.InverseLerp(VisualExclusionRadius(), Mathf.Max(VisualExclusionRadius() + 1f, FarTerrainViewDistance()), distance));
-                float slopeShade = 1f - (steepness * near * _terrainSlopeShadingStrength.Value);
+                float distanceRamp = Smooth01(Mathf.InverseLerp(VisualExclusionRadius(), Mathf.Max(VisualExclusionRadius() + 1f, FarTerrainViewDistance()), distance));
+                float slopeShade = 1f - (steepness * distanceRamp * _terrainSlopeShadingStrength.Value);
                 // Ground from 20 to 145 height gains up to 8% brightness, applied only as distance
                 // grows. The combined multiplier is clamped between
                 // GoldenMountainSupportMinimumRatio and 1.12.
-                float ridgeLift = Mathf.Clamp01(Mathf.InverseLerp(20f, 145f, sample.GroundY)) * 0.08f * near;
+                float ridgeLift = Mathf.Clamp01(Mathf.InverseLerp(20f, 145f, sample.GroundY)) * 0.08f * distanceRamp;
                 Color shaded = color * Mathf.Clamp(slopeShade + ridgeLift, GoldenMountainSupportMinimumRatio, 1.12f);
                 shaded.a = 1f;
 
@@ -303,16 +303,14 @@ namespace TelbeVex
 
             Color nearProvider;
             Color farProvider;
-            Color midProvider;
+            Color horizonProvider;
             _terrainColourDiagnosticNear = EvaluateTerrainColourForDiagnostics(near + 1f, out nearProvider);
-            // The variables are cross-named: farProvider belongs to the mid sample and midProvider
-            // to the horizon sample. The ratios pair them correctly.
             _terrainColourDiagnosticFar = EvaluateTerrainColourForDiagnostics(mid, out farProvider);
-            _terrainColourDiagnosticHorizon = EvaluateTerrainColourForDiagnostics(far, out midProvider);
+            _terrainColourDiagnosticHorizon = EvaluateTerrainColourForDiagnostics(far, out horizonProvider);
             _terrainColourDiagnosticProvider = nearProvider;
             _terrainColourDiagnosticNearRatio = LuminanceRatio(_terrainColourDiagnosticNear, nearProvider);
             _terrainColourDiagnosticFarRatio = LuminanceRatio(_terrainColourDiagnosticFar, farProvider);
-            _terrainColourDiagnosticHorizonRatio = LuminanceRatio(_terrainColourDiagnosticHorizon, midProvider);
+            _terrainColourDiagnosticHorizonRatio = LuminanceRatio(_terrainColourDiagnosticHorizon, horizonProvider);
             // Flags any sample more than 2% darker than its provider colour while clear-day colour
             // is eligible.
             _terrainColourPostCorrectionDarkening = IsEligibleClearDayTerrainColour() &&
@@ -537,8 +535,8 @@ namespace TelbeVex
             float effective;
             float tint = CalculateTerrainTintAmount(sample, distance, out forestMask, out distanceMask, out effective);
             float steepness = Smooth01(Mathf.InverseLerp(7f, 42f, sample.SlopeDegrees));
-            float near = Smooth01(Mathf.InverseLerp(VisualExclusionRadius(), Mathf.Max(VisualExclusionRadius() + 1f, FarTerrainViewDistance()), distance));
-            float slopeShade = steepness * near * _terrainSlopeShadingStrength.Value;
+            float distanceRamp = Smooth01(Mathf.InverseLerp(VisualExclusionRadius(), Mathf.Max(VisualExclusionRadius() + 1f, FarTerrainViewDistance()), distance));
+            float slopeShade = steepness * distanceRamp * _terrainSlopeShadingStrength.Value;
             return "distance " + Mathf.RoundToInt(distance).ToString() +
                    "m, forestMask " + forestMask.ToString("F2", CultureInfo.InvariantCulture) +
                    ", distanceMask " + distanceMask.ToString("F2", CultureInfo.InvariantCulture) +

@@ -213,11 +213,11 @@ namespace TelbeVex
                 float rapidThreshold = _fastMovementRebuildDistance != null ? _fastMovementRebuildDistance.Value : 256f;
                 // Forced rebuilds and moves past the fast-movement threshold (256 m by default)
                 // skip the minimum sync interval. Ordinary moves wait for it.
-                bool rapidMovementNamedRebuild = needsRing || distance >= rapidThreshold;
+                bool rapidRebuild = needsRing || distance >= rapidThreshold;
                 float movementSyncAge = Time.unscaledTime - _lastMovementSyncRealtime;
-                if (rapidMovementNamedRebuild || movementSyncAge >= EffectiveMinimumMovementSyncIntervalSeconds())
+                if (rapidRebuild || movementSyncAge >= EffectiveMinimumMovementSyncIntervalSeconds())
                 {
-                    if (rapidMovementNamedRebuild)
+                    if (rapidRebuild)
                     {
                         // v4.6.26: when the player outruns the adaptive movement
                         // cadence, refresh tree materials immediately.
@@ -581,7 +581,7 @@ namespace TelbeVex
                 // GetPixels32 throws on textures that are not CPU-readable. The catch below keeps
                 // the full-cell defaults in that case.
                 Color32[] pixels = texture.GetPixels32();
-                int half = texture.width / 2;
+                int halfWidth = texture.width / 2;
                 int halfHeight = texture.height / 2;
                 for (int cell = 0; cell < 4; cell++)
                 {
@@ -590,11 +590,11 @@ namespace TelbeVex
                     // the pixel array is the bottom of the texture.
                     int cellX = cell & 1;
                     int cellY = cell >> 1;
-                    int xStart = cellX * half;
-                    // The right column ends at the full width rather than 2*half, so on an odd
+                    int xStart = cellX * halfWidth;
+                    // The right column ends at the full width rather than 2*halfWidth, so on an odd
                     // width the extra column goes to the right cells. For example, width 101 gives
                     // a left cell of 0..49 and a right cell of 50..100.
-                    int xEnd = cellX == 0 ? half : texture.width;
+                    int xEnd = cellX == 0 ? halfWidth : texture.width;
                     // Cells with cellY 0 read the upper half of the pixel rows (halfHeight up to
                     // height), since texture rows run from the bottom up.
                     int yStart = cellY == 0 ? halfHeight : 0;
@@ -769,14 +769,14 @@ namespace TelbeVex
             try
             {
                 Color32[] pixels = texture.GetPixels32();
-                int half = texture.width / 2;
+                int halfWidth = texture.width / 2;
                 int halfHeight = texture.height / 2;
                 for (int cell = 0; cell < 4; cell++)
                 {
                     int cellX = cell & 1;
                     int cellY = cell >> 1;
-                    int xStart = cellX * half;
-                    int xEnd = cellX == 0 ? half : texture.width;
+                    int xStart = cellX * halfWidth;
+                    int xEnd = cellX == 0 ? halfWidth : texture.width;
                     // Atlas texture space is bottom-left: yMax is the top row, yMin is the ground row.
                     int yStart = cellY == 0 ? halfHeight : 0;
                     int yEnd = cellY == 0 ? texture.height : halfHeight;

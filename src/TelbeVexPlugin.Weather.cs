@@ -22,22 +22,22 @@ namespace TelbeVex
             biomeName = TryGetPlayerBiomeName();
             if (!string.IsNullOrEmpty(biomeName))
             {
-                string quotedFriendlyLabel = biomeName.ToLowerInvariant();
+                string lowerBiomeName = biomeName.ToLowerInvariant();
                 // A null config entry counts as "preserve", so the biome is kept as it is until
                 // config binding has run.
-                if (quotedFriendlyLabel.Contains("mistlands") && (_preserveMistlandsMist == null || _preserveMistlandsMist.Value))
+                if (lowerBiomeName.Contains("mistlands") && (_preserveMistlandsMist == null || _preserveMistlandsMist.Value))
                 {
                     reason = "Mistlands atmosphere preserved";
                     return ClearSkyWeatherTier.SpecialBiome;
                 }
 
-                if (quotedFriendlyLabel.Contains("ashlands") && (_preserveAshlandsAtmosphere == null || _preserveAshlandsAtmosphere.Value))
+                if (lowerBiomeName.Contains("ashlands") && (_preserveAshlandsAtmosphere == null || _preserveAshlandsAtmosphere.Value))
                 {
                     reason = "Ashlands atmosphere preserved";
                     return ClearSkyWeatherTier.SpecialBiome;
                 }
 
-                if (quotedFriendlyLabel.Contains("deepnorth") && (_preserveDeepNorthAtmosphere == null || _preserveDeepNorthAtmosphere.Value))
+                if (lowerBiomeName.Contains("deepnorth") && (_preserveDeepNorthAtmosphere == null || _preserveDeepNorthAtmosphere.Value))
                 {
                     reason = "Deep North atmosphere preserved";
                     return ClearSkyWeatherTier.SpecialBiome;
@@ -56,8 +56,8 @@ namespace TelbeVex
                 string lower = (_weatherName ?? "").ToLowerInvariant();
                 // Rain, snow and blizzard are governed by the rain-and-snow setting. Every other
                 // blocked name, such as mist, swamp or crypt, is governed by the storm setting.
-                bool isSnow = lower.Contains("rain") || lower.Contains("snow") || lower.Contains("blizzard");
-                bool shouldPreserve = isSnow
+                bool isRainOrSnow = lower.Contains("rain") || lower.Contains("snow") || lower.Contains("blizzard");
+                bool shouldPreserve = isRainOrSnow
                     ? (_preserveRainAndSnow == null || _preserveRainAndSnow.Value)
                     : (_preserveStormWeather == null || _preserveStormWeather.Value);
                 if (shouldPreserve)
