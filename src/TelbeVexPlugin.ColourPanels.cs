@@ -6,7 +6,7 @@ using UnityEngine;
 namespace TelbeVex {
 public sealed partial class TelbeVexPlugin : BaseUnityPlugin {
 void DrawTrueColourDistantLandPanel() {
-    // v4.6.31: one continuous on-screen answer to "has the actual True Colour target been modified?" (Part 'prove the true-colour target').
+    // v4.6.31: one continuous on-screen answer to "has the actual True Colour target been modified?".
     float px=12f,py=12f;
     GUI.Box(new Rect(px,py,1380f,620f),"New Horizons Treelines v4.6.31 -- Continuous Terrain Colour Diagnostics (page 7/10)");
     // A null config entry counts as disabled, so the panel can draw before binding without
@@ -35,7 +35,7 @@ void DrawTrueColourDistantLandPanel() {
         "Native fog multiplier (Real Clear Skies): "+fog.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" | New Horizons haze multiplier: "+haze.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" | New Horizons forest-tint multiplier: "+tint.ToString("F2",System.Globalization.CultureInfo.InvariantCulture),
         "Preserve Storm/Special Biome Atmosphere: "+(_preserveStormTerrainAtmosphere!=null&&_preserveStormTerrainAtmosphere.Value?"ON":"off")+" / "+(_preserveSpecialBiomeAtmosphereTerrain!=null&&_preserveSpecialBiomeAtmosphereTerrain.Value?"ON":"off"),
         "Terrain-colour tier key: "+(_lastTrueColourTierKey??"n/a")+" | Pending terrain-colour rebuild: "+(_pendingTerrainColourRebuildDebounce>0f?_pendingTerrainColourRebuildDebounce.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"s":"none"),
-        // v4.6.31 temporary target-proof readout (Part 'prove the true-colour target')
+        // v4.6.31 temporary target-proof readout
         "-- True Colour diagnostic target test (Part 'prove the true-colour target') --","True Colour Diagnostic Target: "+(_trueColourDiagnosticTarget!=null?_trueColourDiagnosticTarget.Value.ToString():TrueColourDiagnosticTarget.Off.ToString())+BuildTrueColourDiagnosticDetail(),"TRUE COLOUR APPLY: "+(_trueColourDiagnosticTarget!=null&&_trueColourDiagnosticTarget.Value!=TrueColourDiagnosticTarget.Off?"OVERRIDDEN (diagnostic tint active -- do not ship)":(enabled?(UsesFullResolutionProviderTerrainColour()?"OK (full-resolution provider map + live shared weather/daylight colour)":(amount>0.01f?"OK (blend "+amount.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" baked into fallback terrain textures)":"OK (0 blend -- not clear weather right now)")):"TARGET NOT FOUND (feature disabled)")),
         "-- Range (preset/E, see also page 3) --",
         "Active preset: "+_qualityPreset.Value+" | Extension E: "+Mathf.RoundToInt(ExtensionDistance())+"m | Final outer boundary: "+Mathf.RoundToInt(FinalForestRange())+"m | Range clamp reason: "+RangeClampReason(),
@@ -43,7 +43,7 @@ void DrawTrueColourDistantLandPanel() {
         "Ambient luminance: "+_lastAmbientLuminanceForDiagnostics.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" | Lighting period: "+CurrentLightingPeriodName()+" | Tree brightness multiplier: "+_lastTreeBrightnessForDiagnostics.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" | Natural Daylight Darkening: "+(_naturalDaylightDarkening!=null&&_naturalDaylightDarkening.Value?"ON":"off"),
         "Biome Colour Preservation: "+(_biomeColourPreservation!=null?_biomeColourPreservation.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?")+" | Weather Colour Influence: "+(_weatherColourInfluence!=null?_weatherColourInfluence.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?")+" | Minimum Tree Luminance: "+(_minimumTreeLuminance!=null?_minimumTreeLuminance.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?"),
         "Distance zone gradient: Zone2 (mid) "+(_midDistanceOriginalColourStrength!=null?_midDistanceOriginalColourStrength.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?")+" | Zone3 (far/horizon) "+(_farDistanceOriginalColourStrength!=null?_farDistanceOriginalColourStrength.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?")+" atmospheric "+(_farDistanceAtmosphericInfluence!=null?_farDistanceAtmosphericInfluence.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?"),
-        // v4.6.31: Zone 1 near-handoff tree colour preservation (Part 19); 'Chunks tinted' is the all-size distance-gated count across every chunk generator (Part 'all-tree-size colour preservation').
+        // v4.6.31: Zone 1 near-handoff tree colour preservation; 'Chunks tinted' is the all-size distance-gated count across every chunk generator.
         "-- Near-handoff tree colour (Zone 1) --","Preserve Original Colour Near Handoff: "+(_preserveOriginalColourNearHandoff!=null&&_preserveOriginalColourNearHandoff.Value?"ON":"off")+" | Applied Zone 1 (all chunk sizes): H to H+"+Mathf.RoundToInt(_nearHandoffColourBandWidth!=null?_nearHandoffColourBandWidth.Value:800f)+"m (distance-gated all chunk sizes) | Chunks tinted this pass: "+_nearHandoffChunksTinted,
         "Near-handoff brightness (daylight-preserved): "+_lastNearHandoffBrightnessForDiagnostics.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" | Original colour strength: "+(_nearHandoffDaylightOriginalColourStrength!=null?_nearHandoffDaylightOriginalColourStrength.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?")+" | Weather influence: "+(_nearHandoffWeatherColourInfluence!=null?_nearHandoffWeatherColourInfluence.Value.ToString("F2",System.Globalization.CultureInfo.InvariantCulture):"?")
     };
@@ -54,7 +54,7 @@ void DrawTrueColourDistantLandPanel() {
     for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+(float)i*20f,1356f,20f),lines[i],_overlayStyle);
 }
 void DrawTreeLightingPanel() {
-    // v4.6.31: separate continuous tree-lighting panel (Part 'continuous diagnostics').
+    // v4.6.31: separate continuous tree-lighting panel.
     float px=12f,py=12f;
     GUI.Box(new Rect(px,py,1380f,400f),"New Horizons Treelines v4.6.31 -- Continuous Tree Lighting Diagnostics (page 8/10)");
     // This counts the four shared card materials that are loaded, shown as n/4. Zero loaded counts
@@ -88,19 +88,19 @@ void DrawTreeLightingPanel() {
     for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+(float)i*20f,1356f,20f),lines[i],_overlayStyle);
 }
 void DrawHandoffFillPanel() {
-    // v4.6.31: native-tree-distance detection, numeric handoff trace, and forced exact-handoff fill (Parts 13-17).
+    // v4.6.31: native-tree-distance detection, numeric handoff trace, and forced exact-handoff fill.
     float px=12f,py=12f;
     GUI.Box(new Rect(px,py,1380f,440f),"New Horizons Treelines v4.6.31 -- Exact Handoff Trace / Guaranteed Fill (page 9/10)");
     NativeTreelineMode mode=_nativeTreelineMode!=null?_nativeTreelineMode.Value:NativeTreelineMode.AutoDetect;
     float h=NativeTreelineHandoff();
-    float treeStart=EffectiveTreeCardStart(); // H - O (BoundaryOffset) - unchanged Phase 6.
-    // float.MaxValue is the "no enabled edge" sentinel. Every use below tests gap<float.MaxValue
+    float treeStart=EffectiveTreeCardStart(); // H - O (BoundaryOffset).
+    // float.MaxValue is the "no enabled edge" sentinel. Every use below tests nearestEdge<float.MaxValue
     // before doing arithmetic with it.
-    float gap=_nearestEnabledForestChunkEdge; // v4.6.31: always measure the nearest visible forest/tree card start (Part "Primary coverage metric").
+    float nearestEdge=_nearestEnabledForestChunkEdge; // v4.6.31: always measure the nearest visible forest/tree card start.
     // NaN stands for "nothing visible", distinct from a real gap of zero. With H at 215m and a
     // nearest edge at 219m this gives +4m; an edge at 210m gives -5m, which the status below
     // reports as inside H.
-    float gapFromH=gap<float.MaxValue?gap-h:float.NaN;
+    float gapFromH=nearestEdge<float.MaxValue?nearestEdge-h:float.NaN;
     // A missing config entry falls back to a 4m tolerance, so the trace and the strict status stay
     // usable before config binding.
     float seamTol=_nativeTreelineSeamTolerance!=null?_nativeTreelineSeamTolerance.Value:4f;
@@ -122,8 +122,8 @@ void DrawHandoffFillPanel() {
     // nearest enabled renderer edge sits at 240m, with a 4m tolerance, means the candidate
     // survived generation and the loss is in chunk visibility. It needs both distances measured; a
     // gap within tolerance leaves the earlier verdict.
-    if(gap<float.MaxValue&&_traceNearestAcceptedCardDistance<float.MaxValue&&(gap-_traceNearestAcceptedCardDistance)>seamTol) exactBlockerStage="runtime chunk visibility bounds (card accepted at "+_traceNearestAcceptedCardDistance.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m, but nearest enabled renderer edge is "+gap.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m)";
-    // v4.6.31: strict 215m handoff (Part "Success criterion").
+    if(nearestEdge<float.MaxValue&&_traceNearestAcceptedCardDistance<float.MaxValue&&(nearestEdge-_traceNearestAcceptedCardDistance)>seamTol) exactBlockerStage="runtime chunk visibility bounds (card accepted at "+_traceNearestAcceptedCardDistance.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m, but nearest enabled renderer edge is "+nearestEdge.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m)";
+    // v4.6.31: strict 215m handoff.
     string strictHandoffStatus;
     // The order of these branches matters. NaN must be handled first because every comparison with
     // NaN is false and would otherwise fall through to the GAP branch. The -0.05m slack keeps
@@ -138,7 +138,7 @@ void DrawHandoffFillPanel() {
         "Native Treeline Mode: "+mode+" | Manual calibrated H (raw, ManualCalibrated only): "+(mode==NativeTreelineMode.ManualCalibrated?Mathf.RoundToInt(RawNativeTreelineRadius()).ToString()+"m":"n/a (mode is not ManualCalibrated)"),
         "Effective H (after handoff offset): "+Mathf.RoundToInt(h)+"m | Effective inner boundary (H - O): "+Mathf.RoundToInt(treeStart)+"m",
         "Preset override of H: none (presets only ever set Extension Distance E -- see Part 14/15, unchanged this pass) | Fallback ignored: "+(mode==NativeTreelineMode.ManualCalibrated?"yes (DefaultFallback/AutoDetect values are not consulted while ManualCalibrated is active)":"n/a")+" | Preset cannot override H: yes",
-        // v4.6.31: numeric per-stage handoff trace (Part "Required numeric trace").
+        // v4.6.31: numeric per-stage handoff trace.
         "-- Numeric handoff trace (nearest distance from build anchor, metres, rolling 2s window) --",
         "Closest desired fixed forest cell (H itself): "+Mathf.RoundToInt(h)+"m",
         "Closest raw candidate (passed density+slope): "+FormatTraceDistance(_traceNearestRawCandidateDistance),
@@ -146,14 +146,14 @@ void DrawHandoffFillPanel() {
         "Closest candidate rejected by grounding/water/slope: "+FormatTraceDistance(_traceNearestGroundingRejectedDistance),
         "Closest candidate rejected by final-biome routing: "+FormatTraceDistance(_traceNearestBiomeRejectedDistance),
         "Closest accepted/emitted card: "+FormatTraceDistance(_traceNearestAcceptedCardDistance),
-        "Nearest enabled renderer-bounds edge (live, not windowed): "+(gap<float.MaxValue?Mathf.RoundToInt(gap).ToString()+"m":"none visible")+" | Final visible gap from H: "+(float.IsNaN(gapFromH)?"n/a":(gapFromH>=0?"+":"")+gapFromH.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m"),
+        "Nearest enabled renderer-bounds edge (live, not windowed): "+(nearestEdge<float.MaxValue?Mathf.RoundToInt(nearestEdge).ToString()+"m":"none visible")+" | Final visible gap from H: "+(float.IsNaN(gapFromH)?"n/a":(gapFromH>=0?"+":"")+gapFromH.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m"),
         "Visible card quads: H..H+100m "+_visibleCardQuadsHandoffTo100+" | H+100..H+350m "+_visibleCardQuadsHandoff100To350+" | Hidden start floor: "+(hiddenStartFloor?"HIDDEN START FLOOR ACTIVE":"none")+" | Exact start source: "+nativeModeLabel,
         "Exact first stage losing the nearest candidate: "+exactBlockerStage,
-        // v4.6.31: guaranteed band-specific forced handoff fill (Part 14).
+        // v4.6.31: guaranteed band-specific forced handoff fill.
         "-- Guaranteed handoff-fill band (H to H+"+Mathf.RoundToInt(HandoffFillBandWidth())+"m) --",
         "Enable Guaranteed Handoff Fill: "+(HandoffFillEnabled()?"ON":"off")+" | Uses biome density: "+(_handoffFillUsesBiomeDensity!=null&&_handoffFillUsesBiomeDensity.Value?"yes":"no")+" | Requires valid forest land: "+(_handoffFillRequiresValidForestLand!=null&&_handoffFillRequiresValidForestLand.Value?"yes":"no"),
         "In-band candidate tests: "+_handoffFillBandCandidatesSeen+" | Forced attempts: "+_handoffFillBandCandidatesForced+" | Skipped by chance despite bias: "+_handoffFillBandCandidatesSkippedByChance+" | Accepted handoff card centres: "+_handoffFillBandCandidatesFilled,
-        // v4.6.31: bounded forced-cell visibility count + spatial coverage ratio (Part "Forced-handoff coverage acceptance criterion") - complements, does not replace, the chunk-renderer-bounds gap/violation counters above.
+        // v4.6.31: bounded forced-cell visibility count + spatial coverage ratio - complements, does not replace, the chunk-renderer-bounds gap/violation counters above.
         "Spatial coverage slots accepted/target: "+Math.Min(_handoffFillBandCandidatesFilled,(long)HandoffFillRequiredSpatialSlots())+"/"+HandoffFillRequiredSpatialSlots()+" ("+(HandoffFillSpatialCoverageRatio()*100f).ToString("F0",System.Globalization.CultureInfo.InvariantCulture)+"%) | Largest observed accepted-to-accepted gap: "+_handoffFillLargestObservedGap.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m | Maximum allowed: "+HandoffFillMaximumGap().ToString("F0",System.Globalization.CultureInfo.InvariantCulture)+"m | Violations: "+_handoffFillBandGapViolations,
         HandoffFillCoverageStatus(),
         strictHandoffStatus
