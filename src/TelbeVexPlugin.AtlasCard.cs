@@ -948,10 +948,9 @@ public sealed partial class TelbeVexPlugin
     {
         minGroundY = float.MaxValue;
         maxGroundY = float.MinValue;
-        float configuredTolerance = _maxFinalGroundFloatingError != null
+        float tolerance = _maxFinalGroundFloatingError != null
             ? _maxFinalGroundFloatingError.Value
             : DefaultPlainsContinuousCoverage;
-        float tolerance = configuredTolerance;
         if (IsSwampBiome(biome) && _swampMaxFinalFloatingClearance != null)
         {
             tolerance = Mathf.Min(tolerance, _swampMaxFinalFloatingClearance.Value);

@@ -409,7 +409,7 @@ namespace TelbeVex
                 // i runs to pointCount inclusive, so the final angle is exactly 2π and the last
                 // vertex lands on the first; with pointCount 256 the step is 360/256 ≈ 1.41
                 // degrees.
-                float angle = ((float)i / (float)pointCount) * Mathf.PI * 2f;
+                float angle = ((float)i / pointCount) * Mathf.PI * 2f;
                 float px = origin.x + Mathf.Cos(angle) * _calibrationRadius, pz = origin.z + Mathf.Sin(angle) * _calibrationRadius;
                 float sampledHeight; TrySampleCalibrationHeight(px, pz, origin.y, ref lastValidHeight, ref hasLastValidHeight, out sampledHeight);
                 // Guards against a non-finite offset from the config; the point is then placed at
@@ -458,8 +458,7 @@ namespace TelbeVex
             // last.
             renderer.loop = true;
             renderer.useWorldSpace = true;
-            float lineWidth = _calibrationGuideLineWidth != null ? _calibrationGuideLineWidth.Value : 2.0f;
-            renderer.widthMultiplier = lineWidth;
+            renderer.widthMultiplier = _calibrationGuideLineWidth != null ? _calibrationGuideLineWidth.Value : 2.0f;
             renderer.numCapVertices = 2;
             renderer.shadowCastingMode = ShadowCastingMode.Off; renderer.receiveShadows = false; renderer.lightProbeUsage = LightProbeUsage.Off; renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
             if (material != null) { renderer.material = material; renderer.startColor = color; renderer.endColor = color; }

@@ -537,11 +537,10 @@ namespace TelbeVex
                             _farLodSinglePlaneCardsRendered++;
                             // Each plane saved is counted as two triangles, one quad; for example
                             // an expected 3 planes drawn as 1 saves 4 triangles.
-                            long triAvoided = (long)System.Math.Max(0, goldenBudgetPlanes - singleAdded) * 2L;
-                            _farLodTrianglesAvoided += triAvoided;
+                            _farLodTrianglesAvoided += System.Math.Max(0, goldenBudgetPlanes - singleAdded) * 2L;
                             AtlasVisibleBounds singleBounds = VisibleBoundsForCard(kind, biome, atlasIndex);
                             float singleVisibleWidth = width * singleBounds.WidthFraction;
-                            _farLodAlphaTestedAreaAvoided += (long)System.Math.Max(0, goldenBudgetPlanes - singleAdded) * singleVisibleWidth * height;
+                            _farLodAlphaTestedAreaAvoided += System.Math.Max(0, goldenBudgetPlanes - singleAdded) * singleVisibleWidth * height;
                             RecordDebugCardBase(kind, x, singleBaseY, z, singleVisibleWidth, height);
                             return singleAdded;
                         }

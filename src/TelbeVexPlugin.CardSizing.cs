@@ -416,7 +416,6 @@ namespace TelbeVex
             float minimumAutomaticWidthScale = _blackForestMinimumAutomaticWidthScale != null
                 ? Mathf.Clamp01(_blackForestMinimumAutomaticWidthScale.Value)
                 : 0.8f;
-            float requestedWidth = requestedAtlasWidth;
             // Height shrinks by the same scale as width but never drops below the primary coverage
             // cell size.
             fallbackHeight = Mathf.Max(
@@ -432,11 +431,10 @@ namespace TelbeVex
                 : 48f;
             // The ratio floor is applied first and the model limit last, so the limit wins if the
             // two conflict.
-            float reducedWidth = Mathf.Clamp(
-                requestedWidth * minimumAutomaticWidthScale,
+            fallbackWidth = Mathf.Clamp(
+                requestedAtlasWidth * minimumAutomaticWidthScale,
                 fallbackHeight * minimumRatio,
                 modelWidthLimit);
-            fallbackWidth = reducedWidth;
             // Each call counts as one fallback, used for diagnostics.
             _blackForestScaleFallbacks++;
         }

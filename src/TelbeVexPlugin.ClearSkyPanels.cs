@@ -15,7 +15,7 @@ namespace TelbeVex
             bool enabled = _enableRealClearSkies != null && _enableRealClearSkies.Value;
             // A missing config entry falls back to NaturalWeatherAndOccasionalEvent rather than Disabled, so the panel
             // still reports the clear-sky state before config binding.
-            ClearSkiesOperatingMode mode = _clearSkiesOperatingMode != null ? (ClearSkiesOperatingMode)_clearSkiesOperatingMode.Value : ClearSkiesOperatingMode.NaturalWeatherAndOccasionalEvent;
+            ClearSkiesOperatingMode mode = _clearSkiesOperatingMode != null ? _clearSkiesOperatingMode.Value : ClearSkiesOperatingMode.NaturalWeatherAndOccasionalEvent;
             // Progress is 1 minus the remaining gap as a fraction of the target, clamped to 0..1.
             // Example: target 0.8, current 0.6 gives 1 - 0.2/0.8 = 75%. When both blends are near
             // zero there is no transition, so it reads 100%; the Small floor in the divisor keeps

@@ -51,7 +51,7 @@ void DrawTrueColourDistantLandPanel() {
     // pages. The label width of 1356 keeps 12px margins inside the 1380px box. A row count beyond
     // the box height will spill past the bottom edge, so the box height has to grow with the lines
     // array.
-    for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+(float)i*20f,1356f,20f),lines[i],_overlayStyle);
+    for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+i*20f,1356f,20f),lines[i],_overlayStyle);
 }
 void DrawTreeLightingPanel() {
     // v4.6.31: separate continuous tree-lighting panel.
@@ -85,7 +85,7 @@ void DrawTreeLightingPanel() {
     };
     // This uses the same row layout as the terrain colour page. The 400px box fits the nine rows
     // here.
-    for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+(float)i*20f,1356f,20f),lines[i],_overlayStyle);
+    for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+i*20f,1356f,20f),lines[i],_overlayStyle);
 }
 void DrawHandoffFillPanel() {
     // v4.6.31: native-tree-distance detection, numeric handoff trace, and forced exact-handoff fill.
@@ -154,12 +154,12 @@ void DrawHandoffFillPanel() {
         "Enable Guaranteed Handoff Fill: "+(HandoffFillEnabled()?"ON":"off")+" | Uses biome density: "+(_handoffFillUsesBiomeDensity!=null&&_handoffFillUsesBiomeDensity.Value?"yes":"no")+" | Requires valid forest land: "+(_handoffFillRequiresValidForestLand!=null&&_handoffFillRequiresValidForestLand.Value?"yes":"no"),
         "In-band candidate tests: "+_handoffFillBandCandidatesSeen+" | Forced attempts: "+_handoffFillBandCandidatesForced+" | Skipped by chance despite bias: "+_handoffFillBandCandidatesSkippedByChance+" | Accepted handoff card centres: "+_handoffFillBandCandidatesFilled,
         // v4.6.31: bounded forced-cell visibility count + spatial coverage ratio - complements, does not replace, the chunk-renderer-bounds gap/violation counters above.
-        "Spatial coverage slots accepted/target: "+Math.Min(_handoffFillBandCandidatesFilled,(long)HandoffFillRequiredSpatialSlots())+"/"+HandoffFillRequiredSpatialSlots()+" ("+(HandoffFillSpatialCoverageRatio()*100f).ToString("F0",System.Globalization.CultureInfo.InvariantCulture)+"%) | Largest observed accepted-to-accepted gap: "+_handoffFillLargestObservedGap.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m | Maximum allowed: "+HandoffFillMaximumGap().ToString("F0",System.Globalization.CultureInfo.InvariantCulture)+"m | Violations: "+_handoffFillBandGapViolations,
+        "Spatial coverage slots accepted/target: "+Math.Min(_handoffFillBandCandidatesFilled,HandoffFillRequiredSpatialSlots())+"/"+HandoffFillRequiredSpatialSlots()+" ("+(HandoffFillSpatialCoverageRatio()*100f).ToString("F0",System.Globalization.CultureInfo.InvariantCulture)+"%) | Largest observed accepted-to-accepted gap: "+_handoffFillLargestObservedGap.ToString("F1",System.Globalization.CultureInfo.InvariantCulture)+"m | Maximum allowed: "+HandoffFillMaximumGap().ToString("F0",System.Globalization.CultureInfo.InvariantCulture)+"m | Violations: "+_handoffFillBandGapViolations,
         HandoffFillCoverageStatus(),
         strictHandoffStatus
     };
     // This uses the same row layout. The 440px box has to be enlarged if trace rows are added.
-    for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+(float)i*20f,1356f,20f),lines[i],_overlayStyle);
+    for(int i=0;i<lines.Length;i++) GUI.Label(new Rect(px+12f,py+GoldenMountainSupportMaximumQuadWidth+i*20f,1356f,20f),lines[i],_overlayStyle);
 }
 /// <summary>
 /// float.MaxValue marks a stage that saw no candidate in the current trace window. Any real

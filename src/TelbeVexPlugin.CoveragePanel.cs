@@ -379,7 +379,7 @@ namespace TelbeVex
             if (!renderer.enabled || mesh == null) return;
             // Triangle count comes from submesh 0 only; other submeshes are not counted. Example:
             // an index count of 1200 gives 400 triangles.
-            long meshTriangles = mesh.subMeshCount > 0 ? (long)mesh.GetIndexCount(0) / 3L : 0L;
+            long meshTriangles = mesh.subMeshCount > 0 ? mesh.GetIndexCount(0) / 3L : 0L;
             renderers[ring]++;
             // Each card plane is a quad of two triangles, so planes are triangles / 2. Example:
             // 400 triangles count as 200 card planes.

@@ -614,12 +614,11 @@ namespace TelbeVex
                             if (!cardGrounded && IsSwampBiome(clusterSample.Biome))
                             {
                                 // Bounded swamp retry around the original core.
-                                float onlyCap = 0f;
                                 float configuredCap = _maxSwampInlandRetryDistance == null
                                     ? 12f
                                     : _maxSwampInlandRetryDistance.Value;
                                 float fallbackMaximum =
-                                    Mathf.Max(onlyCap, configuredCap);
+                                    Mathf.Max(0f, configuredCap);
                                 // Swamp recovery makes up to twelve tries, uniform over a disc
                                 // around the original core. Each try must be swamp, supported, not
                                 // steep, in range and outside the exclusion.

@@ -377,11 +377,10 @@ namespace TelbeVex
                 adjustment = VerticalAdjustmentForBiome(biome);
                 finalBaseY += adjustment;
                 _lastAppliedVerticalAdjustment = adjustment;
-                bool rootAnchorForFinalY = RootAnchorApplies(kind, biome);
-                _lastFinalVisibleRootY = ResolveFinalVisibleRootY(finalBaseY, rootAnchorForFinalY, IsGroundLevelCardKind(kind));
+                _lastFinalVisibleRootY = ResolveFinalVisibleRootY(finalBaseY, rootAnchorApplies, IsGroundLevelCardKind(kind));
                 // The root error compares the locked base with where the root would sit on centre
                 // ground. It is stored for reporting only and does not affect acceptance.
-                float expectedVisibleRootY = ResolveFinalVisibleRootY(supports[0].Surface.GroundY + adjustment, rootAnchorForFinalY, IsGroundLevelCardKind(kind));
+                float expectedVisibleRootY = ResolveFinalVisibleRootY(supports[0].Surface.GroundY + adjustment, rootAnchorApplies, IsGroundLevelCardKind(kind));
                 _lastFinalVisibleRootError = _lastFinalVisibleRootY - expectedVisibleRootY;
                 if (adjustment < 0f)
                 {

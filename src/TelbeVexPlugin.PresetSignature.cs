@@ -25,7 +25,7 @@ namespace TelbeVex
             // Field order is part of the signature, so adding, removing or reordering entries
             // changes every signature produced. Floats use "R" with the invariant culture so the
             // text round-trips and does not change with the player's locale.
-            var first = string.Join("|", new[]
+            return string.Join("|", new[]
             {
                 NativeTreelineHandoff().ToString("R", CultureInfo.InvariantCulture),
                 NativeTreelineSeamOverlap().ToString("R", CultureInfo.InvariantCulture),
@@ -58,7 +58,6 @@ namespace TelbeVex
                 (_naturalDaylightDarkening != null && _naturalDaylightDarkening.Value).ToString(),
                 (_enableFarTerrain != null && _enableFarTerrain.Value).ToString()
             });
-            return first;
         }
 
         private void PresetContractCheck(QualityPreset preset, string valueName, float expected, float actual, string accessor)

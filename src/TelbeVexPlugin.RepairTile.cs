@@ -358,7 +358,7 @@ namespace TelbeVex
             }
 
             // Filled count over required slots, clamped so overfilling reports 100%.
-            return Mathf.Clamp01((float)_handoffFillBandCandidatesFilled / (float)required);
+            return Mathf.Clamp01((float)_handoffFillBandCandidatesFilled / required);
         }
 
         private string HandoffFillCoverageStatus()
@@ -575,14 +575,12 @@ namespace TelbeVex
 
         private float FarForestDarkness()
         {
-            float configured = _farForestDarkness.Value;
-            return ApplyClearSkyTintReduction(configured);
+            return ApplyClearSkyTintReduction(_farForestDarkness.Value);
         }
 
         private float FarTerrainDarkness()
         {
-            float configured = _farTerrainDarkness.Value;
-            return ApplyClearSkyTintReduction(configured);
+            return ApplyClearSkyTintReduction(_farTerrainDarkness.Value);
         }
 
         /// <summary>
@@ -601,8 +599,7 @@ namespace TelbeVex
                 return darkness;
             }
 
-            float multiplier = _clearSkyAppliedTintMultiplier;
-            return 1f - (1f - darkness) * multiplier;
+            return 1f - (1f - darkness) * _clearSkyAppliedTintMultiplier;
         }
 
         private float ForestExclusionMarginScale()

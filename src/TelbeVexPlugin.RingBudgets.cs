@@ -763,8 +763,7 @@ namespace TelbeVex
                     _blackForestMinimumRandomScale != null ? _blackForestMinimumRandomScale.Value : 0.9f,
                     _blackForestMaximumRandomScale != null ? _blackForestMaximumRandomScale.Value : 1.25f,
                     Hash01(seed ^ 5531));
-                float ringHeightMultiplier = GoldenBlackForestSupportHeightMultiplier;
-                height = Mathf.Clamp(height * ringHeightMultiplier * randomForestScale, PrimaryCoverageCellSize, 25f);
+                height = Mathf.Clamp(height * GoldenBlackForestSupportHeightMultiplier * randomForestScale, PrimaryCoverageCellSize, 25f);
 
                 float ratio = Mathf.Lerp(GoldenBlackForestSupportMinimumRatio, GoldenBlackForestSupportMaximumRatio, Hash01(seed ^ 6653));
                 // The visible forest width is clamped to 7–15 before it is widened by the atlas

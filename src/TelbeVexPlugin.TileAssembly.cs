@@ -362,8 +362,7 @@ namespace TelbeVex
                     float ax = resolutionPx > 1 ? (float)x / (resolutionPx - 1) : 0f;
                     float wx = Mathf.Lerp(startX, startX + tileSize, ax);
                     float flatAnchorDistance = FlatDistance(wx, z, _buildAnchor.x, _buildAnchor.z);
-                    Color32 c = ComputeTerrainDisplayColor(wx, z, flatAnchorDistance);
-                    colors[y * resolutionPx + x] = c;
+                    colors[y * resolutionPx + x] = ComputeTerrainDisplayColor(wx, z, flatAnchorDistance);
                 }
             }
             // The texture is created with mipmaps and sRGB sampling. The Apply call below

@@ -121,15 +121,15 @@ namespace TelbeVex
                     _trueColourDiagnosticTarget.Value == TrueColourDiagnosticTarget.NewHorizonsTerrainTint)
                 {
                     return forestTintAmount > 0.001f
-                        ? (Color32)new Color(1f, 0.85f, 0f, 1f)
-                        : (Color32)baseColor;
+                        ? new Color(1f, 0.85f, 0f, 1f)
+                        : baseColor;
                 }
                 if (_trueColourDiagnosticTarget != null &&
                     _trueColourDiagnosticTarget.Value == TrueColourDiagnosticTarget.ForestTerrainTint)
                 {
                     return forestMask > 0.001f
-                        ? (Color32)new Color(1f, BlackForestStandardCellFractionThreshold, 0f, 1f)
-                        : (Color32)baseColor;
+                        ? new Color(1f, BlackForestStandardCellFractionThreshold, 0f, 1f)
+                        : baseColor;
                 }
 
                 // Steepness ramps from 7° to 42° slope, distanceRamp from the exclusion radius to
@@ -170,15 +170,15 @@ namespace TelbeVex
                     _trueColourDiagnosticTarget.Value == TrueColourDiagnosticTarget.NewHorizonsHaze)
                 {
                     return (_enableHorizonClarity.Value && _reduceHorizonHaze.Value)
-                        ? (Color32)new Color(BlackForestBroadCellFractionThreshold, 0f, 1f, 1f)
-                        : (Color32)shaded;
+                        ? new Color(BlackForestBroadCellFractionThreshold, 0f, 1f, 1f)
+                        : shaded;
                 }
 
                 shaded = ApplyTrueColourDistantLand(shaded, baseColor, distance);
-                return (Color32)shaded;
+                return shaded;
             }
 
-            return (Color32)baseColor;
+            return baseColor;
         }
 
         /// <summary>

@@ -180,14 +180,13 @@ namespace TelbeVex
             _lastPressureCameraForward = _streamingCameraForwardFlat;
             if (_hasStreamingVelocitySample)
             {
-                float velocityDelta = Mathf.Max(0.001f, Time.unscaledDeltaTime);
                 Vector3 teleportDelta = referencePosition - _lastStreamingOriginForVelocity;
                 teleportDelta.y = 0f;
                 // A horizontal jump of more than 50 m in one frame counts as a teleport. It sets
                 // the pressure flag and contributes zero velocity, so the smoothed velocity is not
                 // poisoned.
                 _forestTeleportPressureThisFrame = teleportDelta.sqrMagnitude > 50f * 50f;
-                Vector3 rawVelocity = teleportDelta.sqrMagnitude <= 50f * 50f ? teleportDelta / velocityDelta : Vector3.zero;
+                Vector3 rawVelocity = teleportDelta.sqrMagnitude <= 50f * 50f ? teleportDelta / cameraDeltaTime : Vector3.zero;
                 // The speed is capped at 80 m/s before smoothing.
                 if (rawVelocity.magnitude > 80f) rawVelocity = rawVelocity.normalized * 80f;
                 _streamingVelocityFlat = Vector3.Lerp(_streamingVelocityFlat, rawVelocity, DefaultPlainsContinuousCoverage);

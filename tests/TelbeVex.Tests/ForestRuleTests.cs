@@ -41,10 +41,11 @@ namespace TelbeVex.Tests
                 {
                     Assert.True((int)distanceThenRing[i + 1] == (int)Call(plugin, "RingForDistance", distanceThenRing[i]), "ring at " + distanceThenRing[i]);
                 }
-                for (float d = 0f, previous = 0f; d <= 12000f; d += 25f)
+                int previous = 0;
+                for (float d = 0f; d <= 12000f; d += 25f)
                 {
                     int ring = (int)Call(plugin, "RingForDistance", d);
-                    Assert.InRange(ring, (int)previous, 4);
+                    Assert.InRange(ring, previous, 4);
                     previous = ring;
                 }
             }
@@ -93,7 +94,7 @@ namespace TelbeVex.Tests
             IList requests = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(requestType));
             void Add(string name, int x, int z, float distance, bool resident)
             {
-                object request = Activator.CreateInstance(requestType, x, z, distance, (long)Call(typeof(TelbeVexPlugin), "TileKey", x, z), false);
+                object request = Activator.CreateInstance(requestType, x, z, distance, Call(typeof(TelbeVexPlugin), "TileKey", x, z), false);
                 Set(request, "IsResident", resident);
                 names[request] = name;
                 requests.Add(request);
@@ -119,12 +120,11 @@ namespace TelbeVex.Tests
         public void Ground_BaseHeightModesUseOnlyTheGivenSamplesAndRootsAreNeverLifted()
         {
             TelbeVexPlugin plugin = Started().Plugin;
-            Type plugins = typeof(TelbeVexPlugin);
             object lowest = EnumValue("CardBaseHeightMode", "LowestSupportedGround");
             object lowerMiddle = EnumValue("CardBaseHeightMode", "LowerMiddleSupportedGround");
             object median = Enum.ToObject(Nested("CardBaseHeightMode"), 2);
             float[] grounds = { 5f, 1f, 9f, 4f, 2f, -100f };
-            float Base(int count, object mode) => (float)Call(plugins, "SupportedBaseHeight", grounds, count, mode);
+            float Base(int count, object mode) => (float)Call(typeof(TelbeVexPlugin), "SupportedBaseHeight", grounds, count, mode);
 
             // Of the first five (sorted 1 2 4 5 9): lowest 1, lower-middle 2, median 4.
             Assert.Equal(1f, Base(5, lowest));
