@@ -568,7 +568,7 @@ namespace TelbeVex
             int safeIndex = Mathf.Clamp(index, 0, 3);
             // Both the cell and the ring are clamped so out-of-range values cannot index past the
             // counter arrays; the ring arrays hold five entries.
-            int safeRing = Mathf.Clamp((int)ring, 0, 4);
+            int safeRing = Mathf.Clamp((int)ring, 0, ForestRingCount - 1);
             _blackForestAtlasCellSelections[safeIndex]++;
             _blackForestSelectionsByRing[safeRing]++;
             _blackForestAcceptedCardTotal++;

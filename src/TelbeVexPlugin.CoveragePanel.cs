@@ -118,10 +118,10 @@ namespace TelbeVex
                       BlackForestPinePercentageText(4));
             lines.Add("BLACK FOREST CARD DIMENSIONS: " + _blackForestPineDimensionSample);
 
-            int[] visibleTreeRenderers = new int[5];
-            long[] visibleRendererPlanes = new long[5];
-            long[] visibleRendererVertices = new long[5];
-            long[] visibleRendererTriangles = new long[5];
+            int[] visibleTreeRenderers = new int[ForestRingCount];
+            long[] visibleRendererPlanes = new long[ForestRingCount];
+            long[] visibleRendererVertices = new long[ForestRingCount];
+            long[] visibleRendererTriangles = new long[ForestRingCount];
             int shadowCasters, shadowReceivers, motionVectors, lightProbes, reflectionProbes;
             CollectTreeRendererPerformanceDiagnostics(visibleTreeRenderers, visibleRendererPlanes,
                 visibleRendererVertices, visibleRendererTriangles,
@@ -511,7 +511,7 @@ namespace TelbeVex
         private float NormalForestChunkSize()
         {
             // Chunk size falls back to 64 m and is held within 32-128 m.
-            return Mathf.Clamp(_normalForestChunkSize != null ? _normalForestChunkSize.Value : 64f, 32f, 128f);
+            return Mathf.Clamp(_normalForestChunkSize != null ? _normalForestChunkSize.Value : StandardForestVisibilityChunkSize, 32f, 128f);
         }
     }
 }

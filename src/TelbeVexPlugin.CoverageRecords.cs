@@ -747,8 +747,8 @@ namespace TelbeVex
             int visibleDetailedRenderers = 0;
 
             Array.Clear(_visibleTreeRenderersByRing, 0, _visibleTreeRenderersByRing.Length);
-            int[] chunksBuilt = new int[5];
-            int[] chunksVisible = new int[5];
+            int[] chunksBuilt = new int[ForestRingCount];
+            int[] chunksVisible = new int[ForestRingCount];
             float[] minVisibleDistance =
             {
                 float.MaxValue, float.MaxValue, float.MaxValue,

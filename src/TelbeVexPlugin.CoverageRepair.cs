@@ -140,7 +140,7 @@ namespace TelbeVex
             float tileMinZ = tile.TileZ * tile.Size;
             // Ring indices 0 through 4 are cast straight to ForestRing, so this loop relies on the
             // enum's first five values being the rings.
-            for (int ringIndex = 0; ringIndex < 5; ringIndex++)
+            for (int ringIndex = 0; ringIndex < ForestRingCount; ringIndex++)
             {
                 ForestRing scanRing = (ForestRing)ringIndex;
                 float sectorSize = CoverageSectorSize(scanRing);

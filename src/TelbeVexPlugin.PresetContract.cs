@@ -99,10 +99,10 @@ namespace TelbeVex
             PresetDefaultCheck("Handoff Fill Maximum Valid-Land Gap", PrimaryCoverageCellSize, _handoffFillMaximumGap);
             PresetDefaultCheck("Handoff Fill Minimum Coverage", 0.95f, _handoffFillMinimumCoverage);
             PresetDefaultCheck("Enable Continuous Forest Coverage", true, _enableContinuousForestCoverage);
-            PresetDefaultCheck("Meadows Continuous Coverage", 1f, _continuousMeadowsCoverage);
-            PresetDefaultCheck("Black Forest Continuous Coverage", 1f, _continuousBlackForestCoverage);
-            PresetDefaultCheck("Swamp Continuous Coverage", 0.9f, _continuousSwampCoverage);
-            PresetDefaultCheck("Mountain Continuous Coverage", 0.9f, _continuousMountainCoverage);
+            PresetDefaultCheck("Meadows Continuous Coverage", DefaultMeadowsContinuousCoverage, _continuousMeadowsCoverage);
+            PresetDefaultCheck("Black Forest Continuous Coverage", DefaultBlackForestContinuousCoverage, _continuousBlackForestCoverage);
+            PresetDefaultCheck("Swamp Continuous Coverage", DefaultSwampContinuousCoverage, _continuousSwampCoverage);
+            PresetDefaultCheck("Mountain Continuous Coverage", DefaultMountainContinuousCoverage, _continuousMountainCoverage);
             PresetDefaultCheck("Plains Continuous Coverage", DefaultPlainsContinuousCoverage, _continuousPlainsCoverage);
             PresetDefaultCheck("Mistlands Continuous Coverage", 0.7f, _continuousMistlandsCoverage);
             PresetDefaultCheck("Ashlands Continuous Coverage", 0.18f, _continuousAshlandsCoverage);
@@ -139,7 +139,7 @@ namespace TelbeVex
             PresetDefaultCheck("Plains Distributed Density", 0.25f, _plainsDistributedDensity);
             PresetDefaultCheck("Maximum Canopy Planes Per Tile", 9906, _maxCanopyPlanesPerTile);
             PresetDefaultCheck("Native Treeline Boundary Chunk Size", PrimaryCoverageCellSize, _nativeTreelineBoundaryChunkSize);
-            PresetDefaultCheck("Normal Forest Chunk Size", 64f, _normalForestChunkSize);
+            PresetDefaultCheck("Normal Forest Chunk Size", StandardForestVisibilityChunkSize, _normalForestChunkSize);
             PresetDefaultCheck("Near Cull Hysteresis", 4f, _nearCullHysteresis);
             PresetDefaultCheck("Native Treeline Seam Tolerance", 6f, _nativeTreelineSeamTolerance);
             PresetDefaultCheck("Meadows Distant Tree Density", 1.1f, _meadowsDistantTreeDensity);

@@ -56,8 +56,8 @@ namespace TelbeVex
             bool mountain = IsMountainBiomeB(biome) && _enableMountainTreeCards.Value;
             // Repair meshes are grouped by 64 m cells. Vertices are later stored relative to the
             // cell origin, so x = 130 gives coordX = 2 and a local x of 2.
-            int coordX = Mathf.FloorToInt(x / 64f);
-            int coordZ = Mathf.FloorToInt(z / 64f);
+            int coordX = Mathf.FloorToInt(x / CoverageRepairChunkSize);
+            int coordZ = Mathf.FloorToInt(z / CoverageRepairChunkSize);
             // Mountain and non-mountain cards go in separate lanes because they use different
             // renderers and materials on the chunk.
             int lane = mountain ? 1 : 0;
@@ -216,7 +216,7 @@ namespace TelbeVex
             vertexStart = meshBuffer.Vertices.Count;
             uvStart = meshBuffer.Uvs.Count;
             triangleStart = meshBuffer.Triangles.Count;
-            offset = new Vector3(coordX * 64f, 0f, coordZ * 64f);
+            offset = new Vector3(coordX * CoverageRepairChunkSize, 0f, coordZ * CoverageRepairChunkSize);
             // Vertices are made relative to the cell origin to match the chunk transform.
             for (int i = 0; i < repairVertices.Count; i++)
             {
@@ -270,8 +270,8 @@ namespace TelbeVex
             }
             else
             {
-                newRepairTile = new ForestTile(coordX, coordZ, 64f, _root.transform);
-                newRepairChunk = new ForestChunk(coordX, coordZ, 64f, newRepairTile.Root.transform, shard);
+                newRepairTile = new ForestTile(coordX, coordZ, CoverageRepairChunkSize, _root.transform);
+                newRepairChunk = new ForestChunk(coordX, coordZ, CoverageRepairChunkSize, newRepairTile.Root.transform, shard);
                 newRepairTile.Chunks.Add(newRepairChunk);
                 newRepairTile.PrimaryPassOnly = false;
                 newRepairTile.IsCoverageRepair = true;

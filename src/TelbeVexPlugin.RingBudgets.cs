@@ -249,7 +249,7 @@ namespace TelbeVex
             Array.Clear(_ringCoveredSectors, 0, _ringCoveredSectors.Length);
             Array.Clear(_ringEmptyValidSectors, 0, _ringEmptyValidSectors.Length);
             Array.Clear(_ringPendingPrimaryJobs, 0, _ringPendingPrimaryJobs.Length);
-            bool[,] sectorCovered = new bool[5, ForestCoverageSectorCount];
+            bool[,] sectorCovered = new bool[ForestRingCount, ForestCoverageSectorCount];
 
             foreach (ForestTile tile in _forestTiles.Values)
             {
@@ -265,7 +265,7 @@ namespace TelbeVex
                 }
             }
 
-            for (int ring = 0; ring < 5; ring++)
+            for (int ring = 0; ring < ForestRingCount; ring++)
             {
                 int covered = 0;
                 for (int sector = 0; sector < ForestCoverageSectorCount; sector++)
@@ -307,7 +307,7 @@ namespace TelbeVex
 
         private bool PrimaryTreeCoverageComplete()
         {
-            for (int ring = 0; ring < 5; ring++)
+            for (int ring = 0; ring < ForestRingCount; ring++)
             {
                 if (!RingPrimaryCoverageComplete((ForestRing)ring)) return false;
             }
@@ -382,7 +382,7 @@ namespace TelbeVex
 
         private RingPlaneCounts[] ComputeRingPlaneCounts()
         {
-            RingPlaneCounts[] counts = new RingPlaneCounts[5];
+            RingPlaneCounts[] counts = new RingPlaneCounts[ForestRingCount];
             foreach (ForestTile tile in _forestTiles.Values)
             {
                 float distance = FlatDistance(_buildAnchor.x, _buildAnchor.z, tile.Center.x, tile.Center.z);
@@ -436,7 +436,7 @@ namespace TelbeVex
             // Only rings whose primary coverage is still incomplete hold back budget. Complete
             // rings give up their unused reservation, so shares protect coverage work rather than
             // set fixed quotas.
-            for (int other = 0; other < 5; other++)
+            for (int other = 0; other < ForestRingCount; other++)
             {
                 ForestRing otherRing = (ForestRing)other;
                 if (otherRing == ring || RingPrimaryCoverageComplete(otherRing))
@@ -482,7 +482,7 @@ namespace TelbeVex
             // Same rule as tree budgeting: a reservation protects unfinished
             // work.
             int otherRingsDemand = 0;
-            for (int other = 0; other < 5; other++)
+            for (int other = 0; other < ForestRingCount; other++)
             {
                 ForestRing otherRing = (ForestRing)other;
                 if (otherRing == ring || RingPrimaryCoverageComplete(otherRing))
@@ -591,21 +591,21 @@ namespace TelbeVex
                 // Turning off swamp cards forces zero coverage, whatever the swamp coverage
                 // setting.
                 if (_enableSwampTreeCards != null && !_enableSwampTreeCards.Value) return 0f;
-                return _continuousSwampCoverage != null ? Mathf.Clamp01(_continuousSwampCoverage.Value) : 0.9f;
+                return _continuousSwampCoverage != null ? Mathf.Clamp01(_continuousSwampCoverage.Value) : DefaultSwampContinuousCoverage;
             }
             // The biome is a flag value, so the order of the checks decides which coverage wins
             // when several bits are set. Swamp wins first, then Black Forest.
             if ((biome & Heightmap.Biome.BlackForest) != 0)
             {
-                return _continuousBlackForestCoverage != null ? Mathf.Clamp01(_continuousBlackForestCoverage.Value) : 1f;
+                return _continuousBlackForestCoverage != null ? Mathf.Clamp01(_continuousBlackForestCoverage.Value) : DefaultBlackForestContinuousCoverage;
             }
             if ((biome & Heightmap.Biome.Meadows) != 0)
             {
-                return _continuousMeadowsCoverage != null ? Mathf.Clamp01(_continuousMeadowsCoverage.Value) : 1f;
+                return _continuousMeadowsCoverage != null ? Mathf.Clamp01(_continuousMeadowsCoverage.Value) : DefaultMeadowsContinuousCoverage;
             }
             if ((biome & Heightmap.Biome.Mountain) != 0)
             {
-                return _continuousMountainCoverage != null ? Mathf.Clamp01(_continuousMountainCoverage.Value) : 0.9f;
+                return _continuousMountainCoverage != null ? Mathf.Clamp01(_continuousMountainCoverage.Value) : DefaultMountainContinuousCoverage;
             }
             if ((biome & Heightmap.Biome.Plains) != 0)
             {
@@ -740,7 +740,7 @@ namespace TelbeVex
 
             if (IsMountainBiomeB(biome) && _enableMountainTreeCards.Value)
             {
-                float randomMountainScale = Mathf.Lerp(0.9f, GoldenMountainSupportMaximumRandomScale, Hash01(seed ^ 3391));
+                float randomMountainScale = Mathf.Lerp(GoldenMountainSupportMinimumRandomScale, GoldenMountainSupportMaximumRandomScale, Hash01(seed ^ 3391));
                 height = Mathf.Clamp(height * GoldenMountainSupportHeightMultiplier * randomMountainScale, GoldenBlackForestSupportMaximumWidth, 32f);
 
                 float ratio = Mathf.Lerp(GoldenMountainSupportMinimumRatio, GoldenMountainSupportMaximumRatio, Hash01(seed ^ 4457));
@@ -768,7 +768,7 @@ namespace TelbeVex
                 float ratio = Mathf.Lerp(GoldenBlackForestSupportMinimumRatio, GoldenBlackForestSupportMaximumRatio, Hash01(seed ^ 6653));
                 // The visible forest width is clamped to 7–15 before it is widened by the atlas
                 // fraction.
-                float measuredForestWidth = Mathf.Clamp(height * ratio * 2f, 7f, 15f);
+                float measuredForestWidth = Mathf.Clamp(height * ratio * GoldenBlackForestSupportWidthMultiplier, 7f, 15f);
                 atlasIndex = ChooseGoldenBlackForestSupportAtlasIndex(seed, ring);
                 float visibleFractionForAtlas = Mathf.Clamp(_treeAtlasVisibleWidthFraction[atlasIndex], 0.10f, 1f);
                 width = measuredForestWidth / visibleFractionForAtlas;

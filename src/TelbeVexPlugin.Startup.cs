@@ -185,13 +185,13 @@ namespace TelbeVex
                 && NearlyEqual(GoldenHighDensityProfile.PlainsDistributedDensity, 0.25f);
             bool releaseBudgetsCorrect = goldenProfileMatches
                 && NearlyEqual(GoldenBlackForestSupportHeightMultiplier, 1.55f)
-                && NearlyEqual(2.0f, 2.0f)
+                && NearlyEqual(GoldenBlackForestSupportWidthMultiplier, 2.0f)
                 && NearlyEqual(GoldenBlackForestSupportMinimumRatio, 0.42f)
                 && NearlyEqual(GoldenBlackForestSupportMaximumRatio, 0.72f)
                 && NearlyEqual(GoldenBlackForestSupportMaximumWidth, 18f)
                 && NearlyEqual(GoldenMountainSupportHeightMultiplier, 1.35f)
                 && NearlyEqual(GoldenMountainSupportWidthMultiplier, 1.2f)
-                && NearlyEqual(0.9f, 0.9f)
+                && NearlyEqual(GoldenMountainSupportMinimumRandomScale, 0.9f)
                 && NearlyEqual(GoldenMountainSupportMaximumRandomScale, 1.3f)
                 && NearlyEqual(GoldenMountainSupportMinimumRatio, 0.45f)
                 && NearlyEqual(GoldenMountainSupportMaximumRatio, 0.78f)

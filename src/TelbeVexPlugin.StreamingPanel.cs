@@ -48,7 +48,7 @@ namespace TelbeVex
                 // The five rings are indexed 0 to 4, in the same H/N/M/F/Hor order that the
                 // per-ring arrays are printed in below. The totals are summed into long so large
                 // cell counts cannot overflow int.
-                for (int ringIndex = 0; ringIndex < 5; ringIndex++)
+                for (int ringIndex = 0; ringIndex < ForestRingCount; ringIndex++)
                 {
                     coverageAuditedCells += _coverageAuditedCellsByRing[ringIndex];
                     coverageRemainingCells += _coverageRemainingCellsByRing[ringIndex];
@@ -122,7 +122,7 @@ namespace TelbeVex
                     "Audited/remaining/uncovered valid-land cells: " + coverageAuditedCells + "/" + coverageRemainingCells + "/" + coverageUncoveredCells + " | unresolved gaps observed: " + _coverageUnresolvedGapCells,
                     "Repair jobs queued: " + _coverageRepairQueue.Count + " | repair cards accepted: " + _coverageRepairCardsAccepted + " | coastal searches active: " + coastalSearchesActive + " | coastal recoveries accepted: " + _coverageCoastalRecoveriesAccepted,
                     "Maximum accepted-card gap H/N/M/F/Hor: " + _ringLargestObservedCoverageGap[0].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[1].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[2].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[3].ToString("F0", CultureInfo.InvariantCulture) + "/" + _ringLargestObservedCoverageGap[4].ToString("F0", CultureInfo.InvariantCulture) + "m | limits 18/22/30/42/60m",
-                    "Scheduler/coverage/mesh/diagnostic versions: " + BudgetSchedulingVersion + "/" + 2 + "/" + 1 + "/" + 4
+                    "Scheduler/coverage/mesh/diagnostic versions: " + BudgetSchedulingVersion + "/" + CoverageSectorAlgorithmVersion + "/" + MeshAssemblyAlgorithmVersion + "/" + DiagnosticAlgorithmVersion
             };
             // Each entry gets a fixed 20-pixel row starting 22 pixels below the box top. With
             // about fifty lines the text reaches roughly 1060 pixels, which is why the box is that

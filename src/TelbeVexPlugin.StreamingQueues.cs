@@ -157,7 +157,7 @@ namespace TelbeVex
         private int SumRingVisibleChunks()
         {
             int total = 0;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ForestRingCount; i++)
             {
                 total += _ringVisibleChunkCounts[i];
             }
@@ -299,7 +299,7 @@ namespace TelbeVex
             }
 
             int visibleChunksAtFrameStart = 0;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ForestRingCount; i++)
             {
                 visibleChunksAtFrameStart += _ringVisibleChunkCounts[i];
             }

@@ -147,11 +147,11 @@ namespace TelbeVex
             Array.Clear(_ringValidLandSectors, 0, _ringValidLandSectors.Length);
             _primaryCoverageKeys.Clear();
 
-            // The first dimension of 5 must match the ForestRing values returned by
+            // The first dimension, ForestRingCount, must match the ForestRing values returned by
             // RingForDistance, because the ring enum is cast straight to an index.
-            List<TileRequest>[,] primary = new List<TileRequest>[5, ForestCoverageSectorCount];
-            int[,] primaryCursor = new int[5, ForestCoverageSectorCount];
-            bool[,] primarySectorCounted = new bool[5, ForestCoverageSectorCount];
+            List<TileRequest>[,] primary = new List<TileRequest>[ForestRingCount, ForestCoverageSectorCount];
+            int[,] primaryCursor = new int[ForestRingCount, ForestCoverageSectorCount];
+            bool[,] primarySectorCounted = new bool[ForestRingCount, ForestCoverageSectorCount];
             List<TileRequest> reinforcement = new List<TileRequest>(requests.Count);
 
             for (int i = 0; i < requests.Count; i++)
@@ -189,7 +189,7 @@ namespace TelbeVex
                 }
             }
 
-            for (int ring = 0; ring < 5; ring++)
+            for (int ring = 0; ring < ForestRingCount; ring++)
             {
                 for (int sector = 0; sector < ForestCoverageSectorCount; sector++)
                 {
@@ -211,7 +211,7 @@ namespace TelbeVex
             while (ordered.Count < budget && any)
             {
                 any = false;
-                for (int ring = 0; ring < 5 && ordered.Count < budget; ring++)
+                for (int ring = 0; ring < ForestRingCount && ordered.Count < budget; ring++)
                 {
                     for (int sector = 0; sector < ForestCoverageSectorCount && ordered.Count < budget; sector++)
                     {
