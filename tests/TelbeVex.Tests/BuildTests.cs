@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TelbeVex.Tests
 {
-    /// <summary>Jobs 6-10: far terrain, forest streaming, coverage repair, visibility, presets.</summary>
+    /// <summary>Far terrain, forest streaming, coverage repair, visibility, presets.</summary>
     public sealed class BuildTests : PluginTests
     {
         private const float Exclusion = 500f;
@@ -50,7 +50,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job06_FarTerrainTilesCoverTheRingWithTheWorldsHeights()
+        public void FarTerrainTilesCoverTheRingWithTheWorldsHeights()
         {
             HostWorld world = HostWorld.CreateDefault();
             Host host = TerrainRing(world);
@@ -80,7 +80,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job07_ForestCardsCoverForestLandNotWaterAndFollowThePlayer()
+        public void ForestCardsCoverForestLandNotWaterAndFollowThePlayer()
         {
             Host host = Fast(NewHost());
             // No coverage repair: this is the streamed tiles' own work.
@@ -143,7 +143,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job08_CoverageRepairFillsGapsLeftInTheForest()
+        public void CoverageRepairFillsGapsLeftInTheForest()
         {
             // Tiles capped at 200 tree-card planes leave gaps for the audit to find.
             Host host = Fast(NewHost());
@@ -184,7 +184,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job09_BehindCameraCullingHidesTilesBehindAndNoneInsideTheExclusion()
+        public void BehindCameraCullingHidesTilesBehindAndNoneInsideTheExclusion()
         {
             Host host = TerrainRing(FlatForest());
             host.SetConfig("Performance", "Cull Far Tiles Behind Camera", "true");
@@ -238,7 +238,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job10_PresetChangesSetTheRangeAndDensitiesAndRebuild()
+        public void PresetChangesSetTheRangeAndDensitiesAndRebuild()
         {
             Host host = Fast(NewHost());
             host.Start();

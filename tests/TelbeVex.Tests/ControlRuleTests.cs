@@ -10,9 +10,10 @@ using Xunit;
 namespace TelbeVex.Tests
 {
     /// <summary>
-    /// Rules under jobs 1-5 and 10-16 the job tests do not reach: other migration branches,
-    /// reload bindings, overlay paging, provider refusals and map reads, render_limits.cfg
-    /// branches, clear-sky rules, what disabling restores, calibration maths, preset enforcement.
+    /// Rules the startup, preset, render-state and control tests do not reach: other migration
+    /// branches, reload bindings, overlay paging, provider refusals and map reads,
+    /// render_limits.cfg branches, clear-sky rules, what disabling restores, calibration maths,
+    /// preset enforcement.
     /// </summary>
     public sealed class ControlRuleTests : PluginTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TelbeVex.Tests
 {
-    /// <summary>Jobs 13-15: treeline calibration, the F8 overlay, diagnostics.</summary>
+    /// <summary>Treeline calibration, the F8 overlay, diagnostics.</summary>
     public sealed class ControlTests : PluginTests
     {
         private static float GuideRadius()
@@ -18,7 +18,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job13_CalibrationKeysMoveTheGuideAndReturnSavesTheRadius()
+        public void CalibrationKeysMoveTheGuideAndReturnSavesTheRadius()
         {
             Host host = Fast(NewHost());
             host.SetConfig("Native Treeline Calibration", "Enable Calibration Mode", "true");
@@ -73,7 +73,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job14_F8ShowsTheOverlayPageKeysTurnTheTenPagesAndF8HidesIt()
+        public void F8ShowsTheOverlayPageKeysTurnTheTenPagesAndF8HidesIt()
         {
             Host host = Fast(NewHost());
             host.Start();
@@ -112,7 +112,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job15_DiagnosticSwitchesAddTheirLogLinesAndTints()
+        public void DiagnosticSwitchesAddTheirLogLinesAndTints()
         {
             Host host = Fast(NewHost());
             host.SetConfig("Debug Visibility", "Debug Draw Card Bases", "true");

@@ -9,8 +9,8 @@ using Xunit;
 namespace TelbeVex.Tests
 {
     /// <summary>
-    /// Rules under jobs 6-9 the job tests do not reach, called on a started plug-in: rings,
-    /// coverage order, base and root heights, post-mesh grounding, terrain read-back, near culling.
+    /// Rules the build tests do not reach, called on a started plug-in: rings, coverage order,
+    /// base and root heights, post-mesh grounding, terrain read-back, near culling.
     /// </summary>
     public sealed class ForestRuleTests : PluginTests
     {

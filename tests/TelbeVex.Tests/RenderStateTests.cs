@@ -7,13 +7,13 @@ using Xunit;
 
 namespace TelbeVex.Tests
 {
-    /// <summary>Jobs 11, 12 and 16: fog and clear skies, the native envelope and far clip, teardown.</summary>
+    /// <summary>Fog and clear skies, the native envelope and far clip, teardown.</summary>
     public sealed class RenderStateTests : PluginTests
     {
         private const float GameFog = 0.01f;
 
         [Fact]
-        public void Job11_ClearWeatherThinsTheFogStormsKeepItAndDisablingRestoresIt()
+        public void ClearWeatherThinsTheFogStormsKeepItAndDisablingRestoresIt()
         {
             Host host = Fast(NewHost());
             host.Start();
@@ -38,7 +38,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job12_RenderLimitsSetTheExclusionAndTreelineAndTheFarClipIsRaisedAndRestored()
+        public void RenderLimitsSetTheExclusionAndTreelineAndTheFarClipIsRaisedAndRestored()
         {
             Host host = NewHost(null, "render_limits");
             string renderLimits = Path.Combine(host.BepInExFolder, "config", "render_limits.cfg");
@@ -70,7 +70,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job16_OnDestroyRemovesEverythingAndRestoresFogAndFarClip()
+        public void OnDestroyRemovesEverythingAndRestoresFogAndFarClip()
         {
             Host host = Fast(NewHost());
             host.SetConfig("Native Treeline Calibration", "Enable Calibration Mode", "true");

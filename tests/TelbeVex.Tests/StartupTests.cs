@@ -8,11 +8,11 @@ using Xunit;
 
 namespace TelbeVex.Tests
 {
-    /// <summary>Jobs 1-5: startup gates, config migrations, reloads, world provider, atlases.</summary>
+    /// <summary>Startup gates, config migrations, reloads, world provider, atlases.</summary>
     public sealed class StartupTests : PluginTests
     {
         [Fact]
-        public void Job01_StartupGatesPassAndTheConfigIsWritten()
+        public void StartupGatesPassAndTheConfigIsWritten()
         {
             // A BepInEx plugins folder holding the DLL twice, and a .cfg with a retired setting.
             Host host = NewHost(options => options.PluginFolder = Path.Combine(options.BepInExFolder, "plugins"));
@@ -50,7 +50,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job02_LegacySettingsAreMigratedAndSaved()
+        public void LegacySettingsAreMigratedAndSaved()
         {
             Host host = NewHost();
             host.SetConfig("General", "Quality Preset", "Extreme");
@@ -82,7 +82,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job03_ReloadKeysRebuildFromScratchAndAWorldChangeReloads()
+        public void ReloadKeysRebuildFromScratchAndAWorldChangeReloads()
         {
             Host host = Fast(NewHost());
             host.Start();
@@ -121,7 +121,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job04_TheWorldProviderFollowsWorldDataModeAndTheMaps()
+        public void TheWorldProviderFollowsWorldDataModeAndTheMaps()
         {
             string maps = Path.Combine(Path.GetTempPath(), "telbevex-tests", "maps-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(maps);
@@ -171,7 +171,7 @@ namespace TelbeVex.Tests
         }
 
         [Fact]
-        public void Job05_AtlasesMakeValidCutoutMaterialsAndAMissingOnePausesTheForest()
+        public void AtlasesMakeValidCutoutMaterialsAndAMissingOnePausesTheForest()
         {
             Host host = Fast(NewHost());
             host.Start();
