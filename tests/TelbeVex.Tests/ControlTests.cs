@@ -11,9 +11,9 @@ namespace TelbeVex.Tests
     /// <summary>Treeline calibration, the F8 overlay, diagnostics.</summary>
     public sealed class ControlTests : PluginTests
     {
-        private static float GuideRadius()
+        private static float GuideRadius(string name = "NewHorizonsTreeline_CalibrationGuide")
         {
-            LineRenderer guide = Resources.FindObjectsOfTypeAll<LineRenderer>().Single(l => l.gameObject.name == "NewHorizonsTreeline_CalibrationGuide");
+            LineRenderer guide = Resources.FindObjectsOfTypeAll<LineRenderer>().Single(l => l.gameObject.name == name);
             return Enumerable.Range(0, guide.positionCount).Average(i => Flat(guide.GetPosition(i), Vector3.zero));
         }
 
@@ -51,7 +51,7 @@ namespace TelbeVex.Tests
                 SetEntry(host.Plugin, "_showCalibrationTestGuide", show);
                 host.RunFrames(1);
             }
-            Assert.Equal(50f, Enumerable.Range(0, 97).Average(i => Flat(Resources.FindObjectsOfTypeAll<LineRenderer>().Single(l => l.gameObject.name == "NewHorizonsTreeline_CalibrationTestGuide").GetPosition(i), Vector3.zero)), 0);
+            Assert.Equal(50f, GuideRadius("NewHorizonsTreeline_CalibrationTestGuide"), 0);
 
             host.Press(KeyCode.F9);
             host.RunFrames(1);
